@@ -1,0 +1,22 @@
+using System;
+
+namespace CloudGate
+{
+    /// <summary>
+    /// Per-camera motion state shared between the notifier and the hub's snapshot callback.
+    /// </summary>
+    public class MotionDetectedArguments
+    {
+        public byte[] BytesZippedImageWidthMotion
+        {
+            get;
+            set;
+        }
+
+        public DateTime LastTimeUserNotified
+        {
+            get;
+            set;
+        }
+    }
+}
