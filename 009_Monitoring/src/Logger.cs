@@ -56,10 +56,18 @@ namespace Monitoring
         /// <param name="msg">Текст журнала</param>
         public static async void Message(string msg)
         {
+            Task.Run(() =>
+            {
+                Log.Info(msg);
+            });
         }
 
         public static async void Warning(string message)
         {
+            Task.Run(() =>
+            {
+                Log.Warn(message);
+            });
         }
 
         /// <summary>
@@ -115,7 +123,6 @@ namespace Monitoring
         /// <param name="message">Текст журнала</param>
         public static void DebugOut(string message)
         {
-            // Message has an empty body, so this output is currently discarded.
             Logger.Message(message);
         }
     }
