@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Quartz;
 using Quartz.Impl;
+using MediaStreamProcessor;
 using Monitoring;
 
 namespace IpCameraViewer.Tools
@@ -80,13 +81,13 @@ namespace IpCameraViewer.Tools
 
                 if (!props.IsRecordingScheduleSet) return;
 
-                IScheduler sched = StdSchedulerFactory.GetDefaultScheduler();
+                IScheduler sched = StdSchedulerFactory.GetDefaultScheduler().Result;
 
                 var schedule = props.RecordingSchedule;
                 if (schedule != null && schedule.Count > 0)
                 {
                     if (!sched.IsStarted)
-                        sched.Start();
+                        sched.Start().Wait();
                 }
 
                 // Each entry yields one start job and one stop job; names include the weekday and
@@ -101,7 +102,7 @@ namespace IpCameraViewer.Tools
 
                     // Start recording
 
-                    Dictionary<string, object> dictStart = new Dictionary<string, object>();
+                    IDictionary<string, object> dictStart = new Dictionary<string, object>();
                     dictStart.Add(Constants.SchedulerJobParamSchedulerInstanceName, this);
                     // Stores the method itself rather than a delegate; JobExecutor invokes it by
                     // reflection on the stored instance.
@@ -117,11 +118,11 @@ namespace IpCameraViewer.Tools
                         .WithSchedule(CronScheduleBuilder.AtHourAndMinuteOnGivenDaysOfWeek(item.TimeFrom.Hours,
                             item.TimeFrom.Minutes, item.DayOfWeek))
                         .Build();
-                    sched.ScheduleJob(jobStart, triggerStart);
+                    sched.ScheduleJob(jobStart, triggerStart).Wait();
 
                     // Stop recording
 
-                    Dictionary<string, object> dictStop = new Dictionary<string, object>();
+                    IDictionary<string, object> dictStop = new Dictionary<string, object>();
                     dictStop.Add(Constants.SchedulerJobParamSchedulerInstanceName, this);
                     dictStop.Add(Constants.SchedulerJobParamMethodStartOrStopName, new Action(FireStop).Method);
                     JobDataMap jobDataStop = new JobDataMap(dictStop);
@@ -137,7 +138,7 @@ namespace IpCameraViewer.Tools
                                           item.TimeTo.Hours.ToString() + " " +
                                           "? * " + ((int)item.DayOfWeek + 1).ToString())
                         .Build();
-                    sched.ScheduleJob(jobEnd, triggerEnd);
+                    sched.ScheduleJob(jobEnd, triggerEnd).Wait();
 
                 }
             }
@@ -154,12 +155,12 @@ namespace IpCameraViewer.Tools
         {
             try
             {
-                IScheduler sched = StdSchedulerFactory.GetDefaultScheduler();
+                IScheduler sched = StdSchedulerFactory.GetDefaultScheduler().Result;
                 string groupName = Constants.SchedulerJobGroupName + cameraId.ToString();
-                var jobKeys = sched.GetJobKeys(Quartz.Impl.Matchers.GroupMatcher<JobKey>.GroupEquals(groupName));
+                var jobKeys = sched.GetJobKeys(Quartz.Impl.Matchers.GroupMatcher<JobKey>.GroupEquals(groupName)).Result;
                 foreach (var item in jobKeys)
                 {
-                    sched.DeleteJob(item);
+                    sched.DeleteJob(item).Wait();
                 }
             }
             catch (Exception ex)

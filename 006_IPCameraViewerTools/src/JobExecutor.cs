@@ -1,5 +1,7 @@
+using MediaStreamProcessor;
 using Quartz;
 using System.Reflection;
+using System.Threading.Tasks;
 
 namespace IpCameraViewer.Tools
 {
@@ -9,12 +11,13 @@ namespace IpCameraViewer.Tools
         /// Relies on both job data entries set in CameraScheduler; the cast or the invoke throws if
         /// either is missing or of another type.
         /// </summary>
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             JobDataMap dataMap = context.MergedJobDataMap;
             var instance = (CameraScheduler)dataMap[Constants.SchedulerJobParamSchedulerInstanceName];
             var method = (MethodInfo)dataMap[Constants.SchedulerJobParamMethodStartOrStopName];
             method.Invoke(instance, null);
+            return Task.CompletedTask;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using IpCameraViewer.Properties;
 
 namespace IpCameraViewer.Tools
 {

@@ -28,7 +28,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Xml;
 using System.Xml.Linq;
-using FFProcessor;
 using IWshRuntimeLibrary;
 using IPCameraViewer.Tools;
 using IpCameraViewer.Tools.Static;

@@ -118,5 +118,16 @@ namespace MediaStreamProcessor
         /// Paths with this prefix are kept as is in cache keys and are not parsed as a Uri.
         /// </summary>
         public static string WEBCAMERA_PATH_PREFIX = "webcam://";
+
+        /// <summary>
+        /// Names of the camera scheduler's Quartz jobs, triggers and groups, and the keys of the
+        /// job data that JobExecutor reads.
+        /// </summary>
+        public const string SchedulerJobGroupName = "CameraRecordingGroup_";
+        public const string SchedulerStartJobName = "StartRecordingJob_";
+        public const string SchedulerEndJobName = "EndRecordingJob_";
+        public const string SchedulerJobTriggerPrefixName = "RecordingTrigger_";
+        public const string SchedulerJobParamSchedulerInstanceName = "SchedulerInstance";
+        public const string SchedulerJobParamMethodStartOrStopName = "StartOrStopMethod";
     }
 }

@@ -24,11 +24,12 @@ namespace IpCameraViewer.Tests
                 Logger.Warning("a warning");
                 Logger.DebugOut("a debug line");
 
-                // The logger writes on pool threads: wait for the three events.
-                for (int i = 0; i < 100 && appender.GetEvents().Length < 3; i++)
+                // The logger writes on pool threads, and other tests log too: wait for these three.
+                var messages = new[] { "an error", "a warning", "a debug line" };
+                for (int i = 0; i < 100 && appender.GetEvents().Count(e => messages.Contains(e.RenderedMessage)) < 3; i++)
                     Thread.Sleep(20);
 
-                var events = appender.GetEvents().ToDictionary(e => e.RenderedMessage, e => e.Level);
+                var events = appender.GetEvents().Where(e => messages.Contains(e.RenderedMessage)).ToDictionary(e => e.RenderedMessage, e => e.Level);
                 Assert.Equal(Level.Error, events["an error"]);
                 Assert.Equal(Level.Warn, events["a warning"]);
                 Assert.Equal(Level.Info, events["a debug line"]);

@@ -3311,6 +3311,15 @@ namespace IpCameraViewer.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to [no DNS name].
+        /// </summary>
+        public static string NoDNSResolution {
+            get {
+                return ResourceManager.GetString("NoDNSResolution", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Timeline usage:
         ///
         ///Zooming: right click, mouse scroll.
