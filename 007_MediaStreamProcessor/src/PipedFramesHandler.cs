@@ -9,7 +9,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Threading;
 using System.Threading.Tasks;
-using Utils;
+using static MediaStreamProcessor.Utils;
 
 namespace MediaStreamProcessor
 {
@@ -522,6 +522,7 @@ namespace MediaStreamProcessor
         public enum PipeState
         {
             Inited,
+            NonExistent = Inited,
             Waiting,
             Processing,
             Pause,

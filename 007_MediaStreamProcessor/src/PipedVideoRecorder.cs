@@ -5,7 +5,7 @@ using System.IO.Pipes;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Utils;
+using static MediaStreamProcessor.Utils;
 
 namespace MediaStreamProcessor
 {
@@ -491,6 +491,7 @@ namespace MediaStreamProcessor
         public enum PipeState
         {
             Inited,
+            NonExistent = Inited,
             Waiting,
             Recording,
             Paused,

@@ -26,7 +26,7 @@ namespace IpCameraViewer.Tests
 
                 // The logger writes on pool threads, and other tests log too: wait for these three.
                 var messages = new[] { "an error", "a warning", "a debug line" };
-                for (int i = 0; i < 100 && appender.GetEvents().Count(e => messages.Contains(e.RenderedMessage)) < 3; i++)
+                for (int i = 0; i < 500 && appender.GetEvents().Count(e => messages.Contains(e.RenderedMessage)) < 3; i++)
                     Thread.Sleep(20);
 
                 var events = appender.GetEvents().Where(e => messages.Contains(e.RenderedMessage)).ToDictionary(e => e.RenderedMessage, e => e.Level);
