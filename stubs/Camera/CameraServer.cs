@@ -1,5 +1,5 @@
 // Stand-in for an IP camera's HTTP side, on 127.0.0.1 only: an MJPEG stream of drawn frames at
-// MjpegPath and a plain page at "/".
+// MjpegPath, its ONVIF service (OnvifService.cs) and a plain page at "/".
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -65,7 +65,7 @@ namespace StubCamera
                         return;
                     if (request.Path == MjpegPath)
                         StreamMjpeg(stream);
-                    else
+                    else if (!ServeOnvif(request, stream))
                         Respond(stream, "200 OK", "text/html; charset=utf-8", Encoding.UTF8.GetBytes("<html><body>Camera</body></html>"));
                 }
                 catch (IOException)
