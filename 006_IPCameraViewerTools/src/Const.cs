@@ -208,7 +208,10 @@ namespace IpCameraViewer.Tools.Static
 
         #region Cloud
         public static readonly System.Windows.Size SIZE_BOT_IMAGE = new System.Windows.Size(640, 480);
-        public const int TIMEOUT_FFMPEG_GET_FRAME = 10;
+        /// <summary>
+        /// Milliseconds a snapshot may take; times 1000 it is ffmpeg's -timeout in microseconds.
+        /// </summary>
+        public const int TIMEOUT_FFMPEG_GET_FRAME = 10000;
         public const int TIMEOUT_MOTION_DETECTED_NOTIFICATION = 60000;
         public const string REMOTE_API_COMMON_POINT_RECEIVERS = "https://api.vendor.example/receivers/{0}";
         public const string REMOTE_HTTPS_MP4_KEY = "https_mp4";
