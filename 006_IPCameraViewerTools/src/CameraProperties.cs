@@ -97,14 +97,28 @@ namespace IpCameraViewer.Tools
             }
 
             XElement node = XDocument.Load(Const.ConfigFilePath).GetElementById(id);
-            if (node == null)
-            {
-                return null;
-            }
+            return node == null ? null : FromNode(node);
+        }
 
-            var camera = new CameraProperties { Id = id };
+        /// <summary>
+        /// Every camera of the config file, in their order.
+        /// </summary>
+        public static IList<CameraProperties> GetAll()
+        {
+            MediaUtils.ValidateConfig();
+            if (!File.Exists(Const.ConfigFilePath))
+            {
+                return new List<CameraProperties>();
+            }
+            return XDocument.Load(Const.ConfigFilePath).Element(Const.CONFIG_ROOT_NODE).Elements(Const.CAMERA_NODE)
+                .Select(FromNode).OrderBy(camera => camera.OrderNum).ToList();
+        }
+
+        private static CameraProperties FromNode(XElement node)
+        {
+            var camera = new CameraProperties { Id = (long)node.Attribute(Const.NODE_ID_ATTRIBUTE) };
             camera.Read(node);
-            cache[id] = camera;
+            cache[camera.Id] = camera;
             return camera;
         }
 

@@ -10,8 +10,11 @@ namespace IpCameraViewer.Tests
 {
     /// <summary>
     /// MPEG-TS bytes written into the recorder's pipe as ffmpeg writes them, with the recording
-    /// started and stopped between the writes.
+    /// started and stopped between the writes. The rules depend on when each block is read, so
+    /// these tests run alone.
     /// </summary>
+    [Collection(nameof(PipedVideoRecorderTests))]
+    [CollectionDefinition(nameof(PipedVideoRecorderTests), DisableParallelization = true)]
     public class PipedVideoRecorderTests
     {
         static readonly byte[] Before = Packet(1), During = Packet(2), InFlight = Packet(3), Next = Packet(4);
@@ -44,7 +47,8 @@ namespace IpCameraViewer.Tests
 
                     recorder.StartRecording(file, motionDetectorEnabled);
                     Write(pipe, During);
-                    Thread.Sleep(1500);
+                    for (int i = 0; i < 100 && recorder.State != PipedVideoRecorder.PipeState.Recording; i++)
+                        Thread.Sleep(100);
 
                     // Its read began before the stop, so it still goes to the file.
                     recorder.StopRecording();

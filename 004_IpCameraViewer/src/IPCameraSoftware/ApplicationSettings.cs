@@ -1,6 +1,5 @@
 using System.ComponentModel;
 
-using IPCameraSoftware.Properties;
 using System.Reactive.Linq;
 
 namespace IPCameraSoftware

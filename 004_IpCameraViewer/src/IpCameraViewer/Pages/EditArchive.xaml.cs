@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using IpCameraViewer.Tools;
-using IpCameraViewer.Resources;
 using Monitoring;
 using MediaStreamProcessor;
 using System.ComponentModel;

@@ -2,7 +2,6 @@ using IpCameraViewer.Tools;
 using IpCameraViewer.Tools.Static;
 using System.Windows.Controls;
 using System.ComponentModel;
-using IpCameraViewer.Dialogs;
 using System;
 using System.Threading;
 using System.Windows.Threading;

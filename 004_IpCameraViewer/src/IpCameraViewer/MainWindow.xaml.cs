@@ -1,0 +1,252 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using IpCameraViewer.Pages;
+using IpCameraViewer.Properties;
+using IpCameraViewer.Tools;
+using IpCameraViewer.Tools.Static;
+using IPCameraSoftware;
+using IPCameraSoftware.Commands;
+using MahApps.Metro.Controls;
+using MahApps.Metro.Controls.Dialogs;
+using Microsoft.Win32;
+using Monitoring;
+
+namespace IpCameraViewer
+{
+    /// <summary>
+    /// The program's window: its menu, the frame that shows the pages, the cameras of the config
+    /// file, the devices found on the LAN, and the messages shown to the user.
+    /// </summary>
+    public partial class MainWindow : MetroWindow
+    {
+        private readonly StartupOptions _options;
+
+        public MainWindow(StartupOptions options)
+        {
+            InitializeComponent();
+            _options = options;
+
+            Topmost = options.IsTopmost;
+            if (options.IsFullsize)
+            {
+                WindowState = WindowState.Maximized;
+            }
+            if (options.IsPositionSet)
+            {
+                WindowStartupLocation = WindowStartupLocation.Manual;
+                Left = options.WindowPosition.X;
+                Top = options.WindowPosition.Y;
+                if (options.WindowPosition.Width > 0 && options.WindowPosition.Height > 0)
+                {
+                    Width = options.WindowPosition.Width;
+                    Height = options.WindowPosition.Height;
+                }
+            }
+
+            CommandsBinder.BindExitCommand(this);
+            CommandsBinder.BindAboutCommand(this);
+            CommandsBinder.BindRegisterCommand(this);
+            CommandsBinder.BindHelpCommand(this);
+            _menuExit.Command = CommandsBinder.Exit;
+            _menuAbout.Command = CommandsBinder.About;
+            _menuRegister.Command = CommandsBinder.Register;
+            _menuHelp.Command = CommandsBinder.Help;
+
+            SystemEvents.SessionSwitch += (sender, e) => SessionSwitchTime = DateTime.Now;
+            UpdateCamerasPropertiesCache();
+        }
+
+        #region Properties
+
+        /// <summary>
+        /// When the Windows session was last switched (locked, unlocked, remote connect).
+        /// </summary>
+        public static DateTime SessionSwitchTime { get; private set; } = DateTime.MinValue;
+
+        /// <summary>
+        /// The edition of the serial code kept in the settings.
+        /// </summary>
+        public static Const.LicenseEdition LicenseEdition => MediaUtils.GetLicenseEdition(Settings.Default.SerialCode);
+
+        public DateTime IdleSinceDateTime { get; set; } = DateTime.Now;
+
+        public AdvancedSettings DynamicAdvancedSettings { get; } = new AdvancedSettings();
+
+        public bool IsRemoteAccessAllowed => ApplicationProperties.RemoteAccessSettings.IsRemoteAccessAllowed;
+
+        /// <summary>
+        /// The cameras of the config file, in their order.
+        /// </summary>
+        public IList<CameraProperties> Cameras { get; private set; } = new List<CameraProperties>();
+
+        public IList<LocalIPInfo> LANDevices { get; private set; } = new List<LocalIPInfo>();
+
+        public bool IsLanScanned { get; private set; }
+
+        public event EventHandler ListDevicesChanged;
+
+        public event EventHandler LanScanned;
+
+        public bool CanGoBack => _frame.CanGoBack;
+
+        #endregion
+
+        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            LicenseManager.CheckLicense(this);
+            ScanLan();
+
+            if (_options.IsCameraSet || _options.IsArchiveSet)
+            {
+                ChangeFrame(Const.Frames.Cameras, _options.CameraId);
+            }
+            else
+            {
+                ChangeFrame(Const.Frames.List);
+            }
+        }
+
+        /// <summary>
+        /// Fills LANDevices from the ARP table in the background.
+        /// </summary>
+        private async void ScanLan()
+        {
+            try
+            {
+                LANDevices = await Task.Run(() => MediaUtils.GetARPCommandInfo());
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex);
+            }
+            IsLanScanned = true;
+            ListDevicesChanged?.Invoke(this, EventArgs.Empty);
+            LanScanned?.Invoke(this, EventArgs.Empty);
+        }
+
+        #region Frames
+
+        public void ChangeFrame(Const.Frames frame)
+        {
+            ChangeFrame(frame, 0);
+        }
+
+        public void ChangeFrame(Const.Frames frame, long cameraId)
+        {
+            IdleSinceDateTime = DateTime.Now;
+            try
+            {
+                switch (frame)
+                {
+                    case Const.Frames.List:
+                    case Const.Frames.AllCameras:
+                        _frame.Navigate(new CamerasPage(Cameras));
+                        break;
+                    case Const.Frames.Cameras:
+                        _frame.Navigate(new CameraPage(cameraId));
+                        break;
+                    case Const.Frames.CameraProperties:
+                        _frame.Navigate(new EditArchive(cameraId));
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                ShowError(ex);
+            }
+        }
+
+        public void GoBack()
+        {
+            _frame.GoBack();
+        }
+
+        private void _menuAddCamera_Click(object sender, RoutedEventArgs e)
+        {
+            _frame.Navigate(new AddCamera());
+        }
+
+        private void _menuImportTestCameras_Click(object sender, RoutedEventArgs e)
+        {
+            _frame.Navigate(new ImportTestCameras());
+        }
+
+        private void _menuCameras_Click(object sender, RoutedEventArgs e)
+        {
+            ChangeFrame(Const.Frames.List);
+        }
+
+        #endregion
+
+        #region Cameras
+
+        /// <summary>
+        /// Reads the cameras from the config file again and shows the new list.
+        /// </summary>
+        public void UpdateCamerasList()
+        {
+            UpdateCamerasPropertiesCache();
+            if (_frame.Content is CamerasPage)
+            {
+                ChangeFrame(Const.Frames.List);
+            }
+        }
+
+        /// <summary>
+        /// Reads the cameras' properties from the config file again.
+        /// </summary>
+        public void UpdateCamerasPropertiesCache()
+        {
+            try
+            {
+                Cameras = CameraProperties.GetAll();
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex);
+            }
+        }
+
+        #endregion
+
+        #region Messages
+
+        public void ShowWarning(string message)
+        {
+            ShowMessage(Properties.Resources.Message_WarningTitle, message);
+        }
+
+        /// <summary>
+        /// With goBack the frame returns to the page before.
+        /// </summary>
+        public void ShowError(string message, bool goBack = false)
+        {
+            ShowMessage(Properties.Resources.Message_ErrorTitle, message);
+            if (goBack && CanGoBack)
+            {
+                GoBack();
+            }
+        }
+
+        public void ShowError(Exception exception)
+        {
+            Logger.Error(exception);
+            ShowError(exception.Message);
+        }
+
+        private void ShowMessage(string title, string message)
+        {
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.Invoke(() => ShowMessage(title, message));
+                return;
+            }
+            DialogManager.ShowModalMessageExternal(this, title, message, MessageDialogStyle.Affirmative, new MetroDialogSettings());
+        }
+
+        #endregion
+    }
+}
