@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
+using CloudGate;
 using IpCameraViewer.Pages;
 using IpCameraViewer.Properties;
 using IpCameraViewer.Tools;
@@ -13,6 +15,7 @@ using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using Microsoft.Win32;
 using Monitoring;
+using SelleZa.Bridge.Domain;
 
 namespace IpCameraViewer
 {
@@ -23,6 +26,7 @@ namespace IpCameraViewer
     public partial class MainWindow : MetroWindow
     {
         private readonly StartupOptions _options;
+        private CloudConnector _cloudConnector;
 
         public MainWindow(StartupOptions options)
         {
@@ -92,12 +96,18 @@ namespace IpCameraViewer
 
         public bool CanGoBack => _frame.CanGoBack;
 
+        /// <summary>
+        /// The start option that starts recording on the cameras.
+        /// </summary>
+        public bool IsRecordStartedAtStart => _options.IsRecordStarted;
+
         #endregion
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
             LicenseManager.CheckLicense(this);
             ScanLan();
+            ConnectCloud();
 
             if (_options.IsCameraSet || _options.IsArchiveSet)
             {
@@ -202,12 +212,77 @@ namespace IpCameraViewer
         {
             try
             {
+                var before = Cameras;
                 Cameras = CameraProperties.GetAll();
+                if (_cloudConnector != null)
+                {
+                    foreach (var gone in before.Where(c => Cameras.All(n => n.Id != c.Id)))
+                    {
+                        _cloudConnector.RemoveCamera(gone.Id.ToString());
+                    }
+                    foreach (var added in Cameras.Where(c => before.All(o => o.Id != c.Id)))
+                    {
+                        _cloudConnector.AddCamera(ToBridgeCamera(added));
+                    }
+                }
             }
             catch (Exception ex)
             {
                 Logger.Error(ex);
             }
+        }
+
+        #endregion
+
+        #region Recording and cloud
+
+        /// <summary>
+        /// A recorder closed its temporary file: the archive file is made from it.
+        /// </summary>
+        public void Recorder_VideoClosed(object sender, EventArgs e)
+        {
+            string filePath = sender as string;
+            bool videoConversionEnabled = DynamicAdvancedSettings.IsVideoConversionEnabled;
+            if (!string.IsNullOrEmpty(filePath))
+            {
+                Task.Run(() => MediaEngine.ProcessVideoFile_InTempFolder(filePath, false, true, 0, videoConversionEnabled));
+            }
+        }
+
+        /// <summary>
+        /// With remote access allowed, connects to the cloud bridge with the cameras, in the
+        /// background.
+        /// </summary>
+        private async void ConnectCloud()
+        {
+            if (!IsRemoteAccessAllowed)
+            {
+                return;
+            }
+            if (string.IsNullOrEmpty(Settings.Default.RemoteApplicationId))
+            {
+                Settings.Default.RemoteApplicationId = MediaUtils.GenerateUuid(16);
+                Settings.Default.Save();
+            }
+            RemoteAccessSettings settings = ApplicationProperties.RemoteAccessSettings;
+            var cameras = Cameras.Select(ToBridgeCamera).ToList();
+            string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            var cloudConnector = new CloudConnector();
+            await Task.Run(() => cloudConnector.Connect(settings.ApplicationId, settings.ApiUrl, settings.IsAuthRequired, settings.AuthPassword, settings.CloudToken, version, cameras));
+            _cloudConnector = cloudConnector;
+        }
+
+        private static Camera ToBridgeCamera(CameraProperties camera)
+        {
+            return new Camera { Id = camera.Id.ToString(), Name = camera.Name, OrderNumber = camera.OrderNum };
+        }
+
+        /// <summary>
+        /// A camera that notifies remotely saw motion: its frame and contours go to the cloud.
+        /// </summary>
+        public void CameraMotionDetected(CameraProperties camera, MotionDetectedEventArgs e)
+        {
+            _cloudConnector?.MotionDetected(camera.Id.ToString(), e.BitmapValue, e.CountorsValue, camera.RotateAngle, camera.IsReflect);
         }
 
         #endregion

@@ -6,6 +6,7 @@ using IPCameraViewer.Tools;
 using MahApps.Metro.Controls;
 using MediaStreamProcessor;
 using Monitoring;
+using OnvifProcessor;
 using OpenCvSharp;
 using OpenCvSharp.Extensions;
 using System;
@@ -277,11 +278,12 @@ namespace IpCameraViewer
                                                                  RemoteReceiverUrl);
                 IsSoundMute = true; //MJPEG does not have sound now
             }
-            else if (_cameraProperties.StreamMode == Const.StreamMode.RTSP)
+            else if (_cameraProperties.StreamMode == Const.StreamMode.RTSP || _cameraProperties.StreamMode == Const.StreamMode.ONVIF)
             {
                 //---Check if this video is already displayed
+                // An ONVIF camera's Path is its ONVIF address: its RTSP URI is asked from the device.
                 _mediaStreamDecoder = RtspDecoder.GetInstance(_cameraProperties.Id,
-                                                                 _cameraProperties.PathWithAuth,
+                                                                 _cameraProperties.StreamMode == Const.StreamMode.ONVIF ? GetOnvifMediaUri() : _cameraProperties.PathWithAuth,
                                                                  _cameraProperties.ProfileName,
                                                                  _cameraProperties.AuthLogin,
                                                                  _cameraProperties.AuthPassword,
@@ -334,6 +336,17 @@ namespace IpCameraViewer
             #endregion
 
             QualityMode = qualityMode;
+        }
+
+        /// <summary>
+        /// The RTSP URI of an ONVIF camera's profile, with the camera's login; asked on a pool
+        /// thread, so the device's answer does not wait for the UI thread.
+        /// </summary>
+        private string GetOnvifMediaUri()
+        {
+            var onvifEngine = new OnvifEngine(_cameraProperties.Path, _cameraProperties.AuthLogin, _cameraProperties.AuthPassword, _cameraProperties.ProfileName);
+            string mediaUri = Task.Run(() => onvifEngine.GetMediaUri()).Result;
+            return mediaUri == null ? null : OnvifEngine.ApplyUrlPassword(mediaUri, _cameraProperties.AuthLogin, _cameraProperties.AuthPassword);
         }
 
         private void AddEventHandlersToPipeRecorder(PipedVideoRecorder pipedVideoRecorder)
@@ -644,6 +657,7 @@ namespace IpCameraViewer
                     {
                         if (!isFirstFrameAlreadyShown)
                         {
+                            IsFirstFrameShown = true;
                             ShowVideoStarted();
                             Task.Run(() =>
                             {
@@ -1272,7 +1286,7 @@ namespace IpCameraViewer
                                             // Subtract saturates at zero in CV_8UC1, so only
                                             // pixels that got darker than the average give a
                                             // nonzero difference.
-                                            Cv2.Subtract(_matAverageFrame, mat, dst, null, MatType.CV_8UC1);
+                                            Cv2.Subtract(_matAverageFrame, mat, dst, null, (int)MatType.CV_8UC1);
 
                                             Mat threshold = new Mat();
                                             Cv2.Threshold(dst, threshold, 25, 255, ThresholdTypes.Binary);

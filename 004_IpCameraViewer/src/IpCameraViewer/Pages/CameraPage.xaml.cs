@@ -1,15 +1,22 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
+using IpCameraViewer.Control;
+using IpCameraViewer.Properties;
 using IpCameraViewer.Tools;
+using OnvifProcessor;
+using Const = IpCameraViewer.Tools.Static.Const;
 
 namespace IpCameraViewer.Pages
 {
     /// <summary>
-    /// The Cameras frame of one camera.
+    /// The Cameras frame of one camera: its live image with sound, the record button, PTZ for an
+    /// ONVIF camera, and the ways to its archive settings and its properties.
     /// </summary>
     public partial class CameraPage : Page
     {
         private readonly CameraProperties _cameraProperties;
+        private readonly CameraView _cameraView;
 
         public CameraPage(long cameraId)
         {
@@ -17,16 +24,68 @@ namespace IpCameraViewer.Pages
             _cameraProperties = CameraProperties.GetInstance(cameraId, true);
             if (_cameraProperties == null)
             {
-                throw new System.Exception(Properties.Resources.LiveView_CameraProperties_Error);
+                throw new Exception(Properties.Resources.LiveView_CameraProperties_Error);
             }
             _name.Text = _cameraProperties.Name;
+            _cameraView = new CameraView(_cameraProperties, false);
+            _view.Content = _cameraView;
+
+            int volume = Settings.Default.SoundVolume != -1 ? Settings.Default.SoundVolume : Const.SOUND_DEFAULT_VOLUME;
+            _soundVolume.Value = _soundVolume.Minimum + volume / 100.0 * (_soundVolume.Maximum - _soundVolume.Minimum);
+            _soundVolume.VolumeChanged += SoundVolume_VolumeChanged;
         }
 
         private MainWindow ParentWindow => (MainWindow)Application.Current.MainWindow;
 
+        private void SoundVolume_VolumeChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            double volume = (e.NewValue - _soundVolume.Minimum) / (_soundVolume.Maximum - _soundVolume.Minimum);
+            if (_cameraView.Engine != null)
+            {
+                _cameraView.Engine.SoundVolume = (float)volume;
+            }
+            Settings.Default.SoundVolume = (int)Math.Round(volume * 100);
+            Settings.Default.Save();
+        }
+
+        private void _buttonRecord_Click(object sender, RoutedEventArgs e)
+        {
+            if (_cameraView.Engine == null)
+            {
+                return;
+            }
+            if (_buttonRecord.IsChecked == true)
+            {
+                _buttonRecord.IsChecked = _cameraView.Engine.StartNewRecord();
+            }
+            else
+            {
+                _cameraView.Engine.FinishRecording();
+            }
+        }
+
         private void _buttonArchive_Click(object sender, RoutedEventArgs e)
         {
-            ParentWindow.ChangeFrame(Tools.Static.Const.Frames.CameraProperties, _cameraProperties.Id);
+            NavigationService.Navigate(new EditArchive(_cameraProperties.Id));
+        }
+
+        private void _buttonProperties_Click(object sender, RoutedEventArgs e)
+        {
+            ParentWindow.ChangeFrame(Const.Frames.CameraProperties, _cameraProperties.Id);
+        }
+
+        private void Page_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (_cameraProperties.StreamMode == Const.StreamMode.ONVIF)
+            {
+                _ptz.Content = new PtzControl(new OnvifEngine(_cameraProperties.Path, _cameraProperties.AuthLogin, _cameraProperties.AuthPassword, _cameraProperties.ProfileName), true);
+            }
+        }
+
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            (_ptz.Content as PtzControl)?.Dispose();
+            _ptz.Content = null;
         }
     }
 }

@@ -2,20 +2,27 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using IpCameraViewer.Control;
 using IpCameraViewer.Tools;
 using Const = IpCameraViewer.Tools.Static.Const;
 
 namespace IpCameraViewer.Pages
 {
     /// <summary>
-    /// The cameras frame: a tile for each enabled camera; choosing one opens its Cameras frame.
+    /// The cameras frame: each enabled camera's live image with its order number; choosing one
+    /// opens its Cameras frame.
     /// </summary>
     public partial class CamerasPage : Page
     {
         public CamerasPage(IEnumerable<CameraProperties> cameras)
         {
             InitializeComponent();
-            _cameras.ItemsSource = cameras.Where(c => c.IsEnabled).ToList();
+            foreach (var camera in cameras.Where(c => c.IsEnabled))
+            {
+                var tile = new Button { Width = 320, Height = 240, Margin = new Thickness(5), Tag = camera.Id, ToolTip = camera.Name, Content = new CameraView(camera, true) };
+                tile.Click += Camera_Click;
+                _cameras.Children.Add(tile);
+            }
         }
 
         private void Camera_Click(object sender, RoutedEventArgs e)

@@ -1,0 +1,86 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using IpCameraViewer.Tools;
+using Const = IpCameraViewer.Tools.Static.Const;
+
+namespace IpCameraViewer.Control
+{
+    /// <summary>
+    /// A camera's live image, from a MediaEngine made for the camera while the view is shown.
+    /// </summary>
+    public partial class CameraView : UserControl
+    {
+        private readonly CameraProperties _cameraProperties;
+        private readonly bool _soundMute;
+
+        public CameraView(CameraProperties cameraProperties, bool soundMute)
+        {
+            InitializeComponent();
+            _cameraProperties = cameraProperties;
+            _soundMute = soundMute;
+            _number.Number = cameraProperties.OrderNum;
+        }
+
+        public MediaEngine Engine { get; private set; }
+
+        private MainWindow ParentWindow => (MainWindow)Application.Current.MainWindow;
+
+        private void CameraView_Loaded(object sender, RoutedEventArgs e)
+        {
+            Engine = new MediaEngine(_cameraProperties);
+            Engine.ImageReady += (s, args) => _image.Source = args.ImageSource;
+            Engine.ConnectionInProgress += (s, args) => _status.Text = Properties.Resources.CameraSettingsControl_ConnectionStringInvalid;
+            Engine.VideoBroken += (s, args) => _status.Text = Properties.Resources.LiveView_Disconnected_Word;
+            Engine.VideoStarted += Engine_VideoStarted;
+            Engine.RecordPathUnaccessable += (s, args) => ParentWindow.ShowError(Properties.Resources.LiveView_RecordPathNotFound_Warning);
+            Engine.MotionDetected += Engine_MotionDetected;
+            Engine.RecordShouldBeStopped += (s, args) => Engine.FinishRecording();
+            try
+            {
+                Engine.InitMediaStream(_soundMute, Const.QualityMode.Normal);
+                Engine.StartMediaStream();
+            }
+            catch (Exception ex)
+            {
+                _status.Text = Properties.Resources.LiveView_ConnectionError_Message;
+                Monitoring.Logger.Error(ex);
+            }
+        }
+
+        private void CameraView_Unloaded(object sender, RoutedEventArgs e)
+        {
+            Engine?.UnbindMediaDecoder();
+            Engine = null;
+        }
+
+        private void Engine_VideoStarted(object sender, EventArgs e)
+        {
+            _status.Text = string.Empty;
+            if (ParentWindow.IsRecordStartedAtStart && !Engine.IsVideoRecordOn)
+            {
+                Engine.StartNewRecord();
+            }
+        }
+
+        /// <summary>
+        /// In motion mode motion starts a recording, or keeps the running one going for the
+        /// camera's pre-recording duration once more; the remote notification goes to the cloud.
+        /// </summary>
+        private void Engine_MotionDetected(object sender, MotionDetectedEventArgs e)
+        {
+            if (_cameraProperties.RecordingMode == Const.RecordingMode.MotionDetection)
+            {
+                if (!Engine.IsVideoRecordOn)
+                {
+                    Engine.StartNewRecord();
+                }
+                Engine.SetTimeToStopMotionDetectedRecord(_cameraProperties.RecordingBeforeMotionDuration);
+            }
+            if (_cameraProperties.IsNotifyRemotlyOnMotion)
+            {
+                ParentWindow.CameraMotionDetected(_cameraProperties, e);
+            }
+        }
+    }
+}
