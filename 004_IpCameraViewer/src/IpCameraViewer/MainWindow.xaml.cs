@@ -108,6 +108,10 @@ namespace IpCameraViewer
             LicenseManager.CheckLicense(this);
             ScanLan();
             ConnectCloud();
+            foreach (var camera in Cameras.Where(c => c.IsRecordingScheduleSet))
+            {
+                CameraScheduler.GetInstance(camera.Id);
+            }
 
             if (_options.IsCameraSet || _options.IsArchiveSet)
             {
@@ -159,7 +163,7 @@ namespace IpCameraViewer
                         _frame.Navigate(new CameraPage(cameraId));
                         break;
                     case Const.Frames.CameraProperties:
-                        _frame.Navigate(new EditArchive(cameraId));
+                        _frame.Navigate(new CameraPropertiesPage(cameraId));
                         break;
                 }
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media.Imaging;
 using IpCameraViewer.Tools;
 using Const = IpCameraViewer.Tools.Static.Const;
 
@@ -13,6 +14,8 @@ namespace IpCameraViewer.Control
     {
         private readonly CameraProperties _cameraProperties;
         private readonly bool _soundMute;
+        private CameraScheduler _scheduler;
+        private bool _isThumbnailSaved;
 
         public CameraView(CameraProperties cameraProperties, bool soundMute)
         {
@@ -29,13 +32,16 @@ namespace IpCameraViewer.Control
         private void CameraView_Loaded(object sender, RoutedEventArgs e)
         {
             Engine = new MediaEngine(_cameraProperties);
-            Engine.ImageReady += (s, args) => _image.Source = args.ImageSource;
+            Engine.ImageReady += Engine_ImageReady;
             Engine.ConnectionInProgress += (s, args) => _status.Text = Properties.Resources.CameraSettingsControl_ConnectionStringInvalid;
             Engine.VideoBroken += (s, args) => _status.Text = Properties.Resources.LiveView_Disconnected_Word;
             Engine.VideoStarted += Engine_VideoStarted;
             Engine.RecordPathUnaccessable += (s, args) => ParentWindow.ShowError(Properties.Resources.LiveView_RecordPathNotFound_Warning);
             Engine.MotionDetected += Engine_MotionDetected;
             Engine.RecordShouldBeStopped += (s, args) => Engine.FinishRecording();
+            _scheduler = CameraScheduler.GetInstance(_cameraProperties.Id);
+            _scheduler.TimeToStartRecord += Scheduler_TimeToStartRecord;
+            _scheduler.TimeToEndRecord += Scheduler_TimeToEndRecord;
             try
             {
                 Engine.InitMediaStream(_soundMute, Const.QualityMode.Normal);
@@ -50,8 +56,36 @@ namespace IpCameraViewer.Control
 
         private void CameraView_Unloaded(object sender, RoutedEventArgs e)
         {
+            _scheduler.TimeToStartRecord -= Scheduler_TimeToStartRecord;
+            _scheduler.TimeToEndRecord -= Scheduler_TimeToEndRecord;
             Engine?.UnbindMediaDecoder();
             Engine = null;
+        }
+
+        /// <summary>
+        /// Shows the image; the first one of the view is kept as the camera's latest thumbnail.
+        /// </summary>
+        private void Engine_ImageReady(object sender, ImageReadyEventArgs e)
+        {
+            _image.Source = e.ImageSource;
+            if (!_isThumbnailSaved)
+            {
+                _isThumbnailSaved = MediaUtils.SaveThumbImage((BitmapSource)e.ImageSource, _cameraProperties.Id);
+            }
+        }
+
+        /// <summary>
+        /// The schedule's jobs fire on Quartz's threads: the recording starts and ends on the UI
+        /// thread.
+        /// </summary>
+        private void Scheduler_TimeToStartRecord(object sender, EventArgs e)
+        {
+            Dispatcher.BeginInvoke((Action)(() => Engine?.StartNewRecord()));
+        }
+
+        private void Scheduler_TimeToEndRecord(object sender, EventArgs e)
+        {
+            Dispatcher.BeginInvoke((Action)(() => Engine?.FinishRecording()));
         }
 
         private void Engine_VideoStarted(object sender, EventArgs e)

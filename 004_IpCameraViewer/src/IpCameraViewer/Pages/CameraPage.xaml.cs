@@ -1,9 +1,15 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using IpCameraViewer.Control;
 using IpCameraViewer.Properties;
 using IpCameraViewer.Tools;
+using IPCameraViewer.Tools;
 using OnvifProcessor;
 using Const = IpCameraViewer.Tools.Static.Const;
 
@@ -17,6 +23,7 @@ namespace IpCameraViewer.Pages
     {
         private readonly CameraProperties _cameraProperties;
         private readonly CameraView _cameraView;
+        private IList<Record> _records = new List<Record>();
 
         public CameraPage(long cameraId)
         {
@@ -33,6 +40,41 @@ namespace IpCameraViewer.Pages
             int volume = Settings.Default.SoundVolume != -1 ? Settings.Default.SoundVolume : Const.SOUND_DEFAULT_VOLUME;
             _soundVolume.Value = _soundVolume.Minimum + volume / 100.0 * (_soundVolume.Maximum - _soundVolume.Minimum);
             _soundVolume.VolumeChanged += SoundVolume_VolumeChanged;
+            _timeline.TimelineDoubleClick += Timeline_DoubleClick;
+        }
+
+        /// <summary>
+        /// The recordings of the camera's archive folder, as ranges of the timeline; each file's
+        /// length is read with ffprobe, so they are read in the background.
+        /// </summary>
+        private async void LoadRecords()
+        {
+            DirectoryInfo folder = MediaUtils.GetVideoRecordingPath(_cameraProperties);
+            if (folder == null)
+            {
+                return;
+            }
+            _records = await Task.Run(() => folder.EnumerateFiles().Where(f => Const.ALLOWED_MEDIA_EXTENSIONS.Contains(f.Extension))
+                .Select(f => new Record(f)).Where(r => r.DurationTimeSpan > TimeSpan.Zero).OrderBy(r => r).ToList());
+            _timeline.Ranges = _records.Select(r => new DateRange(r.GetCreated(), r.GetFinished())).ToList();
+            _timeline.CurrentDayTime = DateTime.Now;
+        }
+
+        /// <summary>
+        /// Opens the recording that holds the time double-clicked.
+        /// </summary>
+        private void Timeline_DoubleClick(DateTime dateTime)
+        {
+            Record record = _records.FirstOrDefault(r => r.ContainsDateTime(dateTime));
+            if (record != null)
+            {
+                Process.Start(record.FilePath);
+            }
+        }
+
+        private void _buttonRemoteView_Click(object sender, RoutedEventArgs e)
+        {
+            new RemoteDescriptionWindow(_cameraProperties) { Owner = ParentWindow }.ShowDialog();
         }
 
         private MainWindow ParentWindow => (MainWindow)Application.Current.MainWindow;
@@ -76,6 +118,7 @@ namespace IpCameraViewer.Pages
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            LoadRecords();
             if (_cameraProperties.StreamMode == Const.StreamMode.ONVIF)
             {
                 _ptz.Content = new PtzControl(new OnvifEngine(_cameraProperties.Path, _cameraProperties.AuthLogin, _cameraProperties.AuthPassword, _cameraProperties.ProfileName), true);
