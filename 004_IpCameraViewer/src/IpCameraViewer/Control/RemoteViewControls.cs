@@ -58,7 +58,8 @@ namespace IpCameraViewer.Control
                 _cameraId = value;
                 try
                 {
-                    Show(GetValue(), GetRemoteViewLink(value));
+                    string link = GetRemoteViewLink(value);
+                    Show(GetValue(link), link);
                 }
                 catch (Exception ex)
                 {
@@ -71,9 +72,9 @@ namespace IpCameraViewer.Control
         /// <summary>
         /// What the user gives in the first step; the link itself unless a way needs another value.
         /// </summary>
-        protected virtual string GetValue()
+        protected virtual string GetValue(string link)
         {
-            return GetRemoteViewLink(_cameraId);
+            return link;
         }
 
         protected void Show(string value, string link)
@@ -123,7 +124,7 @@ namespace IpCameraViewer.Control
         {
         }
 
-        protected override string GetValue()
+        protected override string GetValue(string link)
         {
             return ApplicationProperties.RemoteAccessSettings.ApplicationId;
         }
