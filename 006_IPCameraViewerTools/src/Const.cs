@@ -90,8 +90,11 @@ namespace IpCameraViewer.Tools.Static
         public const int CAMERAS_COUNTER_STANDARD = 8;
         public const int CAMERAS_COUNTER_PRO = 16;
         public const int CAMERAS_COUNTER_EXTENDED = 64;
-        public const int ARCHIVE_SIZE_UNLIMITED = -1;
-        public const int ARCHIVE_FREE_SIZE = 1024;
+        /// <summary>
+        /// Archive sizes as EditArchive's choices give them (1, 2, 5 ... 500); 0 is unlimited.
+        /// </summary>
+        public const int ARCHIVE_SIZE_UNLIMITED = 0;
+        public const int ARCHIVE_FREE_SIZE = 1;
         #endregion Licence limits
 
         #region Files and folders
