@@ -39,9 +39,14 @@ namespace IpCameraViewer.Control
             Engine.RecordPathUnaccessable += (s, args) => ParentWindow.ShowError(Properties.Resources.LiveView_RecordPathNotFound_Warning);
             Engine.MotionDetected += Engine_MotionDetected;
             Engine.RecordShouldBeStopped += (s, args) => Engine.FinishRecording();
-            _scheduler = CameraScheduler.GetInstance(_cameraProperties.Id);
-            _scheduler.TimeToStartRecord += Scheduler_TimeToStartRecord;
-            _scheduler.TimeToEndRecord += Scheduler_TimeToEndRecord;
+            // Only a camera with a schedule has jobs: GetInstance rebuilds them, so it is not asked
+            // for the others each time a view is shown.
+            if (_cameraProperties.IsRecordingScheduleSet)
+            {
+                _scheduler = CameraScheduler.GetInstance(_cameraProperties.Id);
+                _scheduler.TimeToStartRecord += Scheduler_TimeToStartRecord;
+                _scheduler.TimeToEndRecord += Scheduler_TimeToEndRecord;
+            }
             try
             {
                 Engine.InitMediaStream(_soundMute, Const.QualityMode.Normal);
@@ -56,8 +61,12 @@ namespace IpCameraViewer.Control
 
         private void CameraView_Unloaded(object sender, RoutedEventArgs e)
         {
-            _scheduler.TimeToStartRecord -= Scheduler_TimeToStartRecord;
-            _scheduler.TimeToEndRecord -= Scheduler_TimeToEndRecord;
+            if (_scheduler != null)
+            {
+                _scheduler.TimeToStartRecord -= Scheduler_TimeToStartRecord;
+                _scheduler.TimeToEndRecord -= Scheduler_TimeToEndRecord;
+                _scheduler = null;
+            }
             Engine?.UnbindMediaDecoder();
             Engine = null;
         }
