@@ -168,7 +168,7 @@ namespace IpCameraViewer.Tools.Static
         public const string AVTECH_BASIC_AUTH_FORMAT = "{0}:{1}";
         public const string ENCODING_ASSCII = "us-ascii";
         public const string CONTENT_TYPE_HEADER_KEY = "Content-Type";
-        public const string CONTENT_TYPE_IMAGE = "image";
+        public const string CONTENT_TYPE_IMAGE = "multipart/x-mixed-replace";
         public const string APP_PROTOCOL = "://";
         public const string APP_LOGIN_PASSWORD_FORMAT = "://{0}:{1}@";
         public const string APP_LOGIN_PASSWORD_PARAM = "&amp;";

@@ -19,6 +19,17 @@ namespace IpCameraViewer.Tests
         }
 
         [Fact]
+        public void TheStreamsContentTypePassesTheMjpegCheckOfAPath()
+        {
+            // MediaUtils.RemoteUrlExists answers NotFound for a type without CONTENT_TYPE_IMAGE.
+            using (var camera = new CameraServer())
+            using (var response = System.Net.WebRequest.Create(camera.BaseUrl + CameraServer.MjpegPath).GetResponse())
+            {
+                Assert.Contains(IpCameraViewer.Tools.Static.Const.CONTENT_TYPE_IMAGE, response.Headers["Content-Type"]);
+            }
+        }
+
+        [Fact]
         public void CheckStreamIsFalseOnAClosedPort()
         {
             var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);

@@ -51,10 +51,10 @@ namespace IpCameraViewer.Pages
 
 			mainWindow.ListDevicesChanged += DevicesList_Changed;
 
-			// If the scan already finished, the icons are switched now. Otherwise they switch when
-			// the event fires.
+			// If the scan already finished, the icons are switched and the list is filled now.
+			// Otherwise both happen when the event fires.
 			if (ParentWindow.IsLanScanned == true)
-				LanScanned();
+				LanScanned(this, EventArgs.Empty);
 			else
 				mainWindow.LanScanned += LanScanned;
 
