@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using System.Windows.Threading;
 using System.Xml.Linq;
 using IpCameraViewer.Tools.Static;
 using MediaStreamProcessor;
@@ -197,10 +198,11 @@ namespace IpCameraViewer.Tools
             IsRecordingScheduleSet = Flag(nameof(IsRecordingScheduleSet));
             RecordingSchedule = (Text(nameof(RecordingSchedule)) ?? string.Empty)
                 .Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(TimeRangeInWeekDay.Parse).ToList();
-            MotionAreasList = (Text(nameof(MotionAreasList)) ?? string.Empty)
+            string areas = Text(nameof(MotionAreasList)) ?? string.Empty;
+            MotionAreasList = OnDispatcher(Application.Current?.Dispatcher, () => areas
                 .Split(new[] { Const.DETECTION_AREAS_SEPARATOR }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(area => new Polygon { Points = new PointCollection(area.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(ParsePoint)) })
-                .ToList();
+                .ToList());
             MotionCanvasSize = string.IsNullOrEmpty(Text(nameof(MotionCanvasSize))) ? default(Size) : ParseSize(Text(nameof(MotionCanvasSize)));
             IsSaveImageOnMotion = Flag(nameof(IsSaveImageOnMotion));
             IsNotifyRemotlyOnMotion = Flag(nameof(IsNotifyRemotlyOnMotion));
@@ -244,7 +246,7 @@ namespace IpCameraViewer.Tools
             node.SetAttributeValue(nameof(RecordingMotionSensitivity), RecordingMotionSensitivity);
             node.SetAttributeValue(nameof(IsRecordingScheduleSet), IsRecordingScheduleSet);
             node.SetAttributeValue(nameof(RecordingSchedule), RecordingSchedule.ToCustomString());
-            node.SetAttributeValue(nameof(MotionAreasList), MotionAreasList.ToCustomString());
+            node.SetAttributeValue(nameof(MotionAreasList), OnDispatcher(MotionAreasList.FirstOrDefault()?.Dispatcher, () => MotionAreasList.ToCustomString()));
             node.SetAttributeValue(nameof(MotionCanvasSize), MotionCanvasSize.ToCustomString());
             node.SetAttributeValue(nameof(IsSaveImageOnMotion), IsSaveImageOnMotion);
             node.SetAttributeValue(nameof(IsNotifyRemotlyOnMotion), IsNotifyRemotlyOnMotion);
@@ -256,6 +258,15 @@ namespace IpCameraViewer.Tools
             {
                 node.Add(new XElement(nameof(RemoteOutputs), new XAttribute("Key", output.Key), new XAttribute("Value", output.Value)));
             }
+        }
+
+        /// <summary>
+        /// The motion areas are WPF polygons, which only the thread of their dispatcher may build
+        /// or read: the work runs there, or here when there is none.
+        /// </summary>
+        private static T OnDispatcher<T>(Dispatcher dispatcher, Func<T> work)
+        {
+            return dispatcher == null || dispatcher.CheckAccess() ? work() : dispatcher.Invoke(work);
         }
 
         private static Point ParsePoint(string text)

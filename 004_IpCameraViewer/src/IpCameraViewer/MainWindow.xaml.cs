@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -27,6 +28,7 @@ namespace IpCameraViewer
     {
         private readonly StartupOptions _options;
         private CloudConnector _cloudConnector;
+        private readonly object _tempVideoFilesLock = new object();
 
         public MainWindow(StartupOptions options)
         {
@@ -108,6 +110,7 @@ namespace IpCameraViewer
             LicenseManager.CheckLicense(this);
             ScanLan();
             ConnectCloud();
+            ProcessTempVideoFiles();
             foreach (var camera in Cameras.Where(c => c.IsRecordingScheduleSet))
             {
                 CameraScheduler.GetInstance(camera.Id);
@@ -241,16 +244,41 @@ namespace IpCameraViewer
         #region Recording and cloud
 
         /// <summary>
-        /// A recorder closed its temporary file: the archive file is made from it.
+        /// A recorder closed its temporary file: the temporary recordings are finished again.
         /// </summary>
         public void Recorder_VideoClosed(object sender, EventArgs e)
         {
-            string filePath = sender as string;
+            ProcessTempVideoFiles();
+        }
+
+        /// <summary>
+        /// In the background, one pass at a time, over the recorder's temporary files: a closed one
+        /// is made into its archive file, and once that is made it goes with its marker and copy.
+        /// A file a recorder still writes is left for a later pass.
+        /// </summary>
+        private void ProcessTempVideoFiles()
+        {
             bool videoConversionEnabled = DynamicAdvancedSettings.IsVideoConversionEnabled;
-            if (!string.IsNullOrEmpty(filePath))
+            Task.Run(() =>
             {
-                Task.Run(() => MediaEngine.ProcessVideoFile_InTempFolder(filePath, false, true, 0, videoConversionEnabled));
-            }
+                lock (_tempVideoFilesLock)
+                {
+                    int encoderProcessesCounter = 0;
+                    foreach (string filePath in Directory.GetFiles(MediaUtils.GetTempVideoFolder(Const.RTSP_TEMP_FILE_EXTENSION), "*" + Const.RTSP_TEMP_FILE_EXTENSION))
+                    {
+                        try
+                        {
+                            // A recorder holds its file open for writing, so this open is refused.
+                            File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.Read).Dispose();
+                        }
+                        catch (IOException)
+                        {
+                            continue;
+                        }
+                        encoderProcessesCounter = MediaEngine.ProcessVideoFile_InTempFolder(filePath, true, true, encoderProcessesCounter, videoConversionEnabled);
+                    }
+                }
+            });
         }
 
         /// <summary>

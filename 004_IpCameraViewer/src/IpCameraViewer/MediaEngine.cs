@@ -1155,7 +1155,7 @@ namespace IpCameraViewer
             {
                 try
                 {
-                    DateTime recordStart = MediaUtils.GetDateTimeFromFileName(fileInfo.Name);
+                    DateTime recordStart = MediaUtils.GetDateTimeFromFileName(fileInfo.Name.Replace(fileInfo.Extension, string.Empty));
                     double recordDuration = Const.VIDEO_RECORD_MIN_DURATION;
                     // The duration is read on the UI thread asynchronously, so the comparison
                     // below may still use VIDEO_RECORD_MIN_DURATION.

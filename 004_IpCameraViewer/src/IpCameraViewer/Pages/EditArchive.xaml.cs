@@ -78,7 +78,7 @@ namespace IpCameraViewer.Pages
                 _password.Password = _cameraProperties.ArchivePassword;
                 // Setting Value raises RecordQualitySlider_OnValueChanged, which recomputes both
                 // rates from this position.
-                _slider.Value = _slider.Maximum / (float)Constants.RECORDING_FRAMERATE_HIGH * _cameraProperties.RecordingBitRate;
+                _slider.Value = _slider.Maximum / (float)Constants.RECORDING_BITRATE_HIGH * _cameraProperties.RecordingBitRate;
             }
             catch (Exception ex)
             {
@@ -143,6 +143,7 @@ namespace IpCameraViewer.Pages
                 catch (Exception ex) { Logger.Error(ex); }
                 _cameraProperties.ArchiveSize = archiveSize;
                 _cameraProperties.Save();
+                ParentWindow.UpdateCamerasPropertiesCache();
             }
             catch (Exception ex)
             {
