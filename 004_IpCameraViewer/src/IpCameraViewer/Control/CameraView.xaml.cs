@@ -27,6 +27,11 @@ namespace IpCameraViewer.Control
 
         public MediaEngine Engine { get; private set; }
 
+        /// <summary>
+        /// Whether the stream runs: from VideoStarted to VideoBroken. Only then can a recording start.
+        /// </summary>
+        public bool IsVideoStarted { get; private set; }
+
         private MainWindow ParentWindow => (MainWindow)Application.Current.MainWindow;
 
         private void CameraView_Loaded(object sender, RoutedEventArgs e)
@@ -34,7 +39,11 @@ namespace IpCameraViewer.Control
             Engine = new MediaEngine(_cameraProperties);
             Engine.ImageReady += Engine_ImageReady;
             Engine.ConnectionInProgress += (s, args) => _status.Text = Properties.Resources.CameraSettingsControl_ConnectionStringInvalid;
-            Engine.VideoBroken += (s, args) => _status.Text = Properties.Resources.LiveView_Disconnected_Word;
+            Engine.VideoBroken += (s, args) =>
+            {
+                IsVideoStarted = false;
+                _status.Text = Properties.Resources.LiveView_Disconnected_Word;
+            };
             Engine.VideoStarted += Engine_VideoStarted;
             Engine.RecordPathUnaccessable += (s, args) => ParentWindow.ShowError(Properties.Resources.LiveView_RecordPathNotFound_Warning);
             Engine.MotionDetected += Engine_MotionDetected;
@@ -85,11 +94,17 @@ namespace IpCameraViewer.Control
 
         /// <summary>
         /// The schedule's jobs fire on Quartz's threads: the recording starts and ends on the UI
-        /// thread.
+        /// thread. A start while the stream doesn't run comes at the next VideoStarted.
         /// </summary>
         private void Scheduler_TimeToStartRecord(object sender, EventArgs e)
         {
-            Dispatcher.BeginInvoke((Action)(() => Engine?.StartNewRecord()));
+            Dispatcher.BeginInvoke((Action)(() =>
+            {
+                if (IsVideoStarted)
+                {
+                    Engine?.StartNewRecord();
+                }
+            }));
         }
 
         private void Scheduler_TimeToEndRecord(object sender, EventArgs e)
@@ -99,26 +114,37 @@ namespace IpCameraViewer.Control
 
         private void Engine_VideoStarted(object sender, EventArgs e)
         {
+            IsVideoStarted = true;
             _status.Text = string.Empty;
-            if (ParentWindow.IsRecordStartedAtStart && !Engine.IsVideoRecordOn)
+            // A continuous-mode camera whose stream starts inside its schedule records, as the
+            // schedule's start would have made it.
+            bool isScheduled = _scheduler != null && _cameraProperties.RecordingMode == Const.RecordingMode.Continuous &&
+                CameraScheduler.IsDateTimeAllowed(_cameraProperties.Id, DateTime.Now);
+            if ((ParentWindow.IsRecordStartedAtStart || isScheduled) && !Engine.IsVideoRecordOn)
             {
                 Engine.StartNewRecord();
             }
         }
 
         /// <summary>
-        /// In motion mode motion starts a recording, or keeps the running one going for the
-        /// camera's pre-recording duration once more; the remote notification goes to the cloud.
+        /// In motion mode motion starts a recording (inside the schedule, when one is set), or keeps
+        /// the running one going for the camera's pre-recording duration once more; the image is
+        /// saved with the camera's events, and the remote notification goes to the cloud.
         /// </summary>
         private void Engine_MotionDetected(object sender, MotionDetectedEventArgs e)
         {
             if (_cameraProperties.RecordingMode == Const.RecordingMode.MotionDetection)
             {
-                if (!Engine.IsVideoRecordOn)
+                if (!Engine.IsVideoRecordOn && CameraScheduler.IsDateTimeAllowed(_cameraProperties.Id, DateTime.Now))
                 {
                     Engine.StartNewRecord();
                 }
                 Engine.SetTimeToStopMotionDetectedRecord(_cameraProperties.RecordingBeforeMotionDuration);
+            }
+            // The event carries motion boxes only for motion seen inside the schedule.
+            if (_cameraProperties.IsSaveImageOnMotion && e.CountorsValue.Count > 0 && _image.Source is BitmapSource image)
+            {
+                MediaUtils.SaveScreenShot(image, _cameraProperties, DateTime.Now, true, MediaUtils.GetEventImagesPath(_cameraProperties));
             }
             if (_cameraProperties.IsNotifyRemotlyOnMotion)
             {

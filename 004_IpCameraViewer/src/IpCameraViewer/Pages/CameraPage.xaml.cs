@@ -57,7 +57,11 @@ namespace IpCameraViewer.Pages
             _records = await Task.Run(() => folder.EnumerateFiles().Where(f => Const.ALLOWED_MEDIA_EXTENSIONS.Contains(f.Extension))
                 .Select(f => new Record(f)).Where(r => r.DurationTimeSpan > TimeSpan.Zero).OrderBy(r => r).ToList());
             _timeline.Ranges = _records.Select(r => new DateRange(r.GetCreated(), r.GetFinished())).ToList();
-            _timeline.CurrentDayTime = DateTime.Now;
+            // The timeline opens at the end of the last recording, so that its window reaches back
+            // through the recordings before it.
+            DateTime lastRecordEnd = _records.Select(r => r.GetFinished()).DefaultIfEmpty(DateTime.Now).Max();
+            _timeline.CoundMinMaxLimits(lastRecordEnd);
+            _timeline.CurrentDayTime = lastRecordEnd;
         }
 
         /// <summary>
@@ -98,7 +102,7 @@ namespace IpCameraViewer.Pages
             }
             if (_buttonRecord.IsChecked == true)
             {
-                _buttonRecord.IsChecked = _cameraView.Engine.StartNewRecord();
+                _buttonRecord.IsChecked = _cameraView.IsVideoStarted && _cameraView.Engine.StartNewRecord();
             }
             else
             {

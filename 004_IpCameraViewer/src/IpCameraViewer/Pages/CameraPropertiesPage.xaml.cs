@@ -10,8 +10,9 @@ using Const = IpCameraViewer.Tools.Static.Const;
 namespace IpCameraViewer.Pages
 {
     /// <summary>
-    /// A camera's properties frame: its weekly recording schedule, its motion areas and the way to
-    /// its archive settings; Save writes the camera and goes back to its Cameras frame.
+    /// A camera's properties frame: its recording mode, its weekly recording schedule, its motion
+    /// areas and what motion does, its streaming to a cloud service and the way to its archive
+    /// settings; Save writes the camera and goes back to its Cameras frame.
     /// </summary>
     public partial class CameraPropertiesPage : Page
     {
@@ -28,6 +29,12 @@ namespace IpCameraViewer.Pages
             }
             _name.Text = _cameraProperties.Name;
             _checkSchedule.IsChecked = _cameraProperties.IsRecordingScheduleSet;
+            _comboRecordingMode.SelectedIndex = (int)_cameraProperties.RecordingMode;
+            _checkRemoteNotification.IsChecked = _cameraProperties.IsNotifyRemotlyOnMotion;
+            _checkSaveImageOnMotion.IsChecked = _cameraProperties.IsSaveImageOnMotion;
+            _comboCloudType.ItemsSource = Enum.GetValues(typeof(Const.CloudType));
+            _comboCloudType.SelectedItem = _cameraProperties.CloudType;
+            _streamToUrl.Text = _cameraProperties.StreamToUrl;
 
             // One row a day, checked when the day has ranges, and a row more for each further range.
             foreach (DayOfWeek day in Enum.GetValues(typeof(DayOfWeek)))
@@ -81,6 +88,11 @@ namespace IpCameraViewer.Pages
                 _cameraProperties.RecordingSchedule = Rows.Where(r => days.Contains(r.DayOfWeek))
                     .Select(r => new TimeRangeInWeekDay(r.DayOfWeek, r.TimeFrom, r.TimeTo)).ToList();
                 _cameraProperties.IsRecordingScheduleSet = _checkSchedule.IsChecked == true;
+                _cameraProperties.RecordingMode = (Const.RecordingMode)_comboRecordingMode.SelectedIndex;
+                _cameraProperties.IsNotifyRemotlyOnMotion = _checkRemoteNotification.IsChecked == true;
+                _cameraProperties.IsSaveImageOnMotion = _checkSaveImageOnMotion.IsChecked == true;
+                _cameraProperties.CloudType = (Const.CloudType)_comboCloudType.SelectedItem;
+                _cameraProperties.StreamToUrl = _streamToUrl.Text.Trim();
                 _cameraProperties.Save();
                 CameraScheduler.GetInstance(_cameraProperties.Id);
                 ParentWindow.UpdateCamerasPropertiesCache();
