@@ -11,6 +11,8 @@ using IpCameraViewer.Tools.Static;
 
 using Monitoring;
 
+using OnvifProcessor;
+
 using SelleZa.Bridge.Client;
 using SelleZa.Bridge.Client.Authentication;
 using SelleZa.Bridge.Client.EventArguments;
@@ -371,6 +373,13 @@ namespace CloudGate
                     if (cameraProperties == null)
                     {
                         return null;
+                    }
+
+                    // An ONVIF camera's Path is its service address: its stream is the RTSP URI that
+                    // the device gives, under which the live view caches the camera's decoder.
+                    if (cameraProperties.StreamMode == Const.StreamMode.ONVIF)
+                    {
+                        cameraProperties.Path = new OnvifEngine(cameraProperties.Path, cameraProperties.AuthLogin, cameraProperties.AuthPassword, cameraProperties.ProfileName).GetMediaUri().Result ?? cameraProperties.Path;
                     }
 
                     // The running decoder's frame is preferred because it is instant; the external

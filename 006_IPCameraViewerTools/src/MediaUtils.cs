@@ -2504,6 +2504,12 @@ namespace IpCameraViewer.Tools
         }
 
         /// <summary>
+        /// One generator for every identifier: generators made within the same clock tick give the
+        /// same characters.
+        /// </summary>
+        private static readonly Random uuidRandom = new Random();
+
+        /// <summary>
         /// Create persistnet disk identifier 
         /// </summary>
         /// <param name="length"></param>
@@ -2514,7 +2520,7 @@ namespace IpCameraViewer.Tools
             {
                 string result =  "" ;
 
-                var rand = new Random();
+                var rand = uuidRandom;
 
                 for(int i=0;i<length;i++)
                 {

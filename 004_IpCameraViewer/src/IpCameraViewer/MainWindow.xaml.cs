@@ -28,6 +28,11 @@ namespace IpCameraViewer
     {
         private readonly StartupOptions _options;
         private CloudConnector _cloudConnector;
+        private int _cloudConnectAttempt;
+        /// <summary>
+        /// As long as the bridge client's own reconnect timer.
+        /// </summary>
+        private static readonly TimeSpan CloudReconnectPause = TimeSpan.FromSeconds(10);
         private readonly object _tempVideoFilesLock = new object();
 
         public MainWindow(StartupOptions options)
@@ -196,6 +201,11 @@ namespace IpCameraViewer
             ChangeFrame(Const.Frames.List);
         }
 
+        private void _menuRemoteAccess_Click(object sender, RoutedEventArgs e)
+        {
+            _frame.Navigate(new RemoteAccessPage());
+        }
+
         #endregion
 
         #region Cameras
@@ -282,26 +292,63 @@ namespace IpCameraViewer
         }
 
         /// <summary>
-        /// With remote access allowed, connects to the cloud bridge with the cameras, in the
-        /// background.
+        /// Closes the connection to the cloud bridge, if any, and with remote access allowed
+        /// connects to it with the cameras, in the background. A bridge that can't be reached, or
+        /// that drops the connection, is connected again after a pause.
         /// </summary>
-        private async void ConnectCloud()
+        public async void ConnectCloud()
         {
+            int attempt = ++_cloudConnectAttempt;
+            _cloudConnector?.Close();
+            _cloudConnector = null;
             if (!IsRemoteAccessAllowed)
             {
                 return;
             }
-            if (string.IsNullOrEmpty(Settings.Default.RemoteApplicationId))
-            {
-                Settings.Default.RemoteApplicationId = MediaUtils.GenerateUuid(16);
-                Settings.Default.Save();
-            }
+            MakeRemoteAccessKeys();
             RemoteAccessSettings settings = ApplicationProperties.RemoteAccessSettings;
             var cameras = Cameras.Select(ToBridgeCamera).ToList();
             string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             var cloudConnector = new CloudConnector();
-            await Task.Run(() => cloudConnector.Connect(settings.ApplicationId, settings.ApiUrl, settings.IsAuthRequired, settings.AuthPassword, settings.CloudToken, version, cameras));
+            cloudConnector.Disconnected += (sender, e) => Dispatcher.BeginInvoke((Action)(() => ReconnectCloud(cloudConnector)));
+            bool isConnected = await Task.Run(() => cloudConnector.Connect(settings.ApplicationId, settings.ApiUrl, settings.IsAuthRequired, settings.AuthPassword, settings.CloudToken, version, cameras));
+            // Settings saved meanwhile have connected again, or closed the connection.
+            if (attempt != _cloudConnectAttempt)
+            {
+                cloudConnector.Close();
+                return;
+            }
             _cloudConnector = cloudConnector;
+            if (!isConnected)
+            {
+                ReconnectCloud(cloudConnector);
+            }
+        }
+
+        private async void ReconnectCloud(CloudConnector cloudConnector)
+        {
+            await Task.Delay(CloudReconnectPause);
+            if (_cloudConnector == cloudConnector)
+            {
+                ConnectCloud();
+            }
+        }
+
+        /// <summary>
+        /// The application id that the bridge knows the program by, and the token that its users
+        /// get for the password, each made once and kept in the settings.
+        /// </summary>
+        public static void MakeRemoteAccessKeys()
+        {
+            if (string.IsNullOrEmpty(Settings.Default.RemoteApplicationId))
+            {
+                Settings.Default.RemoteApplicationId = MediaUtils.GenerateUuid(16);
+            }
+            if (string.IsNullOrEmpty(Settings.Default.RemoteCloudToken))
+            {
+                Settings.Default.RemoteCloudToken = MediaUtils.GenerateUuid(16);
+            }
+            Settings.Default.Save();
         }
 
         private static Camera ToBridgeCamera(CameraProperties camera)
