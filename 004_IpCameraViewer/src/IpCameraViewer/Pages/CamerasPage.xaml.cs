@@ -9,15 +9,21 @@ using Const = IpCameraViewer.Tools.Static.Const;
 namespace IpCameraViewer.Pages
 {
     /// <summary>
-    /// The cameras frame: each enabled camera's live image with its order number; choosing one
-    /// opens its Cameras frame.
+    /// The cameras frame: each enabled camera's live image with its order number, as many as the
+    /// licence edition allows, in their order; choosing one opens its Cameras frame.
     /// </summary>
     public partial class CamerasPage : Page
     {
         public CamerasPage(IEnumerable<CameraProperties> cameras)
         {
             InitializeComponent();
-            foreach (var camera in cameras.Where(c => c.IsEnabled))
+            var enabledCameras = cameras.Where(c => c.IsEnabled).ToList();
+            int allowedCameras = MediaUtils.GetAllowedNumberOfCameras(MainWindow.LicenseEdition);
+            if (enabledCameras.Count > allowedCameras)
+            {
+                _freeVersionMessage.Visibility = Visibility.Visible;
+            }
+            foreach (var camera in enabledCameras.Take(allowedCameras))
             {
                 var tile = new Button { Width = 320, Height = 240, Margin = new Thickness(5), Tag = camera.Id, ToolTip = camera.Name, Content = new CameraView(camera, true) };
                 tile.Click += Camera_Click;
