@@ -340,6 +340,10 @@ namespace IpCameraViewer
         /// </summary>
         public static void MakeRemoteAccessKeys()
         {
+            if (!string.IsNullOrEmpty(Settings.Default.RemoteApplicationId) && !string.IsNullOrEmpty(Settings.Default.RemoteCloudToken))
+            {
+                return;
+            }
             if (string.IsNullOrEmpty(Settings.Default.RemoteApplicationId))
             {
                 Settings.Default.RemoteApplicationId = MediaUtils.GenerateUuid(16);

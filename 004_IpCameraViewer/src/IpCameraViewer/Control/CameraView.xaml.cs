@@ -27,11 +27,6 @@ namespace IpCameraViewer.Control
 
         public MediaEngine Engine { get; private set; }
 
-        /// <summary>
-        /// Whether the stream runs: from VideoStarted to VideoBroken. Only then can a recording start.
-        /// </summary>
-        public bool IsVideoStarted { get; private set; }
-
         private MainWindow ParentWindow => (MainWindow)Application.Current.MainWindow;
 
         private void CameraView_Loaded(object sender, RoutedEventArgs e)
@@ -39,11 +34,7 @@ namespace IpCameraViewer.Control
             Engine = new MediaEngine(_cameraProperties);
             Engine.ImageReady += Engine_ImageReady;
             Engine.ConnectionInProgress += (s, args) => _status.Text = Properties.Resources.CameraSettingsControl_ConnectionStringInvalid;
-            Engine.VideoBroken += (s, args) =>
-            {
-                IsVideoStarted = false;
-                _status.Text = Properties.Resources.LiveView_Disconnected_Word;
-            };
+            Engine.VideoBroken += (s, args) => _status.Text = Properties.Resources.LiveView_Disconnected_Word;
             Engine.VideoStarted += Engine_VideoStarted;
             Engine.RecordPathUnaccessable += (s, args) => ParentWindow.ShowError(Properties.Resources.LiveView_RecordPathNotFound_Warning);
             Engine.MotionDetected += Engine_MotionDetected;
@@ -94,15 +85,16 @@ namespace IpCameraViewer.Control
 
         /// <summary>
         /// The schedule's jobs fire on Quartz's threads: the recording starts and ends on the UI
-        /// thread. A start while the stream doesn't run comes at the next VideoStarted.
+        /// thread, while the stream runs (from its first frame to VideoBroken); a start while it
+        /// doesn't comes at the next VideoStarted.
         /// </summary>
         private void Scheduler_TimeToStartRecord(object sender, EventArgs e)
         {
             Dispatcher.BeginInvoke((Action)(() =>
             {
-                if (IsVideoStarted)
+                if (Engine?.IsFirstFrameShown == true)
                 {
-                    Engine?.StartNewRecord();
+                    Engine.StartNewRecord();
                 }
             }));
         }
@@ -114,7 +106,6 @@ namespace IpCameraViewer.Control
 
         private void Engine_VideoStarted(object sender, EventArgs e)
         {
-            IsVideoStarted = true;
             _status.Text = string.Empty;
             // A continuous-mode camera whose stream starts inside its schedule records, as the
             // schedule's start would have made it.
@@ -135,7 +126,7 @@ namespace IpCameraViewer.Control
         {
             if (_cameraProperties.RecordingMode == Const.RecordingMode.MotionDetection)
             {
-                if (!Engine.IsVideoRecordOn && CameraScheduler.IsDateTimeAllowed(_cameraProperties.Id, DateTime.Now))
+                if (!Engine.IsVideoRecordOn && (_scheduler == null || CameraScheduler.IsDateTimeAllowed(_cameraProperties.Id, DateTime.Now)))
                 {
                     Engine.StartNewRecord();
                 }

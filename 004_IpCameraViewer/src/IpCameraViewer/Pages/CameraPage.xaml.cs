@@ -102,7 +102,7 @@ namespace IpCameraViewer.Pages
             }
             if (_buttonRecord.IsChecked == true)
             {
-                _buttonRecord.IsChecked = _cameraView.IsVideoStarted && _cameraView.Engine.StartNewRecord();
+                _buttonRecord.IsChecked = _cameraView.Engine.IsFirstFrameShown && _cameraView.Engine.StartNewRecord();
             }
             else
             {
