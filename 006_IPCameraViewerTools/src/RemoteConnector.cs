@@ -3,6 +3,7 @@ using IpCameraViewer.Tools.Static;
 
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -82,7 +83,9 @@ namespace IPCameraViewer.Tools
                 }
                 try
                 {
-                    var client = new RestClient(string.Format(Const.REMOTE_API_COMMON_POINT_RECEIVERS, applicationId.ToLower()));
+                    // The program's .config may point the receivers service elsewhere (appSettings).
+                    string receivers = ConfigurationManager.AppSettings["RemoteReceiversUrl"] ?? Const.REMOTE_API_COMMON_POINT_RECEIVERS;
+                    var client = new RestClient(string.Format(receivers, applicationId.ToLower()));
                     var request = new RestRequest().AddQueryParameter("password", password);
                     request = request.AddQueryParameter("salt", IpCameraViewer.Tools.MediaUtils.CreateSalt(applicationId.ToLower(), dataSum, password));
                     request = request.AddJsonBody(cameraIds);

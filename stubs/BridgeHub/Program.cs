@@ -1,10 +1,12 @@
 // Stand-in for the cloud bridge: a SignalR 2 (ASP.NET SignalR) hub "NotificationHub" over the
 // WebSocket transport, served on 127.0.0.1 only. It takes the client's negotiate, connect, start
 // and abort requests and its handshake; a test asks it, through /control, to call the client's
-// handlers and reads what the client sent back.
+// handlers and reads what the client sent back. It also stands in for the vendor's receivers
+// service (POST /receivers/{id}), which gives each camera its remote input and outputs.
 //   dotnet BridgeHub.dll --urls http://127.0.0.1:PORT
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -125,5 +127,23 @@ app.MapPost("/control/call/{method}", async (string method, HttpRequest request)
 app.MapGet("/control/received", () => Results.Text(new JsonArray(received.Select(r => r.DeepClone()).ToArray()).ToJsonString(), "application/json"));
 app.MapGet("/control/handshakes", () => Results.Json(handshakes.ToArray()));
 app.MapGet("/control/connections", () => Results.Json(sockets.Count));
+
+// The receivers service: the salt is MD5 (upper-case hex) of the id, the sum of its ASCII bytes,
+// the password and "&=?"; each camera id in the body gets an RTMP input and an https_mp4 output.
+app.MapPost("/receivers/{id}", async (string id, HttpRequest request) =>
+{
+    string password = request.Query["password"];
+    string salt = Convert.ToHexString(MD5.HashData(Encoding.ASCII.GetBytes(id + Encoding.ASCII.GetBytes(id).Sum(b => (long)b) + password + "&=?")));
+    if (salt != request.Query["salt"])
+        return Results.StatusCode(403);
+    long[] cameraIds = await JsonSerializer.DeserializeAsync<long[]>(request.Body);
+    return Results.Json(cameraIds.Select(cameraId => new
+    {
+        name = id + "_" + cameraId,
+        cameraId,
+        input = "rtmp://127.0.0.1/live/" + id + "_" + cameraId,
+        output = new[] { new { key = "https_mp4", value = "https://127.0.0.1/live/" + id + "_" + cameraId + ".mp4" } }
+    }));
+});
 
 app.Run();

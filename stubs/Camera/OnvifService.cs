@@ -117,12 +117,13 @@ namespace StubCamera
                                 new XElement(tt + "PTZConfiguration", new XAttribute("token", "ptz0"),
                                     new XElement(tt + "Name", "PTZ"), new XElement(tt + "NodeToken", "ptz_node")))));
                 case "GetStreamUri":
+                    // Every profile streams the MJPEG that the camera serves.
                     return new XElement(trt + "GetStreamUriResponse", new XElement(trt + "MediaUri",
-                        new XElement(tt + "Uri", "rtsp://127.0.0.1:" + Port + "/live/" + (string)action.Element(trt + "ProfileToken")),
+                        new XElement(tt + "Uri", BaseUrl + MjpegPath),
                         new XElement(tt + "InvalidAfterConnect", false), new XElement(tt + "InvalidAfterReboot", false), new XElement(tt + "Timeout", "PT0S")));
                 case "GetAudioSources":
-                    return new XElement(trt + "GetAudioSourcesResponse",
-                        new XElement(trt + "AudioSources", new XAttribute("token", "audio_1"), new XElement(tt + "Channels", 1)));
+                    // The MJPEG stream has no sound.
+                    return new XElement(trt + "GetAudioSourcesResponse");
                 case "GetPresets":
                     return new XElement(tptz + "GetPresetsResponse", Presets.Select(p =>
                         new XElement(tptz + "Preset", new XAttribute("token", p.Key), new XElement(tt + "Name", p.Value.Item1))));

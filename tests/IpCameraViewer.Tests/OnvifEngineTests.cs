@@ -28,8 +28,8 @@ namespace IpCameraViewer.Tests
                 Assert.Equal("1.0.0", properties["firmware"]);
                 Assert.Equal("SC-100", properties["model"]);
                 Assert.Equal("StubCam", properties["manufacturer"]);
-                Assert.Equal("rtsp://127.0.0.1:" + camera.Port + "/live/profile_1", properties["stream_uri"]);
-                Assert.Equal("1", properties["audio_sources"]);
+                Assert.Equal(camera.BaseUrl + CameraServer.MjpegPath, properties["stream_uri"]);
+                Assert.Equal("0", properties["audio_sources"]);
             }
         }
 
@@ -44,7 +44,7 @@ namespace IpCameraViewer.Tests
                 Assert.Equal("profile_2", engine.Profile.token);
                 Assert.Equal("ptz_node", engine.PTZNodeToken);
                 Assert.Equal(new[] { "Door", "2" }, engine.Presets.Select(p => p.ToString()));
-                Assert.Equal("rtsp://127.0.0.1:" + camera.Port + "/live/profile_2", engine.GetMediaUri().Result);
+                Assert.Equal(camera.BaseUrl + CameraServer.MjpegPath, engine.GetMediaUri().Result);
                 Assert.Equal("profile_1", Engine(camera, profileName: "Unknown").Profile.token);
             }
         }
