@@ -38,7 +38,9 @@ namespace IpCameraViewer.Control
             Engine.VideoStarted += Engine_VideoStarted;
             Engine.RecordPathUnaccessable += (s, args) => ParentWindow.ShowError(Properties.Resources.LiveView_RecordPathNotFound_Warning);
             Engine.MotionDetected += Engine_MotionDetected;
-            Engine.RecordShouldBeStopped += (s, args) => Engine.FinishRecording();
+            // The engine's events may come after the view is unloaded (posted or awaited before
+            // it): those of an engine that is no longer the view's do nothing.
+            Engine.RecordShouldBeStopped += (s, args) => { if (s == Engine) Engine.FinishRecording(); };
             // Only a camera with a schedule has jobs: GetInstance rebuilds them, so it is not asked
             // for the others each time a view is shown.
             if (_cameraProperties.IsRecordingScheduleSet)
@@ -106,6 +108,10 @@ namespace IpCameraViewer.Control
 
         private void Engine_VideoStarted(object sender, EventArgs e)
         {
+            if (sender != Engine)
+            {
+                return;
+            }
             _status.Text = string.Empty;
             // A continuous-mode camera whose stream starts inside its schedule records, as the
             // schedule's start would have made it.
@@ -124,6 +130,10 @@ namespace IpCameraViewer.Control
         /// </summary>
         private void Engine_MotionDetected(object sender, MotionDetectedEventArgs e)
         {
+            if (sender != Engine)
+            {
+                return;
+            }
             if (_cameraProperties.RecordingMode == Const.RecordingMode.MotionDetection)
             {
                 if (!Engine.IsVideoRecordOn && (_scheduler == null || CameraScheduler.IsDateTimeAllowed(_cameraProperties.Id, DateTime.Now)))
