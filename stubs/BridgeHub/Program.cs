@@ -130,6 +130,7 @@ app.MapGet("/control/connections", () => Results.Json(sockets.Count));
 
 // The receivers service: the salt is MD5 (upper-case hex) of the id, the sum of its ASCII bytes,
 // the password and "&=?"; each camera id in the body gets an RTMP input and an https_mp4 output.
+// The input's host, "hub", doesn't resolve here, so the program pushes no live view to it.
 app.MapPost("/receivers/{id}", async (string id, HttpRequest request) =>
 {
     string password = request.Query["password"];
@@ -141,7 +142,7 @@ app.MapPost("/receivers/{id}", async (string id, HttpRequest request) =>
     {
         name = id + "_" + cameraId,
         cameraId,
-        input = "rtmp://127.0.0.1/live/" + id + "_" + cameraId,
+        input = "rtmp://hub/live/" + id + "_" + cameraId,
         output = new[] { new { key = "https_mp4", value = "https://127.0.0.1/live/" + id + "_" + cameraId + ".mp4" } }
     }));
 });
