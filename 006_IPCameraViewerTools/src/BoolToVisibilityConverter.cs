@@ -20,7 +20,7 @@ namespace IpCameraViewer.Tools
 
         public object ConvertBack(object value, Type targetType, object para, System.Globalization.CultureInfo culture)
         {
-            return new NotImplementedException();
+            throw new NotImplementedException();
         }
     }
 

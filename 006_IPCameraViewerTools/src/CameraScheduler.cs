@@ -71,13 +71,11 @@ namespace IpCameraViewer.Tools
             try
             {
                 CameraProperties props = CameraProperties.GetInstance(cameraId, true);
-                // A missing or disabled camera returns before RemoveJobs, so its previously
-                // scheduled jobs stay in place.
-                if (props == null || !props.IsEnabled) return;
-
-                // Runs before the schedule check so that clearing the schedule also removes the
-                // old jobs.
+                // Runs before the camera and schedule checks so that a missing or disabled camera,
+                // or a cleared schedule, also has its old jobs removed.
                 RemoveJobs();
+
+                if (props == null || !props.IsEnabled) return;
 
                 if (!props.IsRecordingScheduleSet) return;
 

@@ -1198,14 +1198,14 @@ namespace IpCameraViewer.Tools
             {
                 var bitmapData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height),
                     ImageLockMode.ReadOnly,
-                    bitmap.PixelFormat);
+                    System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 
                 var bitmapSource = BitmapSource.Create(
                     bitmapData.Width,
                     bitmapData.Height,
                     bitmap.HorizontalResolution,
                     bitmap.VerticalResolution,
-                    PixelFormats.Rgb24,
+                    PixelFormats.Bgr24,
                     null,
                     bitmapData.Scan0,
                     bitmapData.Stride * bitmapData.Height,
@@ -1431,9 +1431,9 @@ namespace IpCameraViewer.Tools
 
                 return mapToBitmap;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                //do nothing
+                Logger.Error(ex);
             }
             return null;
         }
@@ -1516,7 +1516,7 @@ namespace IpCameraViewer.Tools
 
                                 foreach(string s in readBuffer)
                                 {
-                                    var keyValue = s.Split(new string[]{":"}, StringSplitOptions.None);
+                                    var keyValue = s.Split(new string[]{":"}, 2, StringSplitOptions.None);
                                     if (keyValue != null && keyValue.Length > 1)
                                     {
                                         if (keyValue[0] == "LOCATION")
@@ -1658,6 +1658,7 @@ namespace IpCameraViewer.Tools
                 RegistryKey rk = Registry.CurrentUser.OpenSubKey(Const.REGISTRY_AUTORUN_PATH, true);
                 FileInfo fi = new FileInfo(Const.APPLICATION_LAUNCHER);
                 rk.SetValue(Const.APPLICATION_SHORT_NAME, Const.APP_PARAM_QOUTE + Const.APPLICATION_LAUNCHER + Const.APP_PARAM_QOUTE);
+                rk.Close();
             }
             catch (Exception ex)
             {
@@ -1684,6 +1685,7 @@ namespace IpCameraViewer.Tools
                 {
                     rk.DeleteValue(fi.Name);
                 }
+                rk.Close();
 
                 RemoveAssemblyAutoRun();
             }
@@ -1705,6 +1707,7 @@ namespace IpCameraViewer.Tools
             {
                 rk.DeleteValue(exe.GetName().Name);
             }
+            rk.Close();
         }
         #endregion Autorun
 
@@ -1816,13 +1819,16 @@ namespace IpCameraViewer.Tools
         {
             try
             {
-                DateTime dateTime = DateTime.MaxValue;
-                DateTime.TryParseExact(
+                DateTime dateTime;
+                if (!DateTime.TryParseExact(
                     fileName.Replace(Const.MJPEG_TEMP_FILE_EXTENSION, string.Empty)
                     .Replace(Const.RTSP_TEMP_FILE_EXTENSION, string.Empty)
                     , Const.MEDIA_DATETIME_FORMAT,
                     CultureInfo.InvariantCulture,
-                    DateTimeStyles.None, out dateTime);
+                    DateTimeStyles.None, out dateTime))
+                {
+                    dateTime = DateTime.MaxValue;
+                }
 
                 return dateTime;
             }
@@ -1900,6 +1906,7 @@ namespace IpCameraViewer.Tools
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             });
+            process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             process.Close();
         }
@@ -2932,6 +2939,7 @@ namespace IpCameraViewer.Tools
                     {
                         imageSize = fromFile.Size;
                         recordedImageSizes.Add(imagePath, imageSize);
+                        fromFile.Dispose();
                     }
                 }
             }
@@ -3218,7 +3226,7 @@ namespace IpCameraViewer.Tools
                 {
                     bitmapBytes = ResizeImage(BitmapToBitmapSource(bitmap), resizeTo.Value);
 
-                    if (rotateAngle != 0)
+                    if (rotateAngle != 0 || isReflect)
                     {
                         bitmapBytes = RotateBytes(bitmapBytes, (int)rotateAngle, isReflect);
                     }
@@ -3363,9 +3371,8 @@ namespace IpCameraViewer.Tools
                 fileop.Operation = FileOperationType.FO_DELETE;
                 fileop.From = path + '\0' + '\0';
                 fileop.Flags = flags;
-                SHFileOperation(ref fileop);
 
-                return true;
+                return SHFileOperation(ref fileop) == 0;
             }
             catch (Exception)
             {

@@ -30,5 +30,9 @@ namespace IPCameraViewer.Tools
         /// </summary>
         public bool Equals(WebCameraInfo other)
         { return this.Name.Equals(other.Name); }
+
+        override
+        public int GetHashCode()
+        { return this.Name.GetHashCode(); }
     }
 }

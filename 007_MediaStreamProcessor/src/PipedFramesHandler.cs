@@ -289,7 +289,7 @@ namespace MediaStreamProcessor
                 DateTime dateFramesProcessed = DateTime.MinValue;
                 using (var videoStreamDecoder = new VideoStreamDecoder(pathFifo, AVHWDeviceType.AV_HWDEVICE_TYPE_NONE))
                 using (var frameConverter = new VideoFrameConverter(videoStreamDecoder.FrameSize, videoStreamDecoder.PixelFormat, videoStreamDecoder.FrameSize,
-                      AVPixelFormat.AV_PIX_FMT_RGB24))
+                      AVPixelFormat.AV_PIX_FMT_BGR24))
                 {
                     // Decoding runs while the input pipe stays connected; this thread decodes and
                     // the worker only converts.
