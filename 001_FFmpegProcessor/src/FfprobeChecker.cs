@@ -52,6 +52,7 @@ namespace FFmpegProcessor {
             // probe failed, without probing again.
             if (_videoSource != mediaPath) {
                 _videoSource = mediaPath;
+                _ffprobeResult = null;
 
                 if (!_cancellationToken.IsCancellationRequested)
                 {
@@ -71,10 +72,12 @@ namespace FFmpegProcessor {
                         System.Threading.Thread.Sleep(delay);
                     }
 
-                    // On timeout the ffprobe process is closed so it does not outlive the wait.
+                    // On timeout the ffprobe process is ended so it does not outlive the wait; one
+                    // that already ended was closed by the worker.
                     if (_ffprobeResult == null) {
                         try {
                             if (_process != null) {
+                                try { _process.Kill(); } catch (InvalidOperationException) { }
                                 _process.Close();
                                 _process.Dispose();
                             }

@@ -57,7 +57,7 @@ namespace FFmpegProcessor {
             // The tee muxer writes one encoded stream to both the frame pipe and the recorder
             // pipe; placeholder numbers refer to connectionParameters in order.
             string connectionStringTemplate = " -loglevel warning {0} {2} {3} -err_detect ignore_err -nostdin -hwaccel {10} -fflags nobuffer -flags low_delay -i \"{4}\" {1}" +
-                                              " -pix_fmt yuv420p -c:v mpeg2video -c:a libmp3lame -q:a 2 -tune zerolatency -preset ultrafast {5}{6}{7}{8}{9}" +
+                                              " -pix_fmt yuv420p -c:v mpeg2video -c:a libmp3lame -q:a 2 -tune zerolatency -preset ultrafast {5}{6}{7}{8}{11}" +
                                               " -max_muxing_queue_size 4096 -copyinkf -y -f tee -map 0:v -map 0:a? \"[f=mpegts]\\\\\\\\.\\\\pipe\\\\" +
                                               this.PipedFrames.PipeName + "|[f=mpegts]\\\\\\\\.\\\\pipe\\\\" + this.PipedRecorder.PipeName + "\"";
 
@@ -90,7 +90,11 @@ namespace FFmpegProcessor {
             }
 
 
-                // The order must match the {0}..{10} placeholders in the template.
+                // The order must match the {0}..{11} placeholders in the template. ffmpeg keeps only
+                // the last video filter option of an output, so the frame rate joins the scale or
+                // fisheye chain where there is one.
+                string fpsFilter = fps <= 0 ? string.Empty : "fps=" + fps + ",";
+                string fisheyeFilter = "v360=input=sg:ih_fov=180:iv_fov=180:pitch=0:out_frot='030210':out_forder='urfdlb',scale='" + videoResolutionWidth + "':trunc(ow/a/2)*2:flags=bilinear";
                 List<object> connectionParameters = new List<object>()
             {
                 streamPath.ToLower().Contains(".sdp") ? "-use_wallclock_as_timestamps 1" : string.Empty, //{0}
@@ -99,11 +103,12 @@ namespace FFmpegProcessor {
                 isRtsp ? "-timeout " + Utils.NetConnectionTimeout*1000*4 : string.Empty,  //{3}
                 streamPath.Replace("\"", "\\\""), //{4}
                 "-q:v " + videoQuantisation, //{5}
-                fps <= 0 ? string.Empty : " -filter:v fps=" + fps,
-                videoResolutionWidth > 0 && !IsFisheye? " -vf \"scale='min(" + videoResolutionWidth + ", iw)':trunc(ow/a/2)*2:flags=bilinear\"" : string.Empty,
+                fps <= 0 || videoResolutionWidth > 0 || IsFisheye ? string.Empty : " -filter:v fps=" + fps,
+                videoResolutionWidth > 0 && !IsFisheye? " -vf \"" + fpsFilter + "scale='min(" + videoResolutionWidth + ", iw)':trunc(ow/a/2)*2:flags=bilinear\"" : string.Empty,
                 IsUdpOnlyTransport && isRtsp ? " -buffer_size 10000 -reorder_queue_size 100 " : string.Empty,
-                IsFisheye ? " -vf \"v360=input=sg:ih_fov=180:iv_fov=180:pitch=0:out_frot='030210':out_forder='urfdlb',scale='" + videoResolutionWidth + "':trunc(ow/a/2)*2:flags=bilinear\" " : string.Empty,
-                Utils.IsSystemLocked() ? " none " : " auto "
+                IsFisheye ? " -vf \"" + fisheyeFilter + "\" " : string.Empty,
+                Utils.IsSystemLocked() ? " none " : " auto ",
+                IsFisheye ? " -vf \"" + fpsFilter + fisheyeFilter + "\" " : string.Empty //{11}
             };
 
             string decoderParameters = string.Format(connectionStringTemplate,

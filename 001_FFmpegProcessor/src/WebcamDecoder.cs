@@ -54,7 +54,7 @@ namespace FFmpegProcessor {
             // appended to the input via {7}.
             string connectionStringTemplate = " -loglevel warning -err_detect ignore_err -nostdin -hwaccel {6} -rtbufsize 1G -thread_queue_size 4096 -f dshow -i video=\"{1}\"{7} {0}" +
                 " -pix_fmt yuv420p -c:v mpeg2video -c:a aac -ar 44100 -b:a 128k -tune zerolatency" +
-                                              " -preset veryfast {2}{3}{4}{5} -max_muxing_queue_size 9999 -copyinkf -y -f tee -map 0:v -map 0:a? \"[f=mpegts]\\\\\\\\.\\\\pipe\\\\" + this.PipedFrames.PipeName + "|[f=mpegts]\\\\\\\\.\\\\pipe\\\\" + this.PipedRecorder.PipeName + "\"";
+                                              " -preset veryfast {2}{3}{4}{8} -max_muxing_queue_size 9999 -copyinkf -y -f tee -map 0:v -map 0:a? \"[f=mpegts]\\\\\\\\.\\\\pipe\\\\" + this.PipedFrames.PipeName + "|[f=mpegts]\\\\\\\\.\\\\pipe\\\\" + this.PipedRecorder.PipeName + "\"";
 
 
             if (!string.IsNullOrEmpty(_streamToCloudUrl)) {
@@ -77,18 +77,23 @@ namespace FFmpegProcessor {
                     " -c:v h264 -pix_fmt yuv420p -c:a aac -ar 44100 -b:a 128k {5} -f flv -keyint_min 120 -g 120 -rtmp_live live -rtmp_buffer 1000 \"" +
                     _remoteReceiverUrl.Replace("\"", "\\\"") + "\"";
             }
-            // The order must match the {0}..{7} placeholders in the template.
+            // The order must match the {0}..{8} placeholders in the template. ffmpeg keeps only the
+            // last video filter option of an output, so the frame rate joins the scale or fisheye
+            // chain where there is one.
+            string fpsFilter = fps <= 0 ? string.Empty : "fps=" + fps + ",";
+            string fisheyeFilter = "v360=input=sg:ih_fov=180:iv_fov=180:pitch=0:out_frot='030210':out_forder='urfdlb',scale='" + videoResolutionWidth + "':trunc(ow/a/2)*2:flags=bilinear";
             List<object> connectionParameters = new List<object>()
             {
                 !string.IsNullOrEmpty(_streamToCloudUrl) && string.IsNullOrEmpty(this._soundSource) ? " -f lavfi -i anullsrc " : string.Empty,
                 streamPath != null ? streamPath.Replace("\"", "\\\"") : null, //{1}
                 "-q:v " + videoQuantisation, //{2}
-                fps <= 0 ? string.Empty : " -filter:v fps=" + fps,
-                videoResolutionWidth > 0 && !IsFisheye ? " -vf \"scale='min(" + videoResolutionWidth + ", iw)':trunc(ow/a/2)*2:flags=bilinear\"" : string.Empty,
+                fps <= 0 || videoResolutionWidth > 0 || IsFisheye ? string.Empty : " -filter:v fps=" + fps,
+                videoResolutionWidth > 0 && !IsFisheye ? " -vf \"" + fpsFilter + "scale='min(" + videoResolutionWidth + ", iw)':trunc(ow/a/2)*2:flags=bilinear\"" : string.Empty,
                 
-                IsFisheye ? " -vf \"v360=input=sg:ih_fov=180:iv_fov=180:pitch=0:out_frot='030210':out_forder='urfdlb',scale='" + videoResolutionWidth + "':trunc(ow/a/2)*2:flags=bilinear\" " : string.Empty,
+                IsFisheye ? " -vf \"" + fisheyeFilter + "\" " : string.Empty,
                 Utils.IsSystemLocked() ? " none " : " auto ",
                 !string.IsNullOrEmpty(_soundSource) ? ":audio=\"" + _soundSource.Replace("\"", "\\\"") + "\"" : string.Empty,
+                IsFisheye ? " -vf \"" + fpsFilter + fisheyeFilter + "\" " : string.Empty, //{8}
             };
 
             string decoderParameters = string.Format(connectionStringTemplate,

@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using FFmpegProcessor;
 using Xunit;
 
@@ -45,6 +48,40 @@ namespace IpCameraViewer.Tests
             Assert.Equal(FFprobeChecker.RTSP_VIDEO_SOUND, new FFprobeChecker().CheckMediaExists(withSound));
             Assert.Equal(FFprobeChecker.RTSP_VIDEO_WITHOUT_SOUND, new FFprobeChecker().CheckMediaExists(videoOnly));
             Assert.Equal(FFprobeChecker.RTSP_NO_VIDEO, new FFprobeChecker().CheckMediaExists(notMedia));
+
+            // A second path asked of the same checker is probed, not answered from the first.
+            var checker = new FFprobeChecker();
+            checker.CheckMediaExists(withSound);
+            Assert.Equal(FFprobeChecker.RTSP_VIDEO_WITHOUT_SOUND, checker.CheckMediaExists(videoOnly));
+        }
+
+        /// <summary>
+        /// A camera that takes the connection and never answers: once the wait is over, ffprobe is
+        /// ended and the connection with it.
+        /// </summary>
+        [Fact]
+        public void ProbeThatOutlivesTheWaitIsEnded()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                Task<TcpClient> accepted = listener.AcceptTcpClientAsync();
+
+                Assert.Null(new FFprobeChecker().GetFFprobeResult("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/video.mjpg"));
+
+                using (TcpClient probe = accepted.Result)
+                {
+                    NetworkStream stream = probe.GetStream();
+                    stream.ReadTimeout = 5000;
+                    var buffer = new byte[4096];
+                    while (stream.Read(buffer, 0, buffer.Length) > 0) { }
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         [Fact]
