@@ -1002,11 +1002,11 @@ namespace IpCameraViewer
                                             transposeString += "transpose=1";
                                             break;
                                         case 180:
-                                            transposeString = cameraProperties.IsReflect ? transposeString + "hflip, " : " ";
+                                            transposeString = cameraProperties.IsReflect ? "hflip, " : " ";
                                             transposeString += "transpose=1,transpose=1";
                                             break;
                                         case 270:
-                                            transposeString = cameraProperties.IsReflect ? transposeString + "hflip, " : " ";
+                                            transposeString = cameraProperties.IsReflect ? "hflip, " : " ";
                                             transposeString += "transpose=1,transpose=1,transpose=1";
                                             break;
                                     }
@@ -1157,9 +1157,9 @@ namespace IpCameraViewer
                 {
                     DateTime recordStart = MediaUtils.GetDateTimeFromFileName(fileInfo.Name.Replace(fileInfo.Extension, string.Empty));
                     double recordDuration = Const.VIDEO_RECORD_MIN_DURATION;
-                    // The duration is read on the UI thread asynchronously, so the comparison
-                    // below may still use VIDEO_RECORD_MIN_DURATION.
-                    System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(
+                    // The duration is read on the UI thread, and waited for before the comparison
+                    // below.
+                    System.Windows.Application.Current.Dispatcher.Invoke(new Action(
                                         () =>
                                         {
                                             recordDuration = ParentWindow.DynamicAdvancedSettings.VideoRecordDurationMinutes;
@@ -1283,10 +1283,9 @@ namespace IpCameraViewer
                                             Cv2.GaussianBlur(mat, mat, new OpenCvSharp.Size(3, 3), 0, 0, BorderTypes.Default);
 
                                             Mat dst = new Mat();
-                                            // Subtract saturates at zero in CV_8UC1, so only
-                                            // pixels that got darker than the average give a
-                                            // nonzero difference.
-                                            Cv2.Subtract(_matAverageFrame, mat, dst, null, (int)MatType.CV_8UC1);
+                                            // The absolute difference, so pixels that got
+                                            // brighter count as well as those that got darker.
+                                            Cv2.Absdiff(_matAverageFrame, mat, dst);
 
                                             Mat threshold = new Mat();
                                             Cv2.Threshold(dst, threshold, 25, 255, ThresholdTypes.Binary);
@@ -1301,6 +1300,7 @@ namespace IpCameraViewer
 
                                             Mat hierarchy = new Mat();
                                             Cv2.FindContours(dilate, out contours, hierarchy, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
+                                            dst.Dispose(); threshold.Dispose(); dilate.Dispose(); element.Dispose(); hierarchy.Dispose();
                                         });
                                         float sensitivity = _cameraProperties.RecordingMotionSensitivity;
                                         if (IsTempSensitivity)
@@ -1358,6 +1358,7 @@ namespace IpCameraViewer
                                                 MediaUtils.DebugOut(exception);
                                             }
                                         }
+                                        foreach (Mat contour in contours) contour.Dispose();
                                         // Nothing is raised during the first 5 seconds after the
                                         // first frame. While no frame is shown
                                         // DateTimeFirstFrameShown is MaxValue, so the difference
@@ -1487,12 +1488,12 @@ namespace IpCameraViewer
                         new System.Drawing.Point(checkRect.X + checkRect.Width, checkRect.Y + checkRect.Height),
                         new System.Drawing.Point(checkRect.X, checkRect.Y + checkRect.Height)
                     };
-                    GraphicsPath rectGraphicsPath = new GraphicsPath();
+                    using GraphicsPath rectGraphicsPath = new GraphicsPath();
                     rectGraphicsPath.AddPolygon(points);
-                    Region rectMotionDetection = new Region(rectGraphicsPath); 
+                    using Region rectMotionDetection = new Region(rectGraphicsPath); 
                     foreach (Region motionArea in regionsMotionDetection)
                     {
-                        System.Drawing.Region tempRegion = motionArea.Clone();
+                        using System.Drawing.Region tempRegion = motionArea.Clone();
                         tempRegion.Intersect(rectMotionDetection);
                         // IsEmpty needs a Graphics for its coordinate space; the window's context
                         // made in the constructor is used.

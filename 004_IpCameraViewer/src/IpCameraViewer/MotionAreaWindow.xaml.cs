@@ -42,6 +42,8 @@ namespace IpCameraViewer
                     if (child is Polygon)
                     {
                         ShowShapeFade((Polygon)child, 0.5);
+                        ((Polygon)child).StrokeThickness = 2;
+                        ((Polygon)child).Stroke = Brushes.Red;
                     }
                 }
 
@@ -414,12 +416,13 @@ namespace IpCameraViewer
             Polygon result = AddPolygon(_singlePolyline.Points);
 
             // Selecting the new polygon while the polyline is still set keeps the remove button
-            // hidden until drawing ends.
+            // hidden until drawing ends, when it is shown for the new polygon.
             SelectedPolygon = result;
 
             _canvasDrawing.Children.Remove(_singlePolyline);
 
             _singlePolyline = null;
+            UpdateRemoveButton();
 
             _startCircle.Visibility = Visibility.Hidden;
             _outerCircle.Visibility = Visibility.Hidden;
@@ -598,16 +601,16 @@ namespace IpCameraViewer
         /// </summary>
         public static Point GetCentroid(PointCollection points)
         {
-            int A = 0;
-            int Cx = 0;
-            int Cy = 0;
+            double A = 0;
+            double Cx = 0;
+            double Cy = 0;
 
             for (int i = 0, j = points.Count - 1; i < points.Count; j = i++)
             {
-                int FV = (int)(points[i].X * points[j].Y - points[j].X * points[i].Y);
+                double FV = points[i].X * points[j].Y - points[j].X * points[i].Y;
                 A += FV;
-                Cx += (int)(points[i].X + points[j].X) * FV;
-                Cy += (int)(points[i].Y + points[j].Y) * FV;
+                Cx += (points[i].X + points[j].X) * FV;
+                Cy += (points[i].Y + points[j].Y) * FV;
             }
 
             if (Math.Abs(A) < 1e-7f)
@@ -636,6 +639,11 @@ namespace IpCameraViewer
                 double multiplier = heightMultiplier > widthMultiplier 
                     ? heightMultiplier 
                     : widthMultiplier;
+
+                // An image with no size at all, as when the snapshot is missing, leaves the
+                // stored points as they are.
+                if (double.IsNaN(multiplier) || double.IsInfinity(multiplier))
+                    return 1D;
 
                 return Math.Round(multiplier, 4);
             }

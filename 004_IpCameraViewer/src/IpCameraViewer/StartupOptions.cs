@@ -169,7 +169,8 @@ namespace IpCameraViewer
                                             // 10,20 rectangle with width and height 0,
                                             // "10,20,800,600" a full one. Empty pieces are removed
                                             // first, so "10,,20" counts as two.
-                                            if (positions != null && (positions.Length == 2 || positions.Length == 4))
+                                            if (positions != null && (positions.Length == 2 || positions.Length == 4)
+                                                && positions.All(position => int.TryParse(position, out _)))
                                             {
                                                 // x and y position have to exist
                                                 int xPos = int.Parse(positions[0]);

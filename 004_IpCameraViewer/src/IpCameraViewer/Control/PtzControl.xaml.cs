@@ -187,9 +187,7 @@ namespace IpCameraViewer.Control
                     bool trigPreset = false;
                     PTZSpeed currentSpeed = new PTZSpeed();
 
-                    // Nothing changed since the last command, so the loop idles. currentDirection
-                    // is set only by moves and Stop, so a Home or Preset request sends again on
-                    // every pass until direction changes.
+                    // Nothing changed since the last command, so the loop idles.
                     if (currentDirection == direction)
                     {
                         Thread.Sleep(50);
@@ -233,6 +231,14 @@ namespace IpCameraViewer.Control
                             currentDirection = direction;
                             trigMove = true;
                         }
+
+                        // Home and Preset are sent once, with the speed that GoHome or GoPreset
+                        // set; the loop then idles as at its start until the next press.
+                        if (trigHome || trigPreset)
+                        {
+                            currentSpeed = speed;
+                            direction = currentDirection = Directions.Initial;
+                        }
                     }
 
                     // The camera calls run outside the lock so a slow device does not block the UI
@@ -252,9 +258,6 @@ namespace IpCameraViewer.Control
 
                     if (trigHome)
                     {
-                        // currentSpeed was left empty on this branch, so Home and Preset receive a
-                        // PTZSpeed with null panTilt and zoom, not the speed set by GoHome or
-                        // GoPreset.
                         Home(currentSpeed);
                     }
 

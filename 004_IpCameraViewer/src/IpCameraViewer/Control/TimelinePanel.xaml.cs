@@ -131,9 +131,9 @@ namespace IpCameraViewer.Control
                 if (CurrentDateChanged != null)
                 {
                     CurrentDateChanged(CurrentDayTime);
-
-                    ((TimelineTray)sender).CurrentDateTime = CurrentDayTime;
                 }
+
+                ((TimelineTray)sender).CurrentDateTime = CurrentDayTime;
             }
         }
 
@@ -279,9 +279,9 @@ namespace IpCameraViewer.Control
                 }
             }
 
-            // If either side was found, the other keeps its previous value, so a stale limit can
-            // survive from an earlier date.
-            if (!minDefined && !maxDefined)
+            // Unless both sides were found, neither is kept, so no stale limit survives from an
+            // earlier date and the window falls back to the whole day.
+            if (!minDefined || !maxDefined)
             {
                 MinDayTime = DateTime.MinValue;
                 MaxDayTime = DateTime.MinValue;

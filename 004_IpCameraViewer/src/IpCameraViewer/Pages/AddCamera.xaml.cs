@@ -381,7 +381,7 @@ namespace IpCameraViewer.Pages
 						if (_isLeaving == true)
 							return;
 
-						if (info.IPAddress.Contains(cameraHost))
+						if (info.IPAddress == cameraHost)
 							info.IsAlreadySeen = true;
 					}
 
@@ -497,7 +497,7 @@ namespace IpCameraViewer.Pages
 
 					// Only a Success status is saved. After saving, the page leaves for the new
 					// camera's properties.
-					if (cam.PathStatus == Const.PathStatus.Success)
+					else if (cam.PathStatus == Const.PathStatus.Success)
 					{
 						cam.Save();
 						PrepareToLeavePage();
@@ -1008,7 +1008,7 @@ namespace IpCameraViewer.Pages
 				_panelSearchFor.IsEnabled = false;
 				_panelSearchFor.Opacity = 0.5;
 			}
-			else if (!_panelSearchFor.IsEnabled)
+			else if (!_cameraUrl.Text.ToLower().StartsWith(Const.WEBCAMERA_PATH_PREFIX) && !_panelSearchFor.IsEnabled)
 			{
 				_checkAuthenticationRequired.IsEnabled = true;
 				_checkAuthenticationRequired.Opacity = 1;

@@ -58,9 +58,8 @@ namespace IpCameraViewer.Pages
         
         public override bool Equals(object o)
         {
-            // Any object whose hash code matches the id counts as equal, and a null argument
-            // throws.
-            return (o.GetHashCode() == GetHashCode());
+            // Another checked path with the same id counts as equal.
+            return (o is CheckedPath && o.GetHashCode() == GetHashCode());
         }
     }
 }

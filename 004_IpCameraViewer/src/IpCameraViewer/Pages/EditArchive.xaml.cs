@@ -32,7 +32,7 @@ namespace IpCameraViewer.Pages
         public int RecordingBitRate
         {
             get => _cameraProperties.RecordingBitRate;
-            set { _cameraProperties.RecordingBitRate = value < Constants.RECORDING_FRAMERATE_LOW ? Constants.RECORDING_FRAMERATE_LOW : value; NotifyPropertyChanged("RecordingBitRate"); }
+            set { _cameraProperties.RecordingBitRate = value < Constants.RECORDING_BITRATE_LOW ? Constants.RECORDING_BITRATE_LOW : value; NotifyPropertyChanged("RecordingBitRate"); }
         }
         public double SliderValue => 100;
         #endregion
@@ -172,6 +172,7 @@ namespace IpCameraViewer.Pages
             {
                 _path.Text = folderDialog.SelectedPath;
             }
+            folderDialog.Dispose();
         }
 
         private void ComboBoxItem_Loaded(object sender, RoutedEventArgs e)

@@ -63,6 +63,10 @@ namespace IpCameraViewer.Pages
                     sourceFile = sr.Stream;
                 }
 
+                // An interrupt during the download leaves the configuration file as it was.
+                if (((CancellationToken)e.Argument).IsCancellationRequested)
+                    return;
+
                 byte[] buffer = new byte[32768];
 
                 using (BinaryReader readerStream = new BinaryReader(sourceFile))
@@ -84,7 +88,11 @@ namespace IpCameraViewer.Pages
             _backgroundWorker.RunWorkerCompleted += (d, e) =>
             {
                 // Runs on the UI thread even when DoWork threw, so the list is refreshed whether
-                // or not the copy succeeded.
+                // or not the copy succeeded; a failure is shown.
+                if (e.Error != null)
+                {
+                    ParentWindow.ShowError(e.Error);
+                }
                 _isConfigImported = true;
                 ParentWindow.UpdateCamerasList();
             };
@@ -117,8 +125,11 @@ namespace IpCameraViewer.Pages
             _buttonInterrupt.IsEnabled = false;
             _panelProgressBar.Visibility = Visibility.Hidden;
 
-            // Cancelling only flags the worker and token; the copy loop never checks them, so it
-            // still runs to completion.
+            // The timer would leave this page again later.
+            _dispatcherTimer?.Stop();
+
+            // The worker checks the token before it overwrites the configuration file; the copy
+            // itself, once begun, runs to completion.
             if (_backgroundWorker != null)
             {
                 try
