@@ -25,7 +25,7 @@ namespace MediaStreamProcessor
         public const int FFMPEG_MJPEG_LOW_QUALITY_FRAMERATE = 2;
         public const int FFMPEG_MJPEG_DUBLICATE_FRAMERATE = 1;
         public const int PRERECORDED_BUFFER_SECONDS = 2;
-        public const int VIEWING_QUALITY_DEFAULT_LEVEL = 3;
+        public const int VIEWING_QUALITY_DEFAULT_LEVEL = 2;
         public const int FRAME_SHOWN_MINIMUM_DELAY = 30;
 
 

@@ -262,6 +262,7 @@ namespace MediaStreamProcessor
             // from an active stream.
             IsStreamActive = true;
             _process.Exited += _process_Exited;
+            _process.EnableRaisingEvents = true;
             _process.StartInfo.UserName = null;
             _process.StartInfo.Password = (SecureString)null;
             _process.StartInfo.Domain = null;
@@ -304,7 +305,7 @@ namespace MediaStreamProcessor
                     int lastLineIndex = _lastFFmpegMessage.Trim().LastIndexOf("\r\n");
                     if (lastLineIndex != -1)
                     {
-                        _lastFFmpegMessage = _lastFFmpegMessage.Substring(lastLineIndex);
+                        _lastFFmpegMessage = _lastFFmpegMessage.Trim().Substring(lastLineIndex);
                         _process_Error(_lastFFmpegMessage);
                     }
                 }
@@ -485,6 +486,7 @@ namespace MediaStreamProcessor
 
                 if (process != null)
                 {
+                    try { process.Kill(); } catch (InvalidOperationException) { }
                     process.Close();
                     process.Dispose();
                 }

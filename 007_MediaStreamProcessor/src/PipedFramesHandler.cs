@@ -44,6 +44,7 @@ namespace MediaStreamProcessor
             _pipeState = PipeState.Inited;
             lock (_listPipes)
             {
+                ((List<PipedFramesHandler>)_listPipes).RemoveAll(handler => handler == null || handler.State == PipeState.Destroyed);
                 _listPipes.Add(this);
             }
         }
@@ -52,11 +53,13 @@ namespace MediaStreamProcessor
         {
             try
             {
-                // The list is walked without the lock the constructor takes, so creating a handler
-                // during this loop can make the enumeration throw, which is then only logged.
-                foreach (var pipesFramesHandler in _listPipes)
+                // The list is walked under the lock the constructor takes.
+                lock (_listPipes)
                 {
-                    pipesFramesHandler?.Destroy();
+                    foreach (var pipesFramesHandler in _listPipes)
+                    {
+                        pipesFramesHandler?.Destroy();
+                    }
                 }
             }
             catch (Exception x)
@@ -69,11 +72,11 @@ namespace MediaStreamProcessor
         {
             try
             {
-                // Only the first handler with a matching camera id is destroyed; older destroyed
-                // entries with the same id stop the search early.
+                // Only the first live handler with a matching camera id is destroyed; older
+                // destroyed entries with the same id are passed over.
                 foreach (var pipesFramesHandler in _listPipes)
                 {
-                    if (pipesFramesHandler != null && pipesFramesHandler.CameraId == cameraId)
+                    if (pipesFramesHandler != null && pipesFramesHandler.CameraId == cameraId && pipesFramesHandler.State != PipeState.Destroyed)
                     {
                         pipesFramesHandler.Destroy();
                         break;
@@ -87,15 +90,15 @@ namespace MediaStreamProcessor
         }
 
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-        public async void StartListener()
+        public void StartListener()
         {
             try
             {
-                // A handler can be started only once; after Waiting or Destroyed it throws
-                // instead.
+                // A handler can be started only once; after Waiting or Destroyed it throws to the
+                // caller instead.
                 if (_pipeState == PipeState.Inited)
                 {
-                    await Task.Run(() => ProcessConnection(PipeName));
+                    Task.Run(() => ProcessConnection(PipeName));
                 }
                 else
                 {
@@ -314,6 +317,12 @@ namespace MediaStreamProcessor
                                         if (!_backgroundWorkerDecodeFrames.IsBusy && !frameConverter.IsBusy)
                                         {
                                             _backgroundWorkerDecodeFrames.RunWorkerAsync(new object[] { frame, frameConverter });
+                                            // The frame's buffers are the decoder's own, freed by
+                                            // the next decode, so the worker ends first.
+                                            while (_backgroundWorkerDecodeFrames.IsBusy)
+                                            {
+                                                Thread.Sleep(1);
+                                            }
                                         }
                                         else
                                         {
@@ -392,9 +401,13 @@ namespace MediaStreamProcessor
                         System.Drawing.Imaging.PixelFormat pixelFormat = System.Drawing.Imaging.PixelFormat.Format24bppRgb;
                         var dataPointer = (IntPtr)frameConverted.data[0];
 
-                        // This Bitmap uses the converter's frame memory directly and does not copy
-                        // it, so it stays valid only until that memory is reused.
-                        var bitmap = new System.Drawing.Bitmap(width, height, lineSize, pixelFormat, dataPointer);
+                        // The Bitmap is copied out of the converter's frame memory, which the next
+                        // frame reuses and which is freed when decoding ends.
+                        Bitmap bitmap;
+                        using (var frameBitmap = new System.Drawing.Bitmap(width, height, lineSize, pixelFormat, dataPointer))
+                        {
+                            bitmap = frameBitmap.Clone(new Rectangle(0, 0, width, height), pixelFormat);
+                        }
 
                         if (bitmap != null)
                         {

@@ -30,11 +30,11 @@ namespace AudioProcessor
             _pipeState = PipeState.Inited;
         }
 
-        public async void StartListener()
+        public void StartListener()
         {
             if (_pipeState == PipeState.Inited)
             {
-                await Task.Run(() => StartListener(PipeName));
+                Task.Run(() => StartListener(PipeName));
             }
             else
             {

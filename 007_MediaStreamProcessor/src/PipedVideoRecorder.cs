@@ -24,6 +24,7 @@ namespace MediaStreamProcessor
         private static int _instanceOrderNum;
         private int _recordDurationBeforeMotionDetected;
         private DateTime _dateVideoStopped = DateTime.MinValue;
+        private bool _writePreviousChunks;
         /// <summary>
         /// Chunks are kept oldest first with their arrival times; the loop adds to them and removes
         /// from the front.
@@ -43,6 +44,7 @@ namespace MediaStreamProcessor
             IsMotionDetectorEnabled = motionDetectorEnabled;
             lock (_listPipes)
             {
+                ((List<PipedVideoRecorder>)_listPipes).RemoveAll(recorder => recorder == null || recorder.State == PipeState.Destroyed);
                 _listPipes.Add(this);
             }
         }
@@ -51,9 +53,12 @@ namespace MediaStreamProcessor
         {
             try
             {
-                foreach (var pipeRecorder in _listPipes)
+                lock (_listPipes)
                 {
-                    pipeRecorder?.Destroy();
+                    foreach (var pipeRecorder in _listPipes)
+                    {
+                        pipeRecorder?.Destroy();
+                    }
                 }
             }
             catch (Exception x)
@@ -68,7 +73,7 @@ namespace MediaStreamProcessor
             {
                 foreach (var pipeRecorder in _listPipes)
                 {
-                    if (pipeRecorder != null && pipeRecorder.CameraId == cameraId)
+                    if (pipeRecorder != null && pipeRecorder.CameraId == cameraId && pipeRecorder.State != PipeState.Destroyed)
                     {
                         pipeRecorder.Destroy();
                         break;
@@ -81,11 +86,11 @@ namespace MediaStreamProcessor
             }
         }
 
-        public async void StartListener()
+        public void StartListener()
         {
             if (_pipeState == PipeState.Inited)
             {
-                await Task.Run(() => StartListener(PipeName));
+                Task.Run(() => StartListener(PipeName));
             }
             else
             {
@@ -164,6 +169,8 @@ namespace MediaStreamProcessor
                     catch (Exception x)
                     {
                         Monitoring.Logger.Error(x);
+                        // Nothing was read, so the last block is not written or buffered again.
+                        readCounter = 0;
                     }
 
                     DateTime dateTimeNow = DateTime.Now;
@@ -185,15 +192,15 @@ namespace MediaStreamProcessor
                                     ReleaseFileStream(buffer, readCounter);
                                     readCounter = 0;
                                 }
-                                // OpenOrCreate does not truncate, so an existing longer file keeps
-                                // its old tail past the new data.
-                                _fileStream = new FileStream(currentFilePath, FileMode.OpenOrCreate);
+                                // An existing file is truncated, so no old tail is left past the
+                                // new data.
+                                _fileStream = new FileStream(currentFilePath, FileMode.Create);
                                 _pipeState = PipeState.Recording;
 
                                 // Buffered chunks at most PrerecordedBufferDuration seconds old go
-                                // ahead of live data; the buffer is then emptied so they are not
-                                // written again.
-                                if (PrerecordedBufferDuration > 0)
+                                // ahead of live data when the recording asked for them; the buffer
+                                // is then emptied so they are not written again.
+                                if (PrerecordedBufferDuration > 0 && _writePreviousChunks)
                                 {
                                     Task.Run(() =>
                                     {
@@ -226,7 +233,7 @@ namespace MediaStreamProcessor
                     {
                         // On leaving recording, the file is closed once together with the current
                         // block.
-                        if (_pipeState != PipeState.Paused)
+                        if (_pipeState != PipeState.Paused && _pipeState != PipeState.Destroyed)
                         {
                             _pipeState = PipeState.Paused;
                             ReleaseFileStream(buffer, readCounter);
@@ -329,6 +336,7 @@ namespace MediaStreamProcessor
         public void StartRecording(string fileName, bool writePreviousChunks)
         {
             _filePathToRecord = fileName;
+            _writePreviousChunks = writePreviousChunks;
             IsVideoRecorded = true;
         }
 

@@ -29,7 +29,7 @@ namespace IpCameraViewer.Tests
             return packet;
         }
 
-        static byte[] Record(bool motionDetectorEnabled)
+        static byte[] Record(bool motionDetectorEnabled, bool writePreviousChunks)
         {
             string file = Path.Combine(Path.GetTempPath(), "recorder-" + Guid.NewGuid().ToString("N") + ".ts");
             var recorder = new PipedVideoRecorder(3, 5, motionDetectorEnabled);
@@ -45,7 +45,7 @@ namespace IpCameraViewer.Tests
                     Write(pipe, Before);
                     Thread.Sleep(1500);
 
-                    recorder.StartRecording(file, motionDetectorEnabled);
+                    recorder.StartRecording(file, writePreviousChunks);
                     Write(pipe, During);
                     for (int i = 0; i < 100 && recorder.State != PipedVideoRecorder.PipeState.Recording; i++)
                         Thread.Sleep(100);
@@ -78,13 +78,46 @@ namespace IpCameraViewer.Tests
         [Fact]
         public void WithMotionDetectionTheFileStartsWithTheBufferedChunks()
         {
-            Assert.Equal(Before.Concat(During).Concat(InFlight).Concat(Next), Record(true));
+            Assert.Equal(Before.Concat(During).Concat(InFlight).Concat(Next), Record(true, true));
         }
 
         [Fact]
         public void WithoutMotionDetectionOnlyWhatCameDuringTheRecordingIsKept()
         {
-            Assert.Equal(During.Concat(InFlight).Concat(Next), Record(false));
+            Assert.Equal(During.Concat(InFlight).Concat(Next), Record(false, false));
+        }
+
+        [Fact]
+        public void ARecordingThatAsksForNoPreviousChunksStartsWithItsOwn()
+        {
+            Assert.Equal(During.Concat(InFlight).Concat(Next), Record(true, false));
+        }
+
+        /// <summary>
+        /// A camera's pipes destroyed and made again, as MediaEngine does on a reconnect: destroying
+        /// the camera's pipes by its id reaches the new ones.
+        /// </summary>
+        [Fact]
+        public void DestroyingACamerasPipesReachesItsNewOnes()
+        {
+            Func<PipedFramesHandler> listening = () =>
+            {
+                var handler = new PipedFramesHandler(32);
+                handler.StartListener();
+                for (int i = 0; i < 100 && handler.State != PipedFramesHandler.PipeState.Waiting; i++)
+                    Thread.Sleep(50);
+                return handler;
+            };
+            new PipedVideoRecorder(32, 5, false).Destroy();
+            listening().Destroy();
+            var recorder = new PipedVideoRecorder(32, 5, false);
+            var frames = listening();
+
+            PipedVideoRecorder.DestroyCachedRecorder(32);
+            PipedFramesHandler.DestroyCachedHandler(32);
+
+            Assert.Equal(PipedVideoRecorder.PipeState.Destroyed, recorder.State);
+            Assert.Equal(PipedFramesHandler.PipeState.Destroyed, frames.State);
         }
     }
 }
