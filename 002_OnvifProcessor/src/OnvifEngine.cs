@@ -132,6 +132,8 @@ namespace OnvifProcessor
                 if (_profile != value)
                 {
                     _profile = value;
+                    // Presets belong to the profile, so they are read again for the new one.
+                    _presets = null;
                     if (ProfileChanged != null)
                     {
                         ProfileChanged(this, EventArgs.Empty);
@@ -168,7 +170,7 @@ namespace OnvifProcessor
             get 
             {
                 var session = Session;
-                if (session == null)
+                if (session == null || Profile == null)
                 {
                     return null;
                 }
@@ -178,8 +180,7 @@ namespace OnvifProcessor
                     return _presets;
                 }
 
-                // Presets belong to the selected profile, but the cache is not cleared when
-                // Profile is set, so a later profile change keeps the earlier list.
+                // Presets belong to the selected profile; setting Profile clears the cache.
                 var task = session.GetPresets(Profile.token).StartAsTask();
                 task.Wait();
                 var response = task.Result;
@@ -201,9 +202,8 @@ namespace OnvifProcessor
         {
             get
             {
-                // Unlike the other members, this does not check for a missing session or profile
-                // before dereferencing it.
-                var conf = Profile.ptzConfiguration;
+                // With no session or profile there is no node either.
+                var conf = Profile?.ptzConfiguration;
                 if (conf != null)
                 {
                     return conf.nodeToken;
@@ -296,7 +296,7 @@ namespace OnvifProcessor
         {
             if (!path.Contains("@") && !String.IsNullOrEmpty(login))
             {
-                path = path.Replace("://", String.Format("://{0}:{1}@", login, password));
+                path = path.Replace("://", String.Format("://{0}:{1}@", Uri.EscapeDataString(login), Uri.EscapeDataString(password ?? String.Empty)));
             }
 
             return path;

@@ -85,6 +85,10 @@ namespace IpCameraViewer.Tests
                 Assert.Null(engine.GetDeviceProperties().Result);
                 Assert.Null(engine.GetMediaUri().Result);
                 Assert.Null(engine.Profile);
+                Assert.Null(engine.PTZNodeToken);
+
+                // A password that holds the address's own characters is refused too, as a wrong one.
+                Assert.Null(Engine(camera, password: "a/b@c#d").GetDeviceProperties().Result);
             }
         }
     }
