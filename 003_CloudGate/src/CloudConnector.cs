@@ -255,26 +255,29 @@ namespace CloudGate
         }
 
         /// <summary>
-        /// Get-or-create; the dictionary is not locked, so calls from several threads at once are
-        /// not guarded.
+        /// Get-or-create, under the dictionary's lock, as motion of several cameras and the hub's
+        /// requests come on their own threads.
         /// </summary>
         public static MotionDetectedArguments GetCameraMotionDetectedArguments(string cameraId)
         {
             MotionDetectedArguments res;
 
-            if (_motionDetectedObjects.ContainsKey(cameraId))
+            lock (_motionDetectedObjects)
             {
-                res = _motionDetectedObjects[cameraId];
-            }
-            else
-            {
-                res = new MotionDetectedArguments
-                    {
-                        BytesZippedImageWidthMotion = null,
-                        LastTimeUserNotified = DateTime.MinValue
-                    };
+                if (_motionDetectedObjects.ContainsKey(cameraId))
+                {
+                    res = _motionDetectedObjects[cameraId];
+                }
+                else
+                {
+                    res = new MotionDetectedArguments
+                        {
+                            BytesZippedImageWidthMotion = null,
+                            LastTimeUserNotified = DateTime.MinValue
+                        };
 
-                _motionDetectedObjects.Add(cameraId, res);
+                    _motionDetectedObjects.Add(cameraId, res);
+                }
             }
 
             return res;
@@ -338,7 +341,9 @@ namespace CloudGate
                     {
                         System.Threading.Thread.Sleep(timeout);
 
-                        if ((worker == null) || (!worker.IsBusy))
+                        // IsBusy clears before the completed handler has stored the result, so only
+                        // the handler's own mark ends the wait.
+                        if (worker == null)
                         {
                             break;
                         }
@@ -428,9 +433,9 @@ namespace CloudGate
                     
                     if (mediaDecoder != null)
                     {
-                        // Rotation goes through a bitmap copy; without rotation the frame is
-                        // converted directly and the reflect flag is not applied.
-                        if (cameraProperties.RotateAngle != 0)
+                        // Rotation or reflection goes through a bitmap copy; otherwise the frame is
+                        // converted directly.
+                        if (cameraProperties.RotateAngle != 0 || cameraProperties.IsReflect)
                         {
                             return MediaUtils.BytesToImageSource_MemoryStream(MediaUtils.RotateBitmap(mediaDecoder.CurrentFrame, (int)cameraProperties.RotateAngle, cameraProperties.IsReflect));
                         }
