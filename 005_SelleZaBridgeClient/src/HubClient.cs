@@ -135,15 +135,19 @@ namespace SelleZa.Bridge.Client
         public void AddCamera(Camera camera)
         {
             // A null camera throws NullReferenceException here, and a null Id throws
-            // ArgumentNullException from the dictionary.
-            if (_idToCameraDictionary.ContainsKey(camera.Id))
+            // ArgumentNullException from the dictionary. The list is locked against the
+            // configuration handler, which lists it on the connection's thread.
+            lock (_cameraCollection)
             {
-                throw new InvalidOperationException("Камера с таким идентификатором уже присутствует в списке");
-            }
-            else
-            {
-                _idToCameraDictionary.Add(camera.Id, camera);
-                _cameraCollection.Add(camera);
+                if (_idToCameraDictionary.ContainsKey(camera.Id))
+                {
+                    throw new InvalidOperationException("Камера с таким идентификатором уже присутствует в списке");
+                }
+                else
+                {
+                    _idToCameraDictionary.Add(camera.Id, camera);
+                    _cameraCollection.Add(camera);
+                }
             }
         }
 
@@ -155,11 +159,14 @@ namespace SelleZa.Bridge.Client
         public void TryRemoveCamera(string cameraId)
         {
             // An unknown id is a no-op.
-            if (_idToCameraDictionary.ContainsKey(cameraId))
+            lock (_cameraCollection)
             {
-                Camera cameraToRemove = _idToCameraDictionary[cameraId];
-                _cameraCollection.Remove(cameraToRemove);
-                _idToCameraDictionary.Remove(cameraId);
+                if (_idToCameraDictionary.ContainsKey(cameraId))
+                {
+                    Camera cameraToRemove = _idToCameraDictionary[cameraId];
+                    _cameraCollection.Remove(cameraToRemove);
+                    _idToCameraDictionary.Remove(cameraId);
+                }
             }
         }
 
@@ -168,8 +175,11 @@ namespace SelleZa.Bridge.Client
         /// </summary>
         public void Clear()
         {
-            _cameraCollection.Clear();
-            _idToCameraDictionary.Clear();
+            lock (_cameraCollection)
+            {
+                _cameraCollection.Clear();
+                _idToCameraDictionary.Clear();
+            }
         }
 
         /// <summary>
@@ -178,8 +188,14 @@ namespace SelleZa.Bridge.Client
         public void Connect()
         {
             _connectedByClient = true;
-            Connect(false);
-            _connectedByClient = false;
+            try
+            {
+                Connect(false);
+            }
+            finally
+            {
+                _connectedByClient = false;
+            }
         }
 
         private void Connect(bool isReconnecting)
@@ -523,7 +539,10 @@ namespace SelleZa.Bridge.Client
                         };
                         // Cameras are listed only in the OK response, ordered by OrderNumber
                         // rather than by insertion order.
-                        response.Cameras.AddRange(_cameraCollection.OrderBy(c => c.OrderNumber));
+                        lock (_cameraCollection)
+                        {
+                            response.Cameras.AddRange(_cameraCollection.OrderBy(c => c.OrderNumber));
+                        }
                     }
 
                     try
@@ -552,7 +571,7 @@ namespace SelleZa.Bridge.Client
                     TokenResponse response = null;
                     // The password is checked to hand out a token, independent of the token checks
                     // in the other handlers.
-                    if (AuthenticationProvider.CheckPassword(password))
+                    if (AuthenticationProvider != null && AuthenticationProvider.CheckPassword(password))
                     {
                         // A token is issued only for a matching password, and the failure response
                         // carries no Token.
