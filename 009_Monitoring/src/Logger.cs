@@ -109,12 +109,12 @@ namespace Monitoring
         /// <param name="x">Исключение</param>
         public static async void Fatal(Exception x)
         {
-            // Fire-and-forget like Error: messages written just before the process exits may be
-            // lost, and their order between threads is not guaranteed.
+            // Unlike Error, the write is waited for, since a fatal entry often comes just before
+            // the process exits.
             Task.Run(() =>
             {
                 Log.Fatal(x.Message + "\r\n" + x.StackTrace);
-            });
+            }).Wait();
         }
 
         /// <summary>

@@ -78,8 +78,8 @@ namespace Monitoring
                 switch (ver.Minor)
                 {
                     case 0: os = "95"; break;
-                    // Compared as text against the revision number's decimal form.
-                    case 10: os = ver.Revision.ToString() == "2222A" ? "98SE" : "98"; break;
+                    // Windows 98 SE is build 2222 ("2222A"), the first edition 1998.
+                    case 10: os = ver.Build == 2222 ? "98SE" : "98"; break;
                     case 90: os = "Me"; break;
                 }
             }
@@ -180,11 +180,17 @@ namespace Monitoring
                 }
                 // Only the first returned instance is used; on machines with several processors
                 // only the first one's value is returned.
-                foreach (ManagementObject mo in mos.Get())
+                using (ManagementObjectCollection results = mos.Get())
                 {
-                    // A missing property throws ManagementException, logged below; a null value
-                    // becomes an empty string.
-                    return Convert.ToString(mo[syntax]);
+                    foreach (ManagementObject mo in results)
+                    {
+                        // A missing property throws ManagementException, logged below; a null value
+                        // becomes an empty string.
+                        using (mo)
+                        {
+                            return Convert.ToString(mo[syntax]);
+                        }
+                    }
                 }
             }
             catch (Exception exc)
