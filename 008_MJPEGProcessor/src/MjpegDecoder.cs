@@ -86,7 +86,7 @@ namespace MJPEGProcessor
 				String.IsNullOrEmpty(_streamToCloudUrl) || IsSoundEnabled ? String.Empty : " -f lavfi -i anullsrc ", // {0} - Wheter to create mute soundtrack
 				(Utils.NetConnectionTimeout / 1000).ToString(),  // {1} - Reconnect timeout for IP-cameras in seconds
 				streamPath == null ? null : streamPath.Replace("\"", "%22"),  // {2} - Stream path
-				viewingFps <= 0 ? String.Empty : " -q:v " + viewingQscale.ToString(),           // {3} - Quality (of viewing)
+				viewingQscale < 0 ? String.Empty : " -q:v " + viewingQscale.ToString(),           // {3} - Quality (of viewing)
 				viewingFps <= 0 ? String.Empty : " -r " + viewingFps.ToString(),                // {4} - FPS (of viewing)
 				viewingWidth <= 0 || IsFisheye ? String.Empty : 
 				" -vf \"scale='min(" + viewingWidth.ToString() + ", iw)':trunc(ow/a/2)*2:flags=bilinear\"",    // {5} - Width (of viewing)

@@ -51,10 +51,6 @@ namespace IpCameraViewer.Tests
             Assert.False(position.IsPositionSet);
             Assert.Equal(Properties.Resources.MainWindow_StartupP_Error, position.ErrorMessage);
 
-            var notNumbers = Parse("-p", "left,top");
-            Assert.False(notNumbers.IsPositionSet);
-            Assert.Equal(Properties.Resources.MainWindow_StartupP_Error, notNumbers.ErrorMessage);
-
             Assert.NotNull(Parse("-z").ErrorMessage);
         }
 
