@@ -93,6 +93,24 @@ namespace IpCameraViewer.Tests
             Assert.Equal(During.Concat(InFlight).Concat(Next), Record(true, false));
         }
 
+        [Fact]
+        public void AListenerStartedTwiceThrowsToItsCaller()
+        {
+            var recorder = new PipedVideoRecorder(33, 5, false);
+            recorder.StartListener();
+            try
+            {
+                for (int i = 0; i < 100 && recorder.State != PipedVideoRecorder.PipeState.Waiting; i++)
+                    Thread.Sleep(50);
+
+                Assert.Throws<Exception>(() => recorder.StartListener());
+            }
+            finally
+            {
+                recorder.Destroy();
+            }
+        }
+
         /// <summary>
         /// A camera's pipes destroyed and made again, as MediaEngine does on a reconnect: destroying
         /// the camera's pipes by its id reaches the new ones.
