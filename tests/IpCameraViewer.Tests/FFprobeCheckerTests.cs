@@ -56,6 +56,18 @@ namespace IpCameraViewer.Tests
         }
 
         /// <summary>
+        /// Reads what the peer sends until it closes the connection; a peer still there after five
+        /// silent seconds fails the read.
+        /// </summary>
+        internal static void ReadUntilClosed(TcpClient client)
+        {
+            NetworkStream stream = client.GetStream();
+            stream.ReadTimeout = 5000;
+            var buffer = new byte[4096];
+            while (stream.Read(buffer, 0, buffer.Length) > 0) { }
+        }
+
+        /// <summary>
         /// A camera that takes the connection and never answers: once the wait is over, ffprobe is
         /// ended and the connection with it.
         /// </summary>
@@ -72,10 +84,7 @@ namespace IpCameraViewer.Tests
 
                 using (TcpClient probe = accepted.Result)
                 {
-                    NetworkStream stream = probe.GetStream();
-                    stream.ReadTimeout = 5000;
-                    var buffer = new byte[4096];
-                    while (stream.Read(buffer, 0, buffer.Length) > 0) { }
+                    ReadUntilClosed(probe);
                 }
             }
             finally

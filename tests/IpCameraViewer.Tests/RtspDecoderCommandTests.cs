@@ -118,10 +118,7 @@ namespace IpCameraViewer.Tests
                 {
                     decoder.DestroyStreamDecoding("test");
 
-                    NetworkStream stream = ffmpeg.GetStream();
-                    stream.ReadTimeout = 5000;
-                    var buffer = new byte[4096];
-                    while (stream.Read(buffer, 0, buffer.Length) > 0) { }
+                    FFprobeCheckerTests.ReadUntilClosed(ffmpeg);
                 }
             }
             finally
