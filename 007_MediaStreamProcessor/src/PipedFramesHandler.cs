@@ -353,8 +353,9 @@ namespace MediaStreamProcessor
         }
 
         /// <summary>
-        /// Conversion to RGB24 runs on a BackgroundWorker so decoding is not held up; the result is
-        /// wrapped as a Bitmap in RunWorkerCompleted.
+        /// Conversion to BGR24, the byte order of a 24-bit GDI bitmap, runs on a BackgroundWorker
+        /// that the decode loop waits for; the result is copied into a Bitmap in
+        /// RunWorkerCompleted.
         /// </summary>
         private unsafe void InitBackgroundWorkerDecodeFrames()
         {
