@@ -39,8 +39,7 @@ namespace FFmpegProcessor {
 		/// </summary>
 		public FFprobeChecker()
 		{
-            CancellationTokenSource _cts = new CancellationTokenSource();
-		    _cancellationToken = _cts.Token;
+		    _cancellationToken = new CancellationTokenSource().Token;
 		}
 
         public FFprobeChecker(CancellationToken ct) {

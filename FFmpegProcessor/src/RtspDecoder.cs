@@ -32,16 +32,16 @@ namespace FFmpegProcessor {
                 bool isFisheye = false, string remoteReceiverUrl = null) {
                 // One decoder per camera id and path; a cached one keeps its first settings, and
                 // only its event handlers are cleared.
-                MediaStreamDecoder ssrv = MediaStreamDecoder.GetCachedDecoder(MediaStreamDecoder.GetCacheKey(cameraId, path));
-                if (ssrv == null) {
-                    ssrv = new RtspDecoder(cameraId, path, profileName, username, password, isUdp, isSoundEnabled, streamToUrl, videoConversionEnabled,
+                MediaStreamDecoder decoder = MediaStreamDecoder.GetCachedDecoder(MediaStreamDecoder.GetCacheKey(cameraId, path));
+                if (decoder == null) {
+                    decoder = new RtspDecoder(cameraId, path, profileName, username, password, isUdp, isSoundEnabled, streamToUrl, videoConversionEnabled,
                         isFisheye, remoteReceiverUrl);
-                    MediaStreamDecoder.AddDecoderToCache(ssrv);
+                    MediaStreamDecoder.AddDecoderToCache(decoder);
                 }
                 else {
-                    ssrv.ClearEventHadlers();
+                    decoder.ClearEventHadlers();
                 }
-                return ssrv;
+                return decoder;
         }
 
         protected override string CreateConnectionString(string streamPath) {
@@ -52,7 +52,6 @@ namespace FFmpegProcessor {
             int fps = this.ViewingFps;
             int videoResolutionWidth = (int)this.ViewingResolution.Width;
             int playingQ = this.PlayingAudioQscale;
-            int recordingQscale = this.RecordingQscale;
 
             // The tee muxer writes one encoded stream to both the frame pipe and the recorder
             // pipe; placeholder numbers refer to connectionParameters in order.

@@ -26,15 +26,15 @@ namespace FFmpegProcessor {
         public static MediaStreamDecoder GetInstance(long cameraId, string path, bool hasAudio, string cloudStream,
             bool isVideoConversionEnabled, bool isFisheye, string remoteReceiverUrl = null, string soundSource = null) {
                 // A cached decoder keeps its first settings; only its event handlers are cleared.
-                MediaStreamDecoder ssrv = MediaStreamDecoder.GetCachedDecoder(MediaStreamDecoder.GetCacheKey(cameraId, path));
-                if (ssrv == null) {
-                    ssrv = new WebcamDecoder(cameraId, path, hasAudio, cloudStream, isVideoConversionEnabled, isFisheye, remoteReceiverUrl, soundSource);
-                    MediaStreamDecoder.AddDecoderToCache(ssrv);
+                MediaStreamDecoder decoder = MediaStreamDecoder.GetCachedDecoder(MediaStreamDecoder.GetCacheKey(cameraId, path));
+                if (decoder == null) {
+                    decoder = new WebcamDecoder(cameraId, path, hasAudio, cloudStream, isVideoConversionEnabled, isFisheye, remoteReceiverUrl, soundSource);
+                    MediaStreamDecoder.AddDecoderToCache(decoder);
                 }
                 else {
-                    ssrv.ClearEventHadlers();
+                    decoder.ClearEventHadlers();
                 }
-            return ssrv;
+            return decoder;
             }
 
             protected override string CreateConnectionString(string streamPath) {
@@ -42,8 +42,6 @@ namespace FFmpegProcessor {
             int videoQuantisation = this.ViewingQscale;
             int fps = this.ViewingFps;
             int videoResolutionWidth = (int)this.ViewingResolution.Width;
-            int playingQ = this.PlayingAudioQscale;
-            int recordingQscale = this.RecordingQscale;
 
             if (!string.IsNullOrEmpty(streamPath)) {
                 // Strips the webcam prefix so only the DirectShow device name is left.
