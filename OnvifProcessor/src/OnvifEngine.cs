@@ -215,7 +215,7 @@ namespace OnvifProcessor
 
         public async Task<Dictionary<string, string>> GetDeviceProperties()
         {
-            Dictionary<string, string> dic = new Dictionary<string, string>();
+            Dictionary<string, string> properties = new Dictionary<string, string>();
 
             try
             {
@@ -226,11 +226,11 @@ namespace OnvifProcessor
                     var scopes = await session.GetScopes().StartAsTask();
                     var scopeItems = scopes.Select(t => t.scopeItem);
 
-                    dic.Add("name", ScopeHelper.GetName(scopeItems));
-                    dic.Add("location", ScopeHelper.GetLocation(scopeItems));
-                    dic.Add("firmware", devinfo.FirmwareVersion);
-                    dic.Add("model", devinfo.Model);
-                    dic.Add("manufacturer", devinfo.Manufacturer);
+                    properties.Add("name", ScopeHelper.GetName(scopeItems));
+                    properties.Add("location", ScopeHelper.GetLocation(scopeItems));
+                    properties.Add("firmware", devinfo.FirmwareVersion);
+                    properties.Add("model", devinfo.Model);
+                    properties.Add("manufacturer", devinfo.Manufacturer);
 
                     var setup = new StreamSetup
                     {
@@ -239,14 +239,14 @@ namespace OnvifProcessor
                     };
 
                     var mediauri = await session.GetStreamUri(setup, Profile.token).StartAsTask();
-                    dic.Add("stream_uri", mediauri.uri);
+                    properties.Add("stream_uri", mediauri.uri);
 
                     // Audio sources are optional on many devices, so failure here is logged and
                     // the other keys are still returned.
                     try
                     {
-                        var audio_sources = await session.GetAudioSources().StartAsTask();
-                        dic.Add("audio_sources", audio_sources == null ? "0" : audio_sources.Length.ToString());
+                        var audioSources = await session.GetAudioSources().StartAsTask();
+                        properties.Add("audio_sources", audioSources == null ? "0" : audioSources.Length.ToString());
                     }
                     catch (Exception ex)
                     {
@@ -261,7 +261,7 @@ namespace OnvifProcessor
                 return null;
             }
 
-            return dic;
+            return properties;
         }
 
         public async Task<string> GetMediaUri()
