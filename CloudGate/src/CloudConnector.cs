@@ -143,11 +143,11 @@ namespace CloudGate
         /// Throws internally if Connect was never called or failed, because _hubClient is null; the
         /// error is only logged.
         /// </summary>
-        public void AddCamera(Camera сamera)
+        public void AddCamera(Camera camera)
         {
             try
             {
-                _hubClient.AddCamera(сamera);
+                _hubClient.AddCamera(camera);
             }
             catch (Exception ex) 
             {
@@ -172,7 +172,7 @@ namespace CloudGate
         /// TIMEOUT_MOTION_DETECTED_NOTIFICATION milliseconds have passed since the last one. Empty
         /// or null contours are ignored without resetting the timer.
         /// </summary>
-        public void MotionDetected(string cameraId, Bitmap bitmap, IList<Rect> countours, float rotateAngle, bool isReflect)
+        public void MotionDetected(string cameraId, Bitmap bitmap, IList<Rect> contours, float rotateAngle, bool isReflect)
         {
             var motionDetectedObj = GetCameraMotionDetectedArguments(cameraId);
 
@@ -183,7 +183,7 @@ namespace CloudGate
                 return;
             }
 
-            if (countours == null || countours.Count == 0)
+            if (contours == null || contours.Count == 0)
             {
                 return;
             }
@@ -194,7 +194,7 @@ namespace CloudGate
 
             try
             {
-                var image = MediaUtils.CreateEventJpegBytes(bitmap, countours, rotateAngle, isReflect, Const.SIZE_BOT_IMAGE);
+                var image = MediaUtils.CreateEventJpegBytes(bitmap, contours, rotateAngle, isReflect, Const.SIZE_BOT_IMAGE);
 
                 MotionDetected(cameraId, image);
             }
@@ -237,10 +237,10 @@ namespace CloudGate
                     {  
                         zip.Save(stream);
                         
-                        var obj = GetCameraMotionDetectedArguments(cameraId);
+                        var motionArguments = GetCameraMotionDetectedArguments(cameraId);
                         // The zip is only cached here; the hub fetches it later through
                         // GetSnapshotByMotionDetected, so it must be stored before SendImage.
-                        obj.BytesZippedImageWidthMotion = stream.ToArray();
+                        motionArguments.BytesZippedImageWithMotion = stream.ToArray();
                     }
                 }
 
@@ -272,7 +272,7 @@ namespace CloudGate
                 {
                     res = new MotionDetectedArguments
                         {
-                            BytesZippedImageWidthMotion = null,
+                            BytesZippedImageWithMotion = null,
                             LastTimeUserNotified = DateTime.MinValue
                         };
 
@@ -334,12 +334,12 @@ namespace CloudGate
 
                     worker.RunWorkerAsync();
 
-                    int iterations = 0;
-                    int timeout = 150;
+                    int elapsed = 0;
+                    int pollInterval = 150;
 
-                    while (iterations < Const.TIMEOUT_FFMPEG_GET_FRAME)
+                    while (elapsed < Const.TIMEOUT_FFMPEG_GET_FRAME)
                     {
-                        System.Threading.Thread.Sleep(timeout);
+                        System.Threading.Thread.Sleep(pollInterval);
 
                         // IsBusy clears before the completed handler has stored the result, so only
                         // the handler's own mark ends the wait.
@@ -348,7 +348,7 @@ namespace CloudGate
                             break;
                         }
 
-                        iterations += timeout;
+                        elapsed += pollInterval;
                     }
                 }
                 catch (Exception ex)
@@ -365,8 +365,8 @@ namespace CloudGate
             /// </summary>
             public byte[] GetSnapshotByMotionDetected(string cameraId, string token = "")
             {
-                var obj = GetCameraMotionDetectedArguments(cameraId);
-                return obj.BytesZippedImageWidthMotion;
+                var motionArguments = GetCameraMotionDetectedArguments(cameraId);
+                return motionArguments.BytesZippedImageWithMotion;
             }
 
             public byte[] GetImage(string cameraId)
@@ -580,13 +580,13 @@ namespace CloudGate
                         process.Close();
                     }
 
-                    System.Windows.Media.Imaging.BitmapImage source_0 = new System.Windows.Media.Imaging.BitmapImage();
+                    System.Windows.Media.Imaging.BitmapImage bitmapImage = new System.Windows.Media.Imaging.BitmapImage();
 
-                    source_0.BeginInit();
-                    source_0.UriSource = new Uri(fileNameDestination, UriKind.Absolute);
-                    source_0.EndInit();
+                    bitmapImage.BeginInit();
+                    bitmapImage.UriSource = new Uri(fileNameDestination, UriKind.Absolute);
+                    bitmapImage.EndInit();
 
-                    return source_0;
+                    return bitmapImage;
                 }
                 catch (Exception ex)
                 {
@@ -625,13 +625,13 @@ namespace CloudGate
 
                 foreach (var item in cameraProperties.RemoteOutputs)
                 {
-                     var e = new LiveStreamLink
+                     var link = new LiveStreamLink
                      {
                          Key = item.Key,
                          Value = item.Value
                      };
 
-                     res.Outputs.Add(e);
+                     res.Outputs.Add(link);
                 }
 
                 return res;

@@ -7,7 +7,7 @@ namespace CloudGate
     /// </summary>
     public class MotionDetectedArguments
     {
-        public byte[] BytesZippedImageWidthMotion
+        public byte[] BytesZippedImageWithMotion
         {
             get;
             set;
