@@ -45,7 +45,7 @@ namespace IpCameraViewer
         private DateTime _lastTimeFrameShown = DateTime.MinValue;
         private DateTime _timeToStopMotionDetectedRecord;
         private IList<Polygon> _motionAreasListCached;
-        private System.Drawing.Region[] _regionsMotionDetectionCahced;
+        private System.Drawing.Region[] _regionsMotionDetectionCached;
         private Graphics _graphicContext;
         
         public static IDictionary<long, bool> dictionaryIsRemoteReceiverAvailable = new Dictionary<long, bool>();
@@ -489,21 +489,21 @@ namespace IpCameraViewer
                 {
                     // A stored volume of -1 means unset, and the default is used; the result is
                     // scaled from 0 to 100 down to 0 to 1.
-                    float sound_volume = (Properties.Settings.Default.SoundVolume != -1 ? Properties.Settings.Default.SoundVolume : Const.SOUND_DEFAULT_VOLUME) / 100f;
-                    pipedSound = new PipedSoundPlayer(_cameraProperties.Id, sound_volume, IsSoundMute);
+                    float soundVolume = (Properties.Settings.Default.SoundVolume != -1 ? Properties.Settings.Default.SoundVolume : Const.SOUND_DEFAULT_VOLUME) / 100f;
+                    pipedSound = new PipedSoundPlayer(_cameraProperties.Id, soundVolume, IsSoundMute);
                     pipedSound.StartListener();
                 }
 
                 // Polls once a second until every pipe leaves NonExistent; after
                 // PIPE_WAITING_TIMEOUT milliseconds it fails with an exception, which
                 // RunWorkerCompleted turns into a stream error.
-                DateTime utcNow = DateTime.Now;
+                DateTime waitStart = DateTime.Now;
                 bool isAllPipesReady = true;
                 while (pipedFrames.State == PipedFramesHandler.PipeState.NonExistent ||
                      (pipedSound != null && pipedSound.State == PipedSoundPlayer.PipeState.NonExistent) ||
                      pipedVideoRecorder.State == PipedVideoRecorder.PipeState.NonExistent)
                 {
-                    if ((DateTime.Now - utcNow).TotalMilliseconds > Const.PIPE_WAITING_TIMEOUT)
+                    if ((DateTime.Now - waitStart).TotalMilliseconds > Const.PIPE_WAITING_TIMEOUT)
                     {
                         isAllPipesReady = false;
                         break;
@@ -847,8 +847,8 @@ namespace IpCameraViewer
                 {
                     return encoderProcessesCounter;
                 }
-                long cam_id = (long)args[0];
-                CameraProperties cameraProperties = CameraProperties.GetInstance(cam_id, true);
+                long cameraId = (long)args[0];
+                CameraProperties cameraProperties = CameraProperties.GetInstance(cameraId, true);
                 if (cameraProperties == null)
                 {
                     if (deleteOldFiles)
@@ -1239,7 +1239,7 @@ namespace IpCameraViewer
 
         /// <summary>
         /// Motion check: frames are turned to blurred grayscale, subtracted from a running average,
-        /// thresholded at 25, dilated with a 13x13 cross (dilation_size 6 gives 2*6+1), and the
+        /// thresholded at 25, dilated with a 13x13 cross (dilationSize 6 gives 2*6+1), and the
         /// outer contours become candidate motion boxes. The first frame only seeds the average and
         /// reports nothing.
         /// </summary>
@@ -1270,8 +1270,7 @@ namespace IpCameraViewer
                             }
                             else
                             {
-                                var tsk = Task<Mat>.Factory.StartNew(() => BitmapConverter.ToMat(currentBitmap));
-                                Mat mat = tsk.Result;
+                                Mat mat = Task<Mat>.Factory.StartNew(() => BitmapConverter.ToMat(currentBitmap)).Result;
                                 if (mat != null)
                                 {
                                     try
@@ -1291,11 +1290,11 @@ namespace IpCameraViewer
                                             Cv2.Threshold(dst, threshold, 25, 255, ThresholdTypes.Binary);
 
                                             Mat dilate = new Mat();
-                                            var dilation_type = MorphShapes.Cross;
-                                            int dilation_size = 6;
-                                            var element = Cv2.GetStructuringElement(dilation_type,
-                                                                                    new OpenCvSharp.Size(2 * dilation_size + 1, 2 * dilation_size + 1),
-                                                                                    new OpenCvSharp.Point(dilation_size, dilation_size));
+                                            var dilationType = MorphShapes.Cross;
+                                            int dilationSize = 6;
+                                            var element = Cv2.GetStructuringElement(dilationType,
+                                                                                    new OpenCvSharp.Size(2 * dilationSize + 1, 2 * dilationSize + 1),
+                                                                                    new OpenCvSharp.Point(dilationSize, dilationSize));
                                             Cv2.Dilate(threshold, dilate, element);
 
                                             Mat hierarchy = new Mat();
@@ -1335,7 +1334,7 @@ namespace IpCameraViewer
                                                 {
                                                     isMotionDetected = true;
                                                     bool scheduleAllowed = !_cameraProperties.IsRecordingScheduleSet || MediaUtils.IsDateTimeAllowed(_cameraProperties.RecordingSchedule, DateTime.Now);
-                                                    bool remotlyNotifyAllowed = ParentWindow.IsRemoteAccessAllowed && _cameraProperties.IsNotifyRemotlyOnMotion && scheduleAllowed;
+                                                    bool remotelyNotifyAllowed = ParentWindow.IsRemoteAccessAllowed && _cameraProperties.IsNotifyRemotlyOnMotion && scheduleAllowed;
                                                     bool isSaveImageEvent = _cameraProperties.IsSaveImageOnMotion && scheduleAllowed;
                                                     // Motion outside the recording schedule still sets
                                                     // isMotionDetected, which keeps the record from
@@ -1346,7 +1345,7 @@ namespace IpCameraViewer
                                                     // or saved image is wanted, the box is dropped from
                                                     // listContours; motion that happens only there is
                                                     // never turned into rectangles for MotionDetected.
-                                                    if (!(IsShowContours || remotlyNotifyAllowed || isSaveImageEvent))
+                                                    if (!(IsShowContours || remotelyNotifyAllowed || isSaveImageEvent))
                                                     {
                                                         continue;
                                                     }
@@ -1519,9 +1518,9 @@ namespace IpCameraViewer
         /// </summary>
         private Region[] GetMotionAreas(IList<Polygon> motionAreasList)
         {
-            if (_regionsMotionDetectionCahced == null || motionAreasList != _motionAreasListCached)
+            if (_regionsMotionDetectionCached == null || motionAreasList != _motionAreasListCached)
             {
-                _regionsMotionDetectionCahced = new Region[motionAreasList.Count];
+                _regionsMotionDetectionCached = new Region[motionAreasList.Count];
                 for (int i = 0; i < motionAreasList.Count; i++)
                 {
                     Polygon polygon = motionAreasList[i];
@@ -1533,11 +1532,11 @@ namespace IpCameraViewer
                     }
                     GraphicsPath graphicsPath = new GraphicsPath();
                     graphicsPath.AddPolygon(points);
-                    _regionsMotionDetectionCahced[i] = new Region(graphicsPath);
+                    _regionsMotionDetectionCached[i] = new Region(graphicsPath);
                 }
                 _motionAreasListCached = motionAreasList;
             }
-            return _regionsMotionDetectionCahced;
+            return _regionsMotionDetectionCached;
         }
         #endregion
 

@@ -54,9 +54,7 @@ namespace IpCameraViewer.Control
             {
                 // Parsed on every read, so each read builds a new brush; an unparsable colour
                 // string fails here, not in the setter.
-                var convertFromString = new BrushConverter().ConvertFrom(BackColor);
-
-                return (SolidColorBrush) convertFromString;
+                return (SolidColorBrush) new BrushConverter().ConvertFrom(BackColor);
                 
             }
         }

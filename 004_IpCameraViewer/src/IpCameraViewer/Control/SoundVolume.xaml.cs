@@ -105,7 +105,7 @@ namespace IpCameraViewer.Control
         private void hideTimer_Tick( object sender, EventArgs args )
         {
             _delayFromStart += STEP_DELAY;
-            if (_delayFromStart >= 500)
+            if (_delayFromStart >= SOLID_DELAY)
             {
                 soundBar.Opacity -= 0.1;
                 if (soundBar.Opacity <= 0)

@@ -148,15 +148,15 @@ namespace IpCameraViewer.Control
 
         static void OnCurrentTimeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var sp = d as TimelinePanel;
-            if (sp == null) return;
+            var panel = d as TimelinePanel;
+            if (panel == null) return;
             // DateTime values arrive boxed, so this compares references and does not filter equal
             // times; the property system already skips unchanged values.
             if (e.NewValue == e.OldValue) return;
-            sp.SetCurrentDayTime((DateTime)e.NewValue);
-            if (!sp._isMoveTimepanel)
+            panel.SetCurrentDayTime((DateTime)e.NewValue);
+            if (!panel._isMoveTimepanel)
             {
-                sp.StopInertialScroll();
+                panel.StopInertialScroll();
             }
         }
 
@@ -168,7 +168,7 @@ namespace IpCameraViewer.Control
         {
             if (Ranges != null && Ranges.Count > 0 && newVal.Date != TimeTray.CurrentDateTime.Date)
             {
-                CoundMinMaxLimits(newVal);
+                FindMinMaxLimits(newVal);
                 TimeTray.RefreshEvents();
             }
             DateTime minDateTime;
@@ -220,15 +220,15 @@ namespace IpCameraViewer.Control
 
         private static void OnRangesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var tp = d as TimelinePanel;
-            if (tp != null && e.NewValue != null && e.NewValue != e.OldValue)
+            var panel = d as TimelinePanel;
+            if (panel != null && e.NewValue != null && e.NewValue != e.OldValue)
             {
                 IList<DateRange> valueCollection = e.NewValue as IList<DateRange>;
 
                 if (valueCollection != null)
                 {
-                    tp.CoundMinMaxLimits(tp.CurrentDayTime);
-                    tp.InitEvents(valueCollection);
+                    panel.FindMinMaxLimits(panel.CurrentDayTime);
+                    panel.InitEvents(valueCollection);
                 } 
             }
         }
@@ -238,7 +238,7 @@ namespace IpCameraViewer.Control
         /// one calendar day apart end the run; e.g. ranges ending on the 1st and starting on the
         /// 3rd are split, while the 2nd and 3rd are joined.
         /// </summary>
-        public void CoundMinMaxLimits(DateTime forDate)
+        public void FindMinMaxLimits(DateTime forDate)
         {
             bool minDefined = false;
             bool maxDefined = false;

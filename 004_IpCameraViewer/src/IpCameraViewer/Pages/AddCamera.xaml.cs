@@ -218,7 +218,7 @@ namespace IpCameraViewer.Pages
 			// This must run before ChangeFrame so that running searches are cancelled and their
 			// callbacks ignored.
 			PrepareToLeavePage();
-			((MainWindow)Application.Current.MainWindow).ChangeFrame(Const.Frames.List);
+			ParentWindow.ChangeFrame(Const.Frames.List);
 		}
 
 
@@ -475,15 +475,15 @@ namespace IpCameraViewer.Pages
 				bool userSetPassword = false;
 				// Only a NeedAuth result asks for credentials. Every other status goes straight to
 				// the success or failure branches.
-				bool isAuthinticated = cam.PathStatus != Const.PathStatus.NeedAuth;
-				if (!isAuthinticated)
+				bool isAuthenticated = cam.PathStatus != Const.PathStatus.NeedAuth;
+				if (!isAuthenticated)
 				{
 					EnableMainControls(false);
-					isAuthinticated = await RetrieveCredentials(cam);
+					isAuthenticated = await RetrieveCredentials(cam);
 					userSetPassword = true;
 				}
 
-				if (isAuthinticated)
+				if (isAuthenticated)
 				{
 					// Если логин и пароль указаны пользователем, и есть доступ по HTTP, но нет MJPEG, зачем добавлять это, как MJPEG камера.
 					if (userSetPassword && cam.StreamMode == Const.StreamMode.Http && !MjpegDecoder.CheckStream(cam.Path, cam.AuthLogin, cam.AuthPassword, cam.AuthorizationScheme == Const.AuthorizationScheme.Explicit))
@@ -625,7 +625,6 @@ namespace IpCameraViewer.Pages
 			if (_cancellationTokenSource != null)
 			{
 				_cancellationTokenSource.Cancel();
-				bool cancelled = _cancellationTokenSource.Token.IsCancellationRequested;
 			}
 			CancelAllWebRequests();
 			if (_backgroundWorker != null)
@@ -979,7 +978,7 @@ namespace IpCameraViewer.Pages
 			if (sender is ToggleButton)
 			{
 				ToggleButton btn = (ToggleButton)sender;
-				TextBlock content = ((ToggleButton)sender).Content as TextBlock;
+				TextBlock content = btn.Content as TextBlock;
 				if (content != null)
 				{
 					if (btn.IsChecked == true)

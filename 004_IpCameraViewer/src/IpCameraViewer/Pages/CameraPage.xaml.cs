@@ -60,7 +60,7 @@ namespace IpCameraViewer.Pages
             // The timeline opens at the end of the last recording, so that its window reaches back
             // through the recordings before it.
             DateTime lastRecordEnd = _records.Select(r => r.GetFinished()).DefaultIfEmpty(DateTime.Now).Max();
-            _timeline.CoundMinMaxLimits(lastRecordEnd);
+            _timeline.FindMinMaxLimits(lastRecordEnd);
             _timeline.CurrentDayTime = lastRecordEnd;
         }
 

@@ -36,7 +36,7 @@ namespace IpCameraViewer.Pages
         }
         public double SliderValue => 100;
         #endregion
-        #region inofifyPropertyChanged
+        #region INotifyPropertyChanged
         public event PropertyChangedEventHandler PropertyChanged;
 
         #endregion
@@ -151,7 +151,7 @@ namespace IpCameraViewer.Pages
                 Logger.Error(ex);
             }
 
-            ((MainWindow)Application.Current.MainWindow).ChangeFrame(Const.Frames.Cameras, _cameraId);
+            ParentWindow.ChangeFrame(Const.Frames.Cameras, _cameraId);
         }
 
         private void _buttonCancel_Click(object sender, RoutedEventArgs e)
@@ -178,7 +178,6 @@ namespace IpCameraViewer.Pages
         private void ComboBoxItem_Loaded(object sender, RoutedEventArgs e)
         {
             ComboBoxItem item = (ComboBoxItem)sender;
-            var itemValue = int.Parse((string)item.Tag);
             item.Opacity = 1.0d;
             item.IsEnabled = true;
 
