@@ -234,7 +234,7 @@ namespace SelleZa.Bridge.Client
             _connection.Error += ConnectionOnError;
         }
 
-        private void ConnectionOnError(Exception obj)
+        private void ConnectionOnError(Exception error)
         {
 
         }
@@ -248,11 +248,11 @@ namespace SelleZa.Bridge.Client
         /// StateChanged is raised on the connection's own thread. Connected is announced only on
         /// the transition out of another state, so repeated Connected changes fire the event once.
         /// </summary>
-        private void ConnectionOnStateChanged(StateChange obj)
+        private void ConnectionOnStateChanged(StateChange stateChange)
         {
             lock (_locker)
             {
-                switch (obj.NewState)
+                switch (stateChange.NewState)
                 {
                     case ConnectionState.Connected:
                         if (State != ClientState.Connected)
@@ -265,10 +265,10 @@ namespace SelleZa.Bridge.Client
                     // The client's own reconnect loop is running here, so this is only marked as
                     // disconnected, without starting the timer.
                     case ConnectionState.Reconnecting:
-                        SetDiconnectedState();
+                        SetDisconnectedState();
                         break;
                     case ConnectionState.Disconnected:
-                        SetDiconnectedState();
+                        SetDisconnectedState();
 
                         // Neither an explicit Disconnect nor a caller-initiated Connect schedules
                         // a retry. Only a drop the client did not ask for does.
@@ -281,7 +281,7 @@ namespace SelleZa.Bridge.Client
             }
         }
 
-        private void SetDiconnectedState()
+        private void SetDisconnectedState()
         {
             // Fires Disconnected once per drop, because Reconnecting followed by Disconnected
             // finds State already changed.
@@ -347,7 +347,7 @@ namespace SelleZa.Bridge.Client
             System.Console.WriteLine("CheckInterval: " + ((IConnection)_connection).KeepAliveData.CheckInterval.ToString());
             System.Console.WriteLine("Timeout: " + ((IConnection)_connection).KeepAliveData.Timeout.ToString());
             System.Console.WriteLine("TimeoutWarning: " + ((IConnection)_connection).KeepAliveData.TimeoutWarning.ToString());
-            System.Console.WriteLine("DeadlockErrorTimeout: " + ((Connection)_connection).DeadlockErrorTimeout.ToString());
+            System.Console.WriteLine("DeadlockErrorTimeout: " + _connection.DeadlockErrorTimeout.ToString());
         }
 
         private string CreateHandshakeJson()
@@ -358,8 +358,7 @@ namespace SelleZa.Bridge.Client
             requestObject.AuthRequired = AuthenticationProvider != null;
             requestObject.TimeZoneId = TimeZoneInfo.Local.Id;
 
-            string result = JsonConvert.SerializeObject(requestObject);
-            return result;
+            return JsonConvert.SerializeObject(requestObject);
         }
 
         private void SubscribeOnTimers()
@@ -408,8 +407,6 @@ namespace SelleZa.Bridge.Client
             // handler finishes before the server receives the snapshot.
             return hub.On<SnapshotToClientRequest>("GetSnapshot", (request) =>
             {
-                System.Diagnostics.Stopwatch watch = new System.Diagnostics.Stopwatch();
-                watch.Start();
                 lock (_locker)
                 {
                     SnapshotResponse response = null;
@@ -461,8 +458,6 @@ namespace SelleZa.Bridge.Client
         {
             return hub.On<string>("GetCurrentDateTime", (token) =>
             {
-                Stopwatch watch = new Stopwatch();
-                watch.Start();
                 lock (_locker)
                 {
                     CurrentDateTimeResponse response = null;
@@ -500,7 +495,6 @@ namespace SelleZa.Bridge.Client
                     catch (Exception)
                     {
                     }
-                    watch.Stop();
                 }
             });
         }
@@ -509,8 +503,6 @@ namespace SelleZa.Bridge.Client
         {
             return hub.On<BaseTokenRequest>("GetConfiguration", (request) => 
             {
-                Stopwatch watch = new Stopwatch();
-                watch.Start();
                 lock (_locker)
                 {
                     ConfigurationResponse response = null;
@@ -555,7 +547,6 @@ namespace SelleZa.Bridge.Client
                     catch (Exception)
                     {
                     }
-                    watch.Stop();
                 }
             });
         }
@@ -564,8 +555,6 @@ namespace SelleZa.Bridge.Client
         {
             return hub.On<string>("GetToken", (password) =>
             {
-                Stopwatch watch = new Stopwatch();
-                watch.Start();
                 lock (_locker)
                 {
                     TokenResponse response = null;
@@ -603,7 +592,6 @@ namespace SelleZa.Bridge.Client
                     catch (Exception)
                     {
                     }
-                    watch.Stop();
                 }
             });
         }
@@ -612,8 +600,6 @@ namespace SelleZa.Bridge.Client
         {
             return hub.On<LiveStreamToClientRequest>("GetLiveStream", (request) =>
             {
-                System.Diagnostics.Stopwatch watch = new System.Diagnostics.Stopwatch();
-                watch.Start();
                 lock (_locker)
                 {
                     LiveStreamResponse response = null;
@@ -651,7 +637,6 @@ namespace SelleZa.Bridge.Client
                     catch (Exception)
                     {
                     }
-                    watch.Stop();
                 }
             });
         }
@@ -662,8 +647,6 @@ namespace SelleZa.Bridge.Client
         /// <param name="cameraId">Идентификатор камеры</param>
         public void SendImage(string cameraId, string token = "")
         {
-            Stopwatch watch = new Stopwatch();
-            watch.Start();
 
             SnapshotResponse response = null;
 
@@ -695,7 +678,6 @@ namespace SelleZa.Bridge.Client
             catch (Exception)
             {
             }
-            watch.Stop();
         }
 
 
