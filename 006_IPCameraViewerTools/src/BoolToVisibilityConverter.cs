@@ -10,7 +10,7 @@ namespace IpCameraViewer.Tools
         /// Any true value gives a strikethrough and false gives no decoration; a null or non-bool
         /// value throws on the cast.
         /// </summary>
-        public object Convert(object value, Type targetType, object para, System.Globalization.CultureInfo culture)
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             if ((bool)value)
                 return TextDecorations.Strikethrough;
@@ -18,7 +18,7 @@ namespace IpCameraViewer.Tools
             return null;
         }
 
-        public object ConvertBack(object value, Type targetType, object para, System.Globalization.CultureInfo culture)
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             throw new NotImplementedException();
         }

@@ -72,7 +72,7 @@ namespace IpCameraViewer.Tools.Static
         public const string TITLE_ON_CLOSE = " - closing";
         public static readonly string APPLICATION_LAUNCHER = System.Reflection.Assembly.GetExecutingAssembly().Location;
         public const string ApplicationLauncherParameters_cam = "-c ";
-        public const char APP_PARAM_QOUTE = '"';
+        public const char APP_PARAM_QUOTE = '"';
         public const string RENTEFEN_DESKTOP_LINK = ".lnk";
         public const string REGISTRY_AUTORUN_PATH = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
         public const string CANT_START_APP = "The application can't be started.";
@@ -164,9 +164,9 @@ namespace IpCameraViewer.Tools.Static
         public const int COMMON_HTTP_DELAY = 5000;
         public const string REQUEST_METHOD = "HEAD";
         public const string AUTHORIZATION_HEADER_KEY = "Authorization";
-        public const string BASIC_AUTHORIZATION_PERFIX = "Basic ";
+        public const string BASIC_AUTHORIZATION_PREFIX = "Basic ";
         public const string AVTECH_BASIC_AUTH_FORMAT = "{0}:{1}";
-        public const string ENCODING_ASSCII = "us-ascii";
+        public const string ENCODING_ASCII = "us-ascii";
         public const string CONTENT_TYPE_HEADER_KEY = "Content-Type";
         public const string CONTENT_TYPE_IMAGE = "multipart/x-mixed-replace";
         public const string APP_PROTOCOL = "://";
@@ -182,10 +182,10 @@ namespace IpCameraViewer.Tools.Static
         {
             @"^(?:(?<proto>[a-zA-Z][a-zA-Z0-9+.-]*)://)?(?:(?<login>[^:@/\s]*)(?::(?<password>[^@/\s]*))?@)?(?<host>[a-zA-Z0-9](?:[a-zA-Z0-9.-]*[a-zA-Z0-9])?)(?::(?<port>\d{1,5}))?(?<path>[/?].*)?$"
         };
-        public const string COMMON_KEY_INCASE_MD5_FAIL = "host";
-        public const string COMMON_KEY_INCASE_MD5_FAIL_INDEX = "proto";
-        public const string CAMERA_PASSWORD_INPUT_KEY = "login";
-        public const string CAMERA_PASSWORD_INPUT_CONFIRM_KEY = "password";
+        public const string CAMERA_REGEX_HOST_KEY = "host";
+        public const string CAMERA_REGEX_PROTOCOL_KEY = "proto";
+        public const string CAMERA_REGEX_LOGIN_KEY = "login";
+        public const string CAMERA_REGEX_PASSWORD_KEY = "password";
         public const string CAMERA_PATH_KEY = "path";
         public const string CAMERA_REGEX_PORT_KEY = "port";
         #endregion Network
@@ -204,7 +204,7 @@ namespace IpCameraViewer.Tools.Static
         public const string DETECTION_AREAS_SEPARATOR_OLD = " ;";
         public const string DETECTION_AREAS_SEPARATOR = ";";
         public const string DETECTION_MIN_OBJECT_SIZE_FORMAT = "0.#";
-        public const string PREFFIX_GRID_SCREENSHOT_ANIMATION = "gridScreenshotAnimation";
+        public const string PREFIX_GRID_SCREENSHOT_ANIMATION = "gridScreenshotAnimation";
         public const int RDP_EVENT_TIMEOUT = 5000;
         public const int IMPORT_DELAY = 3;
         #endregion Media

@@ -232,7 +232,7 @@ namespace IpCameraViewer.Tools
         public static bool SaveThumbImage(BitmapSource bitmapSource, long cameraId)
         {
             string fileName = string.Format(Const.ThumbNailFileMask, cameraId);
-            return SaveJpegFromBitmapSrouce(bitmapSource, fileName);
+            return SaveJpegFromBitmapSource(bitmapSource, fileName);
         }
 
         /// <summary>
@@ -338,7 +338,7 @@ namespace IpCameraViewer.Tools
                 fi.Delete();
             }
 
-            SaveJpegFromBitmapSrouce(bitmapSource, fileName,
+            SaveJpegFromBitmapSource(bitmapSource, fileName,
                 needRotateImage ? (int)cameraProperties.RotateAngle : 0,
                 needRotateImage && cameraProperties.IsReflect);
             return fileName;
@@ -350,7 +350,7 @@ namespace IpCameraViewer.Tools
         /// <param name="bitmapSource"></param>
         /// <param name="fileName"></param>
         /// <returns></returns>
-        private static bool SaveJpegFromBitmapSrouce(BitmapSource bitmapSource, string fileName, int rotateAngle = 0, bool isReflect = false)
+        private static bool SaveJpegFromBitmapSource(BitmapSource bitmapSource, string fileName, int rotateAngle = 0, bool isReflect = false)
         {
             try
             {
@@ -421,8 +421,8 @@ namespace IpCameraViewer.Tools
                 if (cam.AuthorizationScheme == Const.AuthorizationScheme.Basic)
                 {
                     string authInfo = string.Format(Const.AVTECH_BASIC_AUTH_FORMAT, cam.AuthLogin, cam.AuthPassword);
-                    authInfo = Convert.ToBase64String(Encoding.GetEncoding(Const.ENCODING_ASSCII).GetBytes(authInfo));
-                    req.Headers.Add(Const.AUTHORIZATION_HEADER_KEY, Const.BASIC_AUTHORIZATION_PERFIX + authInfo);
+                    authInfo = Convert.ToBase64String(Encoding.GetEncoding(Const.ENCODING_ASCII).GetBytes(authInfo));
+                    req.Headers.Add(Const.AUTHORIZATION_HEADER_KEY, Const.BASIC_AUTHORIZATION_PREFIX + authInfo);
                     cam.AuthorizationScheme = Const.AuthorizationScheme.Basic;
                 }
             }
@@ -494,9 +494,9 @@ namespace IpCameraViewer.Tools
                         else if (request != null && request is TcpClient)
                         {
                             DebugOut("TcpClient: " + request);
-                            TcpClient networkStream = (TcpClient)request;
-                            try { networkStream.GetStream().Close(); } catch (Exception ex1) { DebugOut("networkStream.GetStream().Close(); " + ex1); }
-                            networkStream.Close();
+                            TcpClient tcpClient = (TcpClient)request;
+                            try { tcpClient.GetStream().Close(); } catch (Exception ex1) { DebugOut("tcpClient.GetStream().Close(); " + ex1); }
+                            tcpClient.Close();
                             DebugOut("...OK");
                         }
                     }
@@ -801,7 +801,7 @@ namespace IpCameraViewer.Tools
         /// <param name="isReflect"></param>
         public static void AnimateScreenShot(Page page, Panel container, Image image, Rect rectDestination, float rotateAngle, bool isReflect)
         {
-            string gridName = Const.PREFFIX_GRID_SCREENSHOT_ANIMATION;
+            string gridName = Const.PREFIX_GRID_SCREENSHOT_ANIMATION;
 
             foreach (var c in container.Children)
             {
@@ -977,19 +977,19 @@ namespace IpCameraViewer.Tools
         /// <param name="isShow"></param>
         /// <param name="startWith"></param>
         /// <param name="endWith"></param>
-        /// <param name="miliseconds"></param>
+        /// <param name="milliseconds"></param>
         /// <param name="postAction"></param>
         /// <returns></returns>
         public static void PanelSizeChangeAnimation(FrameworkElement targetElement,
             object targetProperty, bool isShow = false,
-            double startWith = 0, double endWith = 0, double miliseconds = 800, Action postAction = null)
+            double startWith = 0, double endWith = 0, double milliseconds = 800, Action postAction = null)
         {
 
             var storyboard = new Storyboard();
 
             //create animation for size change
             var animation = new DoubleAnimation(startWith, endWith
-                , new Duration(TimeSpan.FromMilliseconds(miliseconds)), FillBehavior.HoldEnd);
+                , new Duration(TimeSpan.FromMilliseconds(milliseconds)), FillBehavior.HoldEnd);
 
             Storyboard.SetTarget(animation, targetElement);
             Storyboard.SetTargetProperty(animation, new PropertyPath(targetProperty));
@@ -997,7 +997,7 @@ namespace IpCameraViewer.Tools
 
             //create animation for opacity
             var animation2 = new DoubleAnimation(isShow ? 0 : 1.0, isShow ? 1.0 : 0.0
-                , new Duration(TimeSpan.FromMilliseconds(miliseconds)), FillBehavior.HoldEnd);
+                , new Duration(TimeSpan.FromMilliseconds(milliseconds)), FillBehavior.HoldEnd);
 
             Storyboard.SetTarget(animation2, targetElement);
             Storyboard.SetTargetProperty(animation2, new PropertyPath(UIElement.OpacityProperty));
@@ -1153,21 +1153,21 @@ namespace IpCameraViewer.Tools
         {
             try
             {
-                IntPtr bitmapSource = Task<IntPtr>.Factory.StartNew(() => bitmap.GetHbitmap(), CancellationToken.None, TaskCreationOptions.DenyChildAttach, TaskScheduler.Default).Result;
+                IntPtr hBitmap = Task<IntPtr>.Factory.StartNew(() => bitmap.GetHbitmap(), CancellationToken.None, TaskCreationOptions.DenyChildAttach, TaskScheduler.Default).Result;
 
                 BitmapSource result = null;
 
                 try
                 {
                     result = Imaging.CreateBitmapSourceFromHBitmap(
-                                                 bitmapSource,
+                                                 hBitmap,
                                                  IntPtr.Zero,
                                                  Int32Rect.Empty,
                                                  BitmapSizeOptions.FromEmptyOptions());
                 }
                 finally
                 {
-                    MediaUtils.DeleteObject(bitmapSource);
+                    MediaUtils.DeleteObject(hBitmap);
                 }
 
                 return result;
@@ -1511,7 +1511,7 @@ namespace IpCameraViewer.Tools
                             if (receivedDataLength > 0)
                             {
                                 string[] readBuffer= Encoding.UTF8.GetString(receivedData, 0, receivedDataLength).Split('\n');
-                                string local = null;
+                                string location = null;
                                 string server = null;
 
                                 foreach(string s in readBuffer)
@@ -1521,7 +1521,7 @@ namespace IpCameraViewer.Tools
                                     {
                                         if (keyValue[0] == "LOCATION")
                                         {
-                                            local = keyValue[1];
+                                            location = keyValue[1];
                                         }
                                         else if (keyValue[0] == "SERVER")
                                         {
@@ -1529,9 +1529,9 @@ namespace IpCameraViewer.Tools
                                         }
                                     }
                                 }
-                                if (local != null && server != null)
+                                if (location != null && server != null)
                                 {
-                                    object[] urlParts = GetPathParts(local);
+                                    object[] urlParts = GetPathParts(location);
                                     string parsedKey = null;
 
                                     if (urlParts != null)
@@ -1560,31 +1560,31 @@ namespace IpCameraViewer.Tools
         #endregion SSDP Discovery protocol
 
         /// <summary>
-        /// Calculate sizes of result tiles after splitting screen on count of tiles by source aspekt
+        /// Calculate sizes of result tiles after splitting screen on count of tiles by source aspect
         /// </summary>
         /// <param name="screenWidth">desktop screen with in pixels</param>
         /// <param name="screenHeight">desktop screen height in pixels</param>
-        /// <param name="aspektW">camera aspect w</param>
-        /// <param name="aspektH">camera aspect h</param>
+        /// <param name="aspectW">camera aspect w</param>
+        /// <param name="aspectH">camera aspect h</param>
         /// <param name="tilesCounter">number of result tiles</param>
         /// <returns></returns>
         public static Size CountTileSize(double screenWidth, double screenHeight,
-            double aspektW, double aspektH, int tilesCounter)
+            double aspectW, double aspectH, int tilesCounter)
         {
             try
             {
                 Size result = new Size();
                 double myArea = (screenWidth * screenHeight) / tilesCounter;
-                double myWidth = Math.Sqrt(aspektW * myArea / aspektH);
-                double myHeight = aspektH * myWidth / aspektW;
+                double myWidth = Math.Sqrt(aspectW * myArea / aspectH);
+                double myHeight = aspectH * myWidth / aspectW;
 
                 int n_Horizontal = (int)Math.Round(screenWidth / myWidth);
                 int n_Vertical = (int)Math.Round(screenHeight / myHeight);
 
                 while (n_Horizontal > 0 && n_Vertical > 0 && n_Horizontal * n_Vertical < tilesCounter)
                 {
-                    if ((screenWidth / screenHeight) > (aspektW / aspektH)
-                        || ((screenWidth / ((float)(aspektW / aspektH) * screenHeight)) > ((float)n_Horizontal / (float)n_Vertical)))
+                    if ((screenWidth / screenHeight) > (aspectW / aspectH)
+                        || ((screenWidth / ((float)(aspectW / aspectH) * screenHeight)) > ((float)n_Horizontal / (float)n_Vertical)))
                     {
                         n_Horizontal++;
                     }
@@ -1594,15 +1594,15 @@ namespace IpCameraViewer.Tools
                     }
                 }
 
-                if (((screenWidth / n_Horizontal) / (screenHeight / n_Vertical)) > (aspektW / aspektH))
+                if (((screenWidth / n_Horizontal) / (screenHeight / n_Vertical)) > (aspectW / aspectH))
                 {
                     result.Height = screenHeight / (float)n_Vertical;
-                    result.Width = aspektW * result.Height / aspektH;
+                    result.Width = aspectW * result.Height / aspectH;
                 }
                 else
                 {
                     result.Width = screenWidth / (float)n_Horizontal;
-                    result.Height = aspektH * result.Width / aspektW;
+                    result.Height = aspectH * result.Width / aspectW;
                 }
 
                 return result;
@@ -1621,7 +1621,7 @@ namespace IpCameraViewer.Tools
         /// <returns></returns>
         public static bool CreateShortCut(CameraProperties cameraProperties)
         {
-            object shDesktop = (object)"Desktop";
+            object shDesktop = "Desktop";
             WshShell shell = new WshShell();
             string shortcutAddress = (string)shell.SpecialFolders.Item(ref shDesktop) + @"\" + cameraProperties.Name + Const.RENTEFEN_DESKTOP_LINK;
             IWshShortcut shortcut = (IWshShortcut)shell.CreateShortcut(shortcutAddress);
@@ -1656,8 +1656,7 @@ namespace IpCameraViewer.Tools
             try
             {
                 RegistryKey rk = Registry.CurrentUser.OpenSubKey(Const.REGISTRY_AUTORUN_PATH, true);
-                FileInfo fi = new FileInfo(Const.APPLICATION_LAUNCHER);
-                rk.SetValue(Const.APPLICATION_SHORT_NAME, Const.APP_PARAM_QOUTE + Const.APPLICATION_LAUNCHER + Const.APP_PARAM_QOUTE);
+                rk.SetValue(Const.APPLICATION_SHORT_NAME, Const.APP_PARAM_QUOTE + Const.APPLICATION_LAUNCHER + Const.APP_PARAM_QUOTE);
                 rk.Close();
             }
             catch (Exception ex)
@@ -2064,21 +2063,21 @@ namespace IpCameraViewer.Tools
 
                 if (match.Success)
                 {
-                    host = match.Groups[Const.COMMON_KEY_INCASE_MD5_FAIL].Value;
+                    host = match.Groups[Const.CAMERA_REGEX_HOST_KEY].Value;
 
-                    if (match.Groups[Const.COMMON_KEY_INCASE_MD5_FAIL_INDEX] != null)
+                    if (match.Groups[Const.CAMERA_REGEX_PROTOCOL_KEY] != null)
                     {
-                        proto = match.Groups[Const.COMMON_KEY_INCASE_MD5_FAIL_INDEX].Value;
+                        proto = match.Groups[Const.CAMERA_REGEX_PROTOCOL_KEY].Value;
                     }
 
-                    if (match.Groups[Const.CAMERA_PASSWORD_INPUT_KEY] != null)
+                    if (match.Groups[Const.CAMERA_REGEX_LOGIN_KEY] != null)
                     {
-                        username = match.Groups[Const.CAMERA_PASSWORD_INPUT_KEY].Value;
+                        username = match.Groups[Const.CAMERA_REGEX_LOGIN_KEY].Value;
                     }
 
-                    if (match.Groups[Const.CAMERA_PASSWORD_INPUT_CONFIRM_KEY] != null)
+                    if (match.Groups[Const.CAMERA_REGEX_PASSWORD_KEY] != null)
                     {
-                        password = match.Groups[Const.CAMERA_PASSWORD_INPUT_CONFIRM_KEY].Value;
+                        password = match.Groups[Const.CAMERA_REGEX_PASSWORD_KEY].Value;
                     }
 
                     if (match.Groups[Const.CAMERA_PATH_KEY] != null)
@@ -2460,7 +2459,7 @@ namespace IpCameraViewer.Tools
             GeometryGroup myGeometry = new GeometryGroup();
             System.Windows.Shapes.Path myPath = new System.Windows.Shapes.Path();
 
-            double Length = Math.Atan2(p2.Y - p1.Y, p2.X - p1.X) * 180 / Math.PI;
+            double angle = Math.Atan2(p2.Y - p1.Y, p2.X - p1.X) * 180 / Math.PI;
 
             PathGeometry pathGeometry = new PathGeometry();
             PathFigure pathFigure = new PathFigure();
@@ -2485,7 +2484,7 @@ namespace IpCameraViewer.Tools
             pathGeometry.Figures.Add(pathFigure);
 
             RotateTransform transform = new RotateTransform();
-            transform.Angle = Length + 90;
+            transform.Angle = angle + 90;
             transform.CenterX = Point1.X;
             transform.CenterY = Point1.Y;
 
@@ -2527,11 +2526,9 @@ namespace IpCameraViewer.Tools
             {
                 string result =  "" ;
 
-                var rand = uuidRandom;
-
                 for(int i=0;i<length;i++)
                 {
-                    result = result + Const.UUID_CHARS[rand.Next(0, Const.UUID_CHARS.Length)];
+                    result = result + Const.UUID_CHARS[uuidRandom.Next(0, Const.UUID_CHARS.Length)];
                 }
 
                 return result;
@@ -2733,12 +2730,12 @@ namespace IpCameraViewer.Tools
                 if (length == 0) return true;
 
                 // build a string to hold our result
-                var result2 = new StringBuilder(length);
-                GetWindowText(hWnd, result2, length + 1);
+                var title = new StringBuilder(length);
+                GetWindowText(hWnd, title, length + 1);
 
                 // let's add the resultant string as the Value for this instance of the
                 // WindowInfo class.
-                result[hWnd] = result2.ToString();
+                result[hWnd] = title.ToString();
 
                 // time to head back
                 return true;
@@ -2767,12 +2764,12 @@ namespace IpCameraViewer.Tools
                 if (length == 0) return true;
 
                 // build a string to hold our result
-                var result2 = new StringBuilder(length);
-                GetWindowText(hWnd, result2, length + 1);
+                var title = new StringBuilder(length);
+                GetWindowText(hWnd, title, length + 1);
 
                 // let's add the resultant string as the Value for this instance of the
                 // WindowInfo class.
-                result[hWnd] = result2.ToString();
+                result[hWnd] = title.ToString();
 
                 // time to head back
                 return true;
@@ -3077,7 +3074,7 @@ namespace IpCameraViewer.Tools
         {
             deviceList = new List<DirectSoundDeviceInfo>();
             MediaUtils.DirectSoundCaptureEnumerate(CDSEnumCallback, IntPtr.Zero);
-            return (IEnumerable<DirectSoundDeviceInfo>)MediaUtils.deviceList;
+            return MediaUtils.deviceList;
         }
 
         /// <summary>
@@ -3133,7 +3130,7 @@ namespace IpCameraViewer.Tools
         public static string FileSizeFormat(long bytes)
         {
             int counter = 0;
-            Decimal number = (decimal)bytes;
+            Decimal number = bytes;
             while (Math.Round(number / 1024) >= 1)
             {
                 number = number / 1024;
@@ -3175,28 +3172,28 @@ namespace IpCameraViewer.Tools
         /// Draw detected contours on frame and encode it as jpeg
         /// </summary>
         /// <param name="bitmap"></param>
-        /// <param name="countours"></param>
+        /// <param name="contours"></param>
         /// <param name="rotateAngle"></param>
         /// <param name="isReflect"></param>
         /// <param name="resizeTo"></param>
         /// <returns></returns>
-        public static byte[] CreateEventJpegBytes(System.Drawing.Bitmap bitmap, IList<Rect> countours,
+        public static byte[] CreateEventJpegBytes(System.Drawing.Bitmap bitmap, IList<Rect> contours,
             float rotateAngle, bool isReflect, Size? resizeTo = null)
         {
-            if (countours == null || countours.Count == 0)
+            if (contours == null || contours.Count == 0)
             {
                 return null;
             }
 
             try
             {
-                Graphics graftext = Graphics.FromImage(bitmap);
+                Graphics graphics = Graphics.FromImage(bitmap);
 
                 double drawBorderSize = 2.0;
                 int intBordersize = (int)Math.Ceiling(drawBorderSize);
-                foreach (var rect in countours)
+                foreach (var rect in contours)
                 {
-                    graftext.DrawRectangle(
+                    graphics.DrawRectangle(
                                     new System.Drawing.Pen(System.Drawing.Color.FromArgb(
                                         Const.COLOR_MOTION_DETECTED_OUTER_RECT.A,
                                         Const.COLOR_MOTION_DETECTED_OUTER_RECT.R,
@@ -3207,7 +3204,7 @@ namespace IpCameraViewer.Tools
 
                     if (rect.Width > 2 * intBordersize && rect.Height > 2 * intBordersize)
                     {
-                        graftext.DrawRectangle(
+                        graphics.DrawRectangle(
                             new System.Drawing.Pen(System.Drawing.Color.FromArgb(
                                         Const.COLOR_MOTION_DETECTED_INNER_RECT.A,
                                         Const.COLOR_MOTION_DETECTED_INNER_RECT.R,
@@ -3219,7 +3216,7 @@ namespace IpCameraViewer.Tools
                     }
                 }
 
-                graftext.Dispose();
+                graphics.Dispose();
                 byte[] bitmapBytes = null;
 
                 if (resizeTo.HasValue)

@@ -11,12 +11,12 @@ namespace IpCameraViewer.Tools
     public class MotionDetectedEventArgs : EventArgs
     {
         private Bitmap image;
-        private IList<Rect> countors;
+        private IList<Rect> contours;
 
         public MotionDetectedEventArgs(Bitmap bitmap, IList<Rect> listRects)
         {
             BitmapValue = bitmap;
-            CountorsValue = listRects;
+            ContoursValue = listRects;
         }
 
         public Bitmap BitmapValue
@@ -30,15 +30,15 @@ namespace IpCameraViewer.Tools
                 image = value;
             }
         }
-        public IList<Rect> CountorsValue
+        public IList<Rect> ContoursValue
         {
             get
             {
-                return countors;
+                return contours;
             }
             set
             {
-                countors = value;
+                contours = value;
             }
         }
     }

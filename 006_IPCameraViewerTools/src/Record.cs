@@ -136,8 +136,7 @@ namespace IPCameraViewer.Tools
                 // are white.
                 if (FilePath.EndsWith(Const.RTSP_CALM_DOWN_FILE_EXTENSION, StringComparison.OrdinalIgnoreCase))
                 {
-                    var convertFromString = new System.Windows.Media.BrushConverter().ConvertFrom(Const.RTSP_CALM_DOWN_FILE_COLOR);
-                    return (SolidColorBrush)convertFromString;
+                    return (SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFrom(Const.RTSP_CALM_DOWN_FILE_COLOR);
                 }
 
                 return Brushes.White;
@@ -230,16 +229,16 @@ namespace IPCameraViewer.Tools
                 try
                 {
                     FFmpegProcessor.FFprobeChecker fchecker = new FFmpegProcessor.FFprobeChecker();
-                    var fileInfo = fchecker.GetVideoInfo(FilePath);
+                    var videoInfo = fchecker.GetVideoInfo(FilePath);
                     // Duration minus start time is preferred; a negative value falls back to the
                     // full duration, and exactly zero gives zero.
-                    if (fileInfo !=null && fileInfo.DurationMinusStart.TotalMilliseconds > 0)
+                    if (videoInfo !=null && videoInfo.DurationMinusStart.TotalMilliseconds > 0)
                     {
-                       return fileInfo.DurationMinusStart;
+                       return videoInfo.DurationMinusStart;
                     }
-                    if (fileInfo != null && fileInfo.DurationMinusStart.TotalMilliseconds < 0)
+                    if (videoInfo != null && videoInfo.DurationMinusStart.TotalMilliseconds < 0)
                     {
-                        return fileInfo.Duration;
+                        return videoInfo.Duration;
                     }
                     return default(TimeSpan);
                 }
@@ -269,10 +268,10 @@ namespace IPCameraViewer.Tools
                 try
                 {
                     FFmpegProcessor.FFprobeChecker fchecker = new FFmpegProcessor.FFprobeChecker();
-                    var fileInfo = fchecker.GetVideoInfo(FilePath);
-                    if (fileInfo != null)
+                    var videoInfo = fchecker.GetVideoInfo(FilePath);
+                    if (videoInfo != null)
                     {
-                        return fileInfo.BitRate;
+                        return videoInfo.BitRate;
                     }
                 }
                 catch (Exception e2)

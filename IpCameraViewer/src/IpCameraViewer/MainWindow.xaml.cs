@@ -365,7 +365,7 @@ namespace IpCameraViewer
         /// </summary>
         public void CameraMotionDetected(CameraProperties camera, MotionDetectedEventArgs e)
         {
-            _cloudConnector?.MotionDetected(camera.Id.ToString(), e.BitmapValue, e.CountorsValue, camera.RotateAngle, camera.IsReflect);
+            _cloudConnector?.MotionDetected(camera.Id.ToString(), e.BitmapValue, e.ContoursValue, camera.RotateAngle, camera.IsReflect);
         }
 
         #endregion

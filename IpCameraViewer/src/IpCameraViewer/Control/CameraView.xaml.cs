@@ -143,7 +143,7 @@ namespace IpCameraViewer.Control
                 Engine.SetTimeToStopMotionDetectedRecord(_cameraProperties.RecordingBeforeMotionDuration);
             }
             // The event carries motion boxes only for motion seen inside the schedule.
-            if (_cameraProperties.IsSaveImageOnMotion && e.CountorsValue.Count > 0 && _image.Source is BitmapSource image)
+            if (_cameraProperties.IsSaveImageOnMotion && e.ContoursValue.Count > 0 && _image.Source is BitmapSource image)
             {
                 MediaUtils.SaveScreenShot(image, _cameraProperties, DateTime.Now, true, MediaUtils.GetEventImagesPath(_cameraProperties));
             }
