@@ -23,8 +23,7 @@ namespace MediaStreamProcessor
             ffmpeg.av_strerror(error, buffer, (ulong) bufferSize);
             // Reads up to the terminating null, so the result is a managed copy made before the
             // stack buffer goes away.
-            var message = Marshal.PtrToStringAnsi((IntPtr) buffer);
-            return message;
+            return Marshal.PtrToStringAnsi((IntPtr) buffer);
         }
 
         /// <summary>

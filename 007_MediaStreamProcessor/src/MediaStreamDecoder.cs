@@ -264,7 +264,7 @@ namespace MediaStreamProcessor
             _process.Exited += _process_Exited;
             _process.EnableRaisingEvents = true;
             _process.StartInfo.UserName = null;
-            _process.StartInfo.Password = (SecureString)null;
+            _process.StartInfo.Password = null;
             _process.StartInfo.Domain = null;
             _process.Start();
             // Lowering priority may fail if the process has already exited; this is logged and the
@@ -747,7 +747,7 @@ namespace MediaStreamProcessor
 
         #region Event handlers
 
-        public void ClearEventHadlers()
+        public void ClearEventHandlers()
         {
             try
             {

@@ -369,8 +369,8 @@ namespace MediaStreamProcessor
                         return;
                     }
                     AVFrame frame = (AVFrame)((Object[])args.Argument)[0];
-                    VideoFrameConverter fc = (VideoFrameConverter)((Object[])args.Argument)[1];
-                    AVFrame frameConverted = fc.Convert(frame);
+                    VideoFrameConverter converter = (VideoFrameConverter)((Object[])args.Argument)[1];
+                    AVFrame frameConverted = converter.Convert(frame);
                     args.Result = frameConverted;
                 }
                 catch (Exception x)
@@ -412,7 +412,7 @@ namespace MediaStreamProcessor
 
                         if (bitmap != null)
                         {
-                            FrameReceived?.Invoke(this, new FrameReceivedEventArgs() { Frame = (Bitmap)bitmap });
+                            FrameReceived?.Invoke(this, new FrameReceivedEventArgs() { Frame = bitmap });
                         }
                     }
                 }
@@ -445,7 +445,7 @@ namespace MediaStreamProcessor
             try
             {
                 // Handlers are removed first so no events fire while the pipes are torn down.
-                ClearEventHadlers();
+                ClearEventHandlers();
                 StopListener();
             }
             catch (AccessViolationException av)
@@ -490,7 +490,7 @@ namespace MediaStreamProcessor
         }
 
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-        public void ClearEventHadlers()
+        public void ClearEventHandlers()
         {
             try
             {
@@ -552,9 +552,9 @@ namespace MediaStreamProcessor
         {
             get
             {
-                if (_frameShownMinimumDelay < 30)
+                if (_frameShownMinimumDelay < Constants.FRAME_SHOWN_MINIMUM_DELAY)
                 {
-                    return 30;
+                    return Constants.FRAME_SHOWN_MINIMUM_DELAY;
                 }
                 return _frameShownMinimumDelay;
             }

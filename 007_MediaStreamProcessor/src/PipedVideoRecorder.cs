@@ -125,7 +125,6 @@ namespace MediaStreamProcessor
 
         private async void WaitForConnectionAsyncCallback(IAsyncResult result)
         {
-            int counter;
             var buffer = new byte[1024 * 1024];
             int readCounter = 0;
             try
@@ -157,10 +156,10 @@ namespace MediaStreamProcessor
                                 return _pipeServer.Read(buffer, 0, buffer.Length);
                             }
                         });
-                        counter = readCounter = await readTask;
+                        readCounter = await readTask;
                         // A zero read skips writing and buffering and waits a second before
                         // reading again.
-                        if (counter <= 0)
+                        if (readCounter <= 0)
                         {
                             Thread.Sleep(1000);
                             continue;
@@ -306,7 +305,7 @@ namespace MediaStreamProcessor
             // Seconds of pre-roll: the motion setting when the detector is on, plus 2 while
             // recording. With a 5 s setting this is 7 while recording, 5 otherwise, and 0 when the
             // detector is off and nothing records.
-            get { return (IsMotionDetectorEnabled ? _recordDurationBeforeMotionDetected : 0) + (IsBufferAccumEnabled ? 2 : 0); }
+            get { return (IsMotionDetectorEnabled ? _recordDurationBeforeMotionDetected : 0) + (IsBufferAccumEnabled ? Constants.PRERECORDED_BUFFER_SECONDS : 0); }
         }
 
         public DateTime GetBufferStartTime()
@@ -377,7 +376,7 @@ namespace MediaStreamProcessor
             {
                 return;
             }
-            ClearEventHadlers();
+            ClearEventHandlers();
             // Handlers are cleared first, so VideoClosed is not raised when the file is closed
             // here.
             ReleaseFileStream(null, 0);
@@ -437,7 +436,7 @@ namespace MediaStreamProcessor
             }
         }
 
-        public void ClearEventHadlers()
+        public void ClearEventHandlers()
         {
             try
             {

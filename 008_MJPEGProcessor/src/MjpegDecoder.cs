@@ -50,7 +50,7 @@ namespace MJPEGProcessor
 			{
 				// A cached decoder is reused as it stands: the arguments of this call are ignored
 				// and only the old event subscribers are dropped.
-				decoder.ClearEventHadlers();
+				decoder.ClearEventHandlers();
 			}
 			return decoder;
 		}

@@ -39,7 +39,7 @@ namespace FFmpegProcessor {
                     MediaStreamDecoder.AddDecoderToCache(decoder);
                 }
                 else {
-                    decoder.ClearEventHadlers();
+                    decoder.ClearEventHandlers();
                 }
                 return decoder;
         }

@@ -32,7 +32,7 @@ namespace FFmpegProcessor {
                     MediaStreamDecoder.AddDecoderToCache(decoder);
                 }
                 else {
-                    decoder.ClearEventHadlers();
+                    decoder.ClearEventHandlers();
                 }
             return decoder;
             }

@@ -1553,7 +1553,7 @@ namespace IpCameraViewer
             {
                 if (_mediaStreamDecoder != null)
                 {
-                    _mediaStreamDecoder.ClearEventHadlers();
+                    _mediaStreamDecoder.ClearEventHandlers();
                 }
                 #region Stop tryout timer
                 try
