@@ -20,7 +20,7 @@ namespace MJPEGProcessor
         /// <param name="username">Username for basic authorization.</param>
         /// <param name="password">Password for basic authorization.</param>
         /// <param name="basicAuth">Whether to send the basic authorization header.</param>
-        /// <param name="streamToUrl">The address to the cloud storrage.</param>
+        /// <param name="streamToUrl">The address to the cloud storage.</param>
         /// <param name="isFisheye">Whether the camera delivers fisheye images.</param>
         /// <param name="remoteReceiverUrl">The address of the remote receiver.</param>
         private MjpegDecoder(long cameraId, string path, string username = null, string password = null, bool basicAuth = false, string streamToUrl = null, bool isFisheye = false, string remoteReceiverUrl = null)
@@ -83,7 +83,7 @@ namespace MJPEGProcessor
 			// entries only at the end with a new slot number.
 			var args = new List<object>()
 			{
-				String.IsNullOrEmpty(_streamToCloudUrl) || IsSoundEnabled ? String.Empty : " -f lavfi -i anullsrc ", // {0} - Wheter to create mute soundtrack
+				String.IsNullOrEmpty(_streamToCloudUrl) || IsSoundEnabled ? String.Empty : " -f lavfi -i anullsrc ", // {0} - Whether to create mute soundtrack
 				(Utils.NetConnectionTimeout / 1000).ToString(),  // {1} - Reconnect timeout for IP-cameras in seconds
 				streamPath == null ? null : streamPath.Replace("\"", "%22"),  // {2} - Stream path
 				viewingQscale < 0 ? String.Empty : " -q:v " + viewingQscale.ToString(),           // {3} - Quality (of viewing)
@@ -156,7 +156,7 @@ namespace MJPEGProcessor
 						// finding a JPEG header.
 						for (int i=0; i<16; ++i)
 						{
-							chunk = reader.ReadBytes(200 * 1024);		// 200 KBytes
+							chunk = reader.ReadBytes(Constants.MJPEG_CHUNK_SIZE);		// 200 KBytes
 							// ReadBytes returns a shorter or empty array at end of stream rather
 							// than null, so an ended stream keeps looping until the limit.
 							if (chunk == null)
