@@ -141,7 +141,7 @@ namespace Monitoring
                 ComputerInfo ci = new ComputerInfo();
                 // Bytes to MB rounded to nearest: 17079205888 / 1048576 = 16288.0 → 16288.
                 // Convert.ToInt32 overflows above about 2 PB.
-                _pcRamMb = Convert.ToInt32((ulong)ci.TotalPhysicalMemory / Math.Pow(1024, 2) + 0.5);
+                _pcRamMb = Convert.ToInt32(ci.TotalPhysicalMemory / Math.Pow(1024, 2) + 0.5);
             }
 
             return _pcRamMb;
@@ -155,16 +155,16 @@ namespace Monitoring
         {
             // Free memory changes constantly, so unlike the total it is never cached.
             ComputerInfo ci = new ComputerInfo();
-            return Convert.ToInt32((ulong)ci.AvailablePhysicalMemory / Math.Pow(1024, 2) + 0.5);
+            return Convert.ToInt32(ci.AvailablePhysicalMemory / Math.Pow(1024, 2) + 0.5);
         } 
 
         /// <summary>
         /// Получить информацию о системном компоненте стационарного Windows-компьютера
         /// </summary>
         /// <param name="hwclass">The hwclass.</param>
-        /// <param name="syntax">The syntax.</param>
+        /// <param name="propertyName">The WMI property whose value is read.</param>
         /// <returns>System.String - информация о системном компоненте</returns>
-        public static string GetSystemComponent(string hwclass, string syntax)
+        public static string GetSystemComponent(string hwclass, string propertyName)
         {
             try
             {
@@ -188,7 +188,7 @@ namespace Monitoring
                         // becomes an empty string.
                         using (mo)
                         {
-                            return Convert.ToString(mo[syntax]);
+                            return Convert.ToString(mo[propertyName]);
                         }
                     }
                 }
