@@ -1055,14 +1055,14 @@ namespace IpCameraViewer
                 return;
 
             IsVideoRecordOn = false;
-            TimeSpan timestamp = DateTime.Now - VideoRecordStartTime;
+            TimeSpan recordedTime = DateTime.Now - VideoRecordStartTime;
             if (IsRecordUnaccessable)
             {
                 return;
             }
             // Segment rollover: the recorder is stopped, old files are trimmed, then a new segment
             // starts.
-            if (timestamp.TotalMilliseconds > ParentWindow.DynamicAdvancedSettings.VideoRecordDurationMilliSeconds)
+            if (recordedTime.TotalMilliseconds > ParentWindow.DynamicAdvancedSettings.VideoRecordDurationMilliSeconds)
             {
                 await Task.Run(() =>
                 {
@@ -1150,7 +1150,7 @@ namespace IpCameraViewer
             {
                 return;
             }
-            DateTime now = DateTime.Now.AddHours(-archiveSize);
+            DateTime oldestAllowed = DateTime.Now.AddHours(-archiveSize);
             foreach (FileInfo fileInfo in dirInfo.EnumerateFiles("*.*", SearchOption.TopDirectoryOnly).Where(s => Const.ALLOWED_MEDIA_EXTENSIONS.Contains(s.Extension)).OrderByDescending(f => f.LastWriteTime))
             {
                 try
@@ -1165,7 +1165,7 @@ namespace IpCameraViewer
                                             recordDuration = ParentWindow.DynamicAdvancedSettings.VideoRecordDurationMinutes;
                                         }
                                     ));
-                    if (now >= recordStart.AddMinutes(recordDuration))
+                    if (oldestAllowed >= recordStart.AddMinutes(recordDuration))
                     {
                         MediaUtils.MoveToRecycleBin(fileInfo.FullName);
                     }
@@ -1463,7 +1463,7 @@ namespace IpCameraViewer
         /// </summary>
         private bool IsInMotionRegion(OpenCvSharp.Rect checkRect, IList<Polygon> motionAreasList, double multiplier)
         {
-            OpenCvSharp.Rect rectResized = new OpenCvSharp.Rect((int)Math.Round((double)checkRect.X * multiplier), (int)Math.Round((double)checkRect.Y * multiplier), (int)Math.Round((double)checkRect.Width * multiplier), (int)Math.Round((double)checkRect.Height * multiplier));
+            OpenCvSharp.Rect rectResized = new OpenCvSharp.Rect((int)Math.Round(checkRect.X * multiplier), (int)Math.Round(checkRect.Y * multiplier), (int)Math.Round(checkRect.Width * multiplier), (int)Math.Round(checkRect.Height * multiplier));
             return IsInMotionRegion(rectResized, motionAreasList);
         }
 
